@@ -202,6 +202,7 @@ namespace AmazonSDKWrapper
     public enum SDBEngineLib
     {
         None = 0,
+        SDBEngineInvalid = None,
         PostgreSQL = 1,
         AuroraPostgreSQL = 2,
         MySQL = 3,
@@ -212,6 +213,7 @@ namespace AmazonSDKWrapper
     public enum SDBEngineModeLib
     {
         None = 0,
+        Invalid = None,
         Provisioned = 1,
         Serverless = 2,
         Parallelquery = 3,

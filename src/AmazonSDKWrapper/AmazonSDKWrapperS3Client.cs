@@ -239,7 +239,7 @@ namespace AmazonSDKWrapper
                     throw new NullReferenceException("ListObjectsResponse is null");
                 listObject.AddRange(response.S3Objects);
 
-                if (response.IsTruncated)
+                if (response.IsTruncated == true)
                 {
                     request.Marker = response.NextMarker;
                 }
@@ -528,7 +528,7 @@ namespace AmazonSDKWrapper
                     }
                 }
 
-                if (response.IsTruncated)
+                if (response.IsTruncated == true)
                     request.Marker = response.NextMarker;
                 else
                     request = null;
@@ -609,7 +609,7 @@ namespace AmazonSDKWrapper
                 }
             }
             //Must ensure the marker retruned has hashmap in server
-            if (response.IsTruncated)
+            if (response.IsTruncated == true)
                 marker = response.NextMarker;
             else
                 marker = "";

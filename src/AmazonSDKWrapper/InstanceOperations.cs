@@ -1036,7 +1036,7 @@ namespace AmazonSDKWrapper
                 }
 
                 // for restore to an instance with nvme storage, AMI must have an ENA support.
-                if (respectEnaSupport && !AMIResponse.First().EnaSupport)
+                if (respectEnaSupport && AMIResponse.First().EnaSupport != true)
                 {
                     m_logger.Error(methodName, "AMI: [{0}] does not support enhanced networking, which is required by [{1}] NVMe instance", vm.imageId, vm.instanceType);
                     shouldPickAMI = true;

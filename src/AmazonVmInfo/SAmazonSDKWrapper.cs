@@ -1,4 +1,3 @@
-using ChainVerifyVolumeSnapshotWrapper;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -6,6 +5,14 @@ using System.Net.Sockets;
 
 namespace AmazonSDKWrapper
 {
+    // Property flags of GetVMInfoForVM, valued as the matching VMInfoPropFlags.S_VM_PROP flags.
+    [Flags]
+    public enum VMInfoFlags : ulong
+    {
+        E_ADD_OS_INFO = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_GUEST_INFO,
+        E_ADD_HARD_DISK_INFO = VMInfoPropFlags.S_VM_PROP.VM_PROP_VM_DISK_LIST
+    }
+
     public enum VMState
     {
         /*Power States

@@ -65,6 +65,7 @@ namespace AmazonSDKWrapper
         {
             m_logger = logger;
             m_proxyPort = 0;
+            Amazon.AWSConfigs.InitializeCollections = true;
         }
 
         public void SetWebProxy(string proxyServer, string proxyUsername, string proxyPassword, int proxyPort)
@@ -609,7 +610,7 @@ namespace AmazonSDKWrapper
 
             try
             {
-                string urlStr = "http://169.254.169.254/latest/meta-data/" + property;
+                string urlStr = Amazon.Util.EC2InstanceMetadata.ServiceEndpoint.TrimEnd('/') + "/latest/meta-data/" + property;
                 HttpWebRequest httpWebReq = (HttpWebRequest)HttpWebRequest.Create(urlStr);
                 httpWebReq.Proxy = new WebProxy();
                 // improved performance by setting timeout to 10sec             

@@ -68,7 +68,8 @@ namespace AmazonSDKWrapper
         {
             String fname = "AmazonSDKWrapperSecurityTokenClient::GetSTSClientConfig";
             AmazonSecurityTokenServiceConfig secTokenConfig = new AmazonSecurityTokenServiceConfig();
-            secTokenConfig.ServiceURL = GetSTSEndPoint(regionName);
+            if (String.IsNullOrEmpty(secTokenConfig.ServiceURL))
+                secTokenConfig.ServiceURL = GetSTSEndPoint(regionName);
             m_logger.DebugLvl(fname, 5, "sts region {0}", secTokenConfig.ServiceURL);
             if (!string.IsNullOrEmpty(m_proxyHost))
             {
@@ -85,7 +86,8 @@ namespace AmazonSDKWrapper
         {
             String fname = "AmazonSDKWrapperSecurityTokenClient::GetSTSClientConfig";
             AmazonSecurityTokenServiceConfig secTokenConfig = new AmazonSecurityTokenServiceConfig();
-            secTokenConfig.ServiceURL = GetSTSEndPoint(assumeRoleOptions.Region);
+            if (String.IsNullOrEmpty(secTokenConfig.ServiceURL))
+                secTokenConfig.ServiceURL = GetSTSEndPoint(assumeRoleOptions.Region);
             logger.DebugLvl(fname, 1, "STS endpoint: {0}", secTokenConfig.ServiceURL);
             if (!string.IsNullOrEmpty(assumeRoleOptions.ProxyServer))
             {

@@ -64,7 +64,7 @@ namespace AmazonSDKWrapper
 
             m_logger.DebugLvl(METHOD, 3, "Generated new credentials for Role: [{0}] SessionName: [{1}] AccessKeyID: [{2}] Expiration: [{3}]", m_roleArn, m_roleSessionName, newComputedCreds.AccessKeyId, newComputedCreds.Expiration.ToString());
 
-            return new CredentialsRefreshState(newComputedCreds.GetCredentials(), newComputedCreds.Expiration);
+            return new CredentialsRefreshState(newComputedCreds.GetCredentials(), newComputedCreds.Expiration.GetValueOrDefault());
         }
     }
 }

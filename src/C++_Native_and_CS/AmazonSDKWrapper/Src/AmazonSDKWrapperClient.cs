@@ -1351,7 +1351,7 @@ namespace AmazonSDKWrapper
 
             req.Encrypted = bdm.Ebs.Encrypted;
 
-            if (bdm.Ebs.Encrypted)
+            if (bdm.Ebs.Encrypted == true)
             {
                 if (!string.IsNullOrEmpty(bdm.Ebs.KmsKeyId))
                 {
@@ -1603,7 +1603,7 @@ namespace AmazonSDKWrapper
             req.SourceRegion = sourceRegion;
             req.DestinationRegion = destRegion;
             req.Encrypted = encrypted;
-            if (req.Encrypted)
+            if (req.Encrypted == true)
                 req.KmsKeyId = keyArn;
 
             CopySnapshotResponse response = GetEC2Client(sourceRegion).CopySnapshot(req);

@@ -146,11 +146,11 @@ namespace AmazonSDKWrapper
             try
             {
                 S3Region region = m_connection.m_S3Wrapper.GetBucketLocation(bucketName);
-                if (region == S3Region.US)
+                if (region == S3Region.USEast1)
                 {
                     bucketLocation = RegionEndpoint.USEast1.SystemName.ToString();
                 }
-                else if (region == S3Region.EU)
+                else if (region == S3Region.EUWest1)
                 {
                     bucketLocation = RegionEndpoint.EUWest1.SystemName.ToString();
                 }
@@ -178,7 +178,7 @@ namespace AmazonSDKWrapper
                 foreach (S3Bucket bucket in buckets)
                 {
                     SBucketInfoLib bucketInfoLib = new SBucketInfoLib();
-                    bucketInfoLib.bucketCreationTime = bucket.CreationDate;
+                    bucketInfoLib.bucketCreationTime = bucket.CreationDate.GetValueOrDefault();
                     GetBucketLocation(bucket.BucketName, ref bucketInfoLib.bucketRegion);
                     bucketInfoLib.strBucketName = bucket.BucketName;
                     bucketsList.Add(bucketInfoLib);
@@ -244,8 +244,8 @@ namespace AmazonSDKWrapper
                             objectInfoLib.isFolder = false;
                         string[] temp1 = obj.Key.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
                         objectInfoLib.name = temp1[temp1.Length - 1];
-                        objectInfoLib.size = obj.Size;
-                        objectInfoLib.modifiedTime = obj.LastModified;
+                        objectInfoLib.size = obj.Size.GetValueOrDefault();
+                        objectInfoLib.modifiedTime = obj.LastModified.GetValueOrDefault();
                         objectInfoLib.owner = obj.Owner != null ? obj.Owner.DisplayName : "";
                         objectsList.Add(objectInfoLib);
                     }
@@ -465,7 +465,7 @@ namespace AmazonSDKWrapper
                 s3FileInfo = new S3ObjectInfoLib();
                 s3FileInfo.name = key;
                 s3FileInfo.size = metaDataResponse.ContentLength;
-                s3FileInfo.modifiedTime = metaDataResponse.LastModified;
+                s3FileInfo.modifiedTime = metaDataResponse.LastModified.GetValueOrDefault();
                 status = true;
 
             }
