@@ -929,10 +929,20 @@ namespace AmazonSDKWrapper
                     throw new Exception("Subnet [" + subnetId + "] was not found.");
                 UseRegion(region);
 
-                List<NetworkAcl> nacls = Ec2.DescribeNaclWithSubnetId(subnetId);
+                // Its own network ACL goes back to the VPC's default one before both are deleted.
+                NetworkAcl ownAcl = Ec2.DescribeNaclWithSubnetId(subnetId).FirstOrDefault(n => n.IsDefault != true);
+                if (ownAcl != null)
+                {
+                    DescribeNetworkAclsRequest request = new DescribeNetworkAclsRequest();
+                    request.Filters = new List<Filter>() { new Filter("vpc-id", new List<string>() { ownAcl.VpcId }),
+                                                           new Filter("default", new List<string>() { "true" }) };
+                    NetworkAcl defaultAcl = Ec2.GetEC2Client(region).DescribeNetworkAcls(request).NetworkAcls.First();
+                    Ec2.ReplaceNaclAssociation(ownAcl.Associations.First(a => a.SubnetId == subnetId).NetworkAclAssociationId, defaultAcl.NetworkAclId);
+                }
+
                 Ec2.DeleteSubnet(subnetId);
-                foreach (NetworkAcl nacl in nacls.Where(n => n.IsDefault != true))
-                    Ec2.DeleteNacl(nacl.NetworkAclId);
+                if (ownAcl != null)
+                    Ec2.DeleteNacl(ownAcl.NetworkAclId);
 
                 m_logger.Debug(methodName, "Deleted subnet [{0}] in region [{1}]", subnetId, region);
                 return true;
