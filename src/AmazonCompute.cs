@@ -3,11 +3,17 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 
 using Amazon;
 using Amazon.EC2;
 using Amazon.EC2.Model;
+using Amazon.Runtime;
+using Amazon.DynamoDBv2.Model;
+using Amazon.EBS.Model;
+using Amazon.IdentityManagement.Model;
+using Amazon.Redshift.Model;
 using CVVSWrapperLibManaged;
 
 using Instance = Amazon.EC2.Model.Instance;
@@ -30,6 +36,16 @@ namespace AmazonSDKWrapper
         private List<SDataCenterInfoLib> m_dcInfoList = new List<SDataCenterInfoLib>();
         private List<SHostInfoLib> m_hostInfoList = new List<SHostInfoLib>();
         private List<SVMInfoLib> m_vmInfoList = new List<SVMInfoLib>();
+        private List<SDBInstanceInfoLib> m_dbInstanceInfoList = new List<SDBInstanceInfoLib>();
+        private List<SDBSnapshotInfoLib> m_dbSnapshotInfoList = new List<SDBSnapshotInfoLib>();
+        private List<SRDSClusterInfoLib> m_rdsClusterInfoList = new List<SRDSClusterInfoLib>();
+        private List<SRDSClusterSnapshotInfoLib> m_rdsClusterSnapshotInfoList = new List<SRDSClusterSnapshotInfoLib>();
+        private List<SDynamoTableInfoLib> m_dynamoTableInfoList = new List<SDynamoTableInfoLib>();
+        private List<SDocDBInstanceInfoLib> m_docDBInstanceInfoList = new List<SDocDBInstanceInfoLib>();
+        private List<SDocDBClusterInfoLib> m_docDBClusterInfoList = new List<SDocDBClusterInfoLib>();
+        private List<SDocDBClusterSnapshotInfoLib> m_docDBSnapshotInfoList = new List<SDocDBClusterSnapshotInfoLib>();
+        private List<SRedshiftClusterInfoLib> m_redshiftClusterInfoList = new List<SRedshiftClusterInfoLib>();
+        private List<SRedshiftClusterSnapshotInfoLib> m_redshiftSnapshotInfoList = new List<SRedshiftClusterSnapshotInfoLib>();
 
         private CAmazonInformationParser m_instanceTypeParser = null;
 
@@ -966,6 +982,8 @@ namespace AmazonSDKWrapper
         {
             m_logger.Error(methodName, "Exception - {0}", e.ToString());
             m_lastErrorString = String.IsNullOrEmpty(e.Message) ? String.Empty : e.Message;
+            if (e is AmazonServiceException)
+                m_lastErrorString = ((AmazonServiceException)e).ErrorCode + " : " + m_lastErrorString;
         }
 
         // Makes region ("" = default EC2 region) the EC2 wrapper's current client; returns its name.
@@ -1374,6 +1392,708 @@ namespace AmazonSDKWrapper
 
         #endregion
 
-        // identity, database and EBS direct members follow
+        #region Identity, databases and EBS direct
+
+        public bool GetUserInfo(ref SUserInfoLib userInfo, string userName)
+        {
+            string function = "AmazonCompute::GetUserInfo";
+            try
+            {
+                User user = m_connection.m_IMWrapper.GetUserInfo(userName).User;
+                userInfo.userName = user.UserName;
+                userInfo.userId = user.UserId;
+                userInfo.path = user.Path;
+                userInfo.createdTime = user.CreateDate;
+            }
+            catch (Exception ex)
+            {
+                SetError(function, ex);
+                return false;
+            }
+            return true;
+        }
+
+        public bool CheckPermissions(List<string> actionNames, ref bool permissionCheckSuccess)
+        {
+            string function = "AmazonCompute::CheckPermissions";
+            try
+            {
+                SimulatePrincipalPolicyResponse response = m_connection.m_IMWrapper.SimulatePrincipalPolicy(actionNames, m_connection.GetAuthenticationPrincipalArn());
+                permissionCheckSuccess = true;
+                foreach (EvaluationResult result in response.EvaluationResults)
+                {
+                    if (result.EvalDecision != "allowed")
+                    {
+                        m_logger.Debug(function, "Action [{0}] is [{1}]", result.EvalActionName, result.EvalDecision);
+                        permissionCheckSuccess = false;
+                    }
+                }
+            }
+            catch (Exception ex)
+            {
+                SetError(function, ex);
+                return false;
+            }
+            return true;
+        }
+
+        public bool GetAccountId(ref string accountId)
+        {
+            try
+            {
+                accountId = m_connection.m_SecurityTokenWrapper.GetAccountId();
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::GetAccountId", ex);
+                return false;
+            }
+            return true;
+        }
+
+        public bool GetCanonicalId(ref string canonicalId)
+        {
+            try
+            {
+                canonicalId = m_connection.m_S3Wrapper.GetCanonicalId();
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::GetCanonicalId", ex);
+                return false;
+            }
+            return true;
+        }
+
+        public bool GenerateAssumeRoleSessionCredentials(string roleArn, out string accessKeyID, out string secretAccessKey, out string sessionToken)
+        {
+            accessKeyID = secretAccessKey = sessionToken = "";
+            try
+            {
+                return m_connection.m_SecurityTokenWrapper.GenerateAssumeRoleSessionCredentials(roleArn, out accessKeyID, out secretAccessKey, out sessionToken);
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::GenerateAssumeRoleSessionCredentials", ex);
+                return false;
+            }
+        }
+
+        // RDS: the wrapper exists only after ConnectCloudService for RDS; its calls run on the client of the region set here.
+        private AmazonSDKWrapperRDSClient GetRDSWrapper(string region)
+        {
+            AmazonSDKWrapperRDSClient wrapper = m_connection.m_RDSWrapper;
+            if (wrapper == null)
+                throw new InvalidOperationException("Not connected to RDS. Call ConnectCloudService for RDS first.");
+            if (!wrapper.SetServiceURL(String.IsNullOrEmpty(region) ? m_connection.m_defaultRDSRegion : region))
+                throw new ArgumentException("Region is not connected: " + region);
+            return wrapper;
+        }
+
+        // The account id is needed only to build the ARNs of a tag lookup.
+        private string GetAccountIdForTag(string tagName)
+        {
+            return String.IsNullOrEmpty(tagName) ? "" : m_connection.m_SecurityTokenWrapper.GetAccountId();
+        }
+
+        public int RefreshDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue, string region, SDBInstanceFilterLib dBInstanceFilter)
+        {
+            try
+            {
+                AmazonSDKWrapperRDSClient rds = GetRDSWrapper(region);
+                List<SDBInstanceInfoLib> list = new List<SDBInstanceInfoLib>();
+                foreach (Amazon.RDS.Model.DBInstance instance in rds.ListDBInstances(tagName, tagValue, GetAccountIdForTag(tagName), dBInstanceFilter))
+                {
+                    SDBInstanceInfoLib info = CopyFields<SDBInstanceInfoLib>(instance);
+                    info.endPoint = instance.Endpoint == null ? "" : instance.Endpoint.Address;
+                    info.Port = instance.Endpoint == null ? 0 : instance.Endpoint.Port;
+                    info.isMultAZ = instance.MultiAZ;
+                    info.regionName = String.IsNullOrEmpty(region) ? m_connection.m_defaultRDSRegion : region;
+                    info.dbSecurityGroup = String.Join(",", instance.DBSecurityGroups.Select(g => g.DBSecurityGroupName));
+                    info.vpcSecurityGroup = String.Join(",", instance.VpcSecurityGroups.Select(g => g.VpcSecurityGroupId));
+                    info.dbSubnetGroup = instance.DBSubnetGroup == null ? "" : instance.DBSubnetGroup.DBSubnetGroupName;
+                    list.Add(info);
+                }
+                m_dbInstanceInfoList = list;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshDBInstanceInfoList", ex);
+                return -1;
+            }
+            return m_dbInstanceInfoList.Count;
+        }
+
+        public List<SDBInstanceInfoLib> GetDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags)
+        {
+            return m_dbInstanceInfoList;
+        }
+
+        public int RefreshDBSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string snapshotIdentifier)
+        {
+            try
+            {
+                m_dbSnapshotInfoList = GetRDSWrapper(region).ListDBSnapshots(snapshotIdentifier).Select(s => CopyFields<SDBSnapshotInfoLib>(s)).ToList();
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshDBSnapshotInfoList", ex);
+                return -1;
+            }
+            return m_dbSnapshotInfoList.Count;
+        }
+
+        public List<SDBSnapshotInfoLib> GetDBSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags)
+        {
+            return m_dbSnapshotInfoList;
+        }
+
+        public int RefreshDBClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue, SDBInstanceFilterLib dBInstanceFilter, string regionName)
+        {
+            try
+            {
+                AmazonSDKWrapperRDSClient rds = GetRDSWrapper(regionName);
+                List<SRDSClusterInfoLib> list = new List<SRDSClusterInfoLib>();
+                foreach (Amazon.RDS.Model.DBCluster cluster in rds.ListDBClusters(tagName, tagValue, GetAccountIdForTag(tagName), dBInstanceFilter))
+                {
+                    SRDSClusterInfoLib info = CopyFields<SRDSClusterInfoLib>(cluster);
+                    info.Region = String.IsNullOrEmpty(regionName) ? m_connection.m_defaultRDSRegion : regionName;
+                    list.Add(info);
+                }
+                m_rdsClusterInfoList = list;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshDBClusterInfoList", ex);
+                return -1;
+            }
+            return m_rdsClusterInfoList.Count;
+        }
+
+        public List<SRDSClusterInfoLib> GetRDSClusterInfoList(ulong nBasicPropFlags, int nExPropFlags)
+        {
+            return m_rdsClusterInfoList;
+        }
+
+        public int RefreshDBClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue, string region, string snapshotIdentifier)
+        {
+            try
+            {
+                AmazonSDKWrapperRDSClient rds = GetRDSWrapper(region);
+                m_rdsClusterSnapshotInfoList = rds.ListDBClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
+                    .Select(s => CopyFields<SRDSClusterSnapshotInfoLib>(s)).ToList();
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshDBClusterSnapshotInfoList", ex);
+                return -1;
+            }
+            return m_rdsClusterSnapshotInfoList.Count;
+        }
+
+        public List<SRDSClusterSnapshotInfoLib> GetRDSClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags)
+        {
+            return m_rdsClusterSnapshotInfoList;
+        }
+
+        public bool DeleteDBInstanceSnapshot(string region, string snapshotIdentifier)
+        {
+            return CallRDS("AmazonCompute::DeleteDBInstanceSnapshot", region, rds => rds.DeleteDBSnapshots(snapshotIdentifier));
+        }
+
+        public bool DeleteDBClusterSnapshot(string region, string snapshotIdentifier)
+        {
+            return CallRDS("AmazonCompute::DeleteDBClusterSnapshot", region, rds => rds.DeleteDBClusterSnapshots(snapshotIdentifier));
+        }
+
+        public bool CopyDBSnapshot(string regionName, SDBCopyDBSnapshotRequestLib request)
+        {
+            return CallRDS("AmazonCompute::CopyDBSnapshot", regionName, rds => rds.CopyDBSnapshot(request));
+        }
+
+        public bool CopyDBClusterSnapshot(string regionName, SDBCopyDBClusterSnapshotRequestLib request)
+        {
+            return CallRDS("AmazonCompute::CopyDBClusterSnapshot", regionName, rds => rds.CopyDBClusterSnapshot(request));
+        }
+
+        public bool ModifyDBClusterSnapshotAttribute(string regionName, SDBModifyDBClusterSnapshotAttributeRequestLib request)
+        {
+            return CallRDS("AmazonCompute::ModifyDBClusterSnapshotAttribute", regionName, rds => rds.ModifyDBClusterSnapshotAttribute(request));
+        }
+
+        public bool ModifyDBSnapshotAttribute(string regionName, SDBModifyDBSnapshotAttributeRequestLib request)
+        {
+            return CallRDS("AmazonCompute::ModifyDBSnapshotAttribute", regionName, rds => rds.ModifyDBSnapshotAttribute(request));
+        }
+
+        public bool CreateDBInstance(string regionName, SDBCreateDBInstanceRequestLib request)
+        {
+            return CallRDS("AmazonCompute::CreateDBInstance", regionName, rds => rds.CreateDBInstance(request));
+        }
+
+        public bool RestoreDBSnapshot(string regionName, SDBRestoreDBInstanceFromDBSnapshotRequestLib request)
+        {
+            return CallRDS("AmazonCompute::RestoreDBSnapshot", regionName, rds => rds.RestoreDBSnapshot(request));
+        }
+
+        public bool RestoreDBClusterSnapshot(string regionName, SDBRestoreDBClusterFromSnapshotRequestLib request)
+        {
+            return CallRDS("AmazonCompute::RestoreDBClusterSnapshot", regionName, rds => rds.RestoreDBClusterSnapshot(request));
+        }
+
+        // Runs one RDS wrapper call in the region; the wrapper logs its failures and keeps the reason in its m_lastErrorString.
+        private bool CallRDS(string function, string region, Func<AmazonSDKWrapperRDSClient, bool> call)
+        {
+            try
+            {
+                AmazonSDKWrapperRDSClient rds = GetRDSWrapper(region);
+                rds.m_lastErrorString = "";
+                if (call(rds))
+                    return true;
+                m_lastErrorString = String.IsNullOrEmpty(rds.m_lastErrorString) ? function + " failed." : rds.m_lastErrorString;
+                return false;
+            }
+            catch (Exception ex)
+            {
+                SetError(function, ex);
+                return false;
+            }
+        }
+
+        public int RefreshDynamoTableInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
+        {
+            try
+            {
+                AmazonSDKWrapperDynamoClient dynamo = m_connection.m_dynamoWrapper;
+                if (dynamo == null)
+                    throw new InvalidOperationException("Not connected to DynamoDB. Call ConnectCloudService for DynamoDB first.");
+                region = String.IsNullOrEmpty(region) ? m_connection.m_defaultDynamoRegion : region;
+                if (!dynamo.SetServiceURL(region))
+                    throw new ArgumentException("Region is not connected: " + region);
+                List<SDynamoTableInfoLib> list = new List<SDynamoTableInfoLib>();
+                foreach (string tableName in dynamo.ListTables(tagName, tagValue, GetAccountIdForTag(tagName)))
+                {
+                    TableDescription table = dynamo.DescribeTable(tableName);
+                    SDynamoTableInfoLib info = new SDynamoTableInfoLib();
+                    info.region = region;
+                    info.tableName = table.TableName;
+                    info.tableId = table.TableId;
+                    info.tableArn = table.TableArn;
+                    info.tableSize = table.TableSizeBytes.GetValueOrDefault();
+                    info.itemCount = table.ItemCount.GetValueOrDefault();
+                    info.createdTime = table.CreationDateTime.GetValueOrDefault();
+                    list.Add(info);
+                }
+                m_dynamoTableInfoList = list;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshDynamoTableInfoList", ex);
+                return -1;
+            }
+            return m_dynamoTableInfoList.Count;
+        }
+
+        public int RefreshDynamoTableInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
+        {
+            return RefreshDynamoTableInfoList(nBasicPropFlags, nExPropFlags, "", tagName, tagValue);
+        }
+
+        public List<SDynamoTableInfoLib> GetDynamoTableInfoList()
+        {
+            return m_dynamoTableInfoList;
+        }
+
+        // DocumentDB: the wrapper exists only after ConnectCloudService for DocumentDB.
+        private AmazonSDKWrapperDocumentDBClient GetDocDBWrapper(ref string region)
+        {
+            AmazonSDKWrapperDocumentDBClient wrapper = m_connection.m_DocDBWrapper;
+            if (wrapper == null)
+                throw new InvalidOperationException("Not connected to DocumentDB. Call ConnectCloudService for DocumentDB first.");
+            region = String.IsNullOrEmpty(region) ? m_connection.m_defaultDocDBRegion : region;
+            if (!wrapper.SetServiceURL(region))
+                throw new ArgumentException("Region is not connected: " + region);
+            return wrapper;
+        }
+
+        public int RefreshDocDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
+        {
+            try
+            {
+                AmazonSDKWrapperDocumentDBClient docDB = GetDocDBWrapper(ref region);
+                List<SDocDBInstanceInfoLib> list = new List<SDocDBInstanceInfoLib>();
+                foreach (Amazon.DocDB.Model.DBInstance instance in docDB.ListDBInstances(tagName, tagValue, GetAccountIdForTag(tagName)))
+                {
+                    SDocDBInstanceInfoLib info = CopyFields<SDocDBInstanceInfoLib>(instance);
+                    info.Endpoint = instance.Endpoint == null ? "" : instance.Endpoint.Address;
+                    info.DBSubnetGroup = instance.DBSubnetGroup == null ? "" : instance.DBSubnetGroup.DBSubnetGroupName;
+                    info.VpcSecurityGroup = String.Join(",", instance.VpcSecurityGroups.Select(g => g.VpcSecurityGroupId));
+                    info.region = region;
+                    list.Add(info);
+                }
+                m_docDBInstanceInfoList = list;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshDocDBInstanceInfoList", ex);
+                return -1;
+            }
+            return m_docDBInstanceInfoList.Count;
+        }
+
+        public int RefreshDocDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
+        {
+            return RefreshDocDBInstanceInfoList(nBasicPropFlags, nExPropFlags, "", tagName, tagValue);
+        }
+
+        public List<SDocDBInstanceInfoLib> GetDocDBInstanceInfoList()
+        {
+            return m_docDBInstanceInfoList;
+        }
+
+        public int RefreshDocDBClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
+        {
+            try
+            {
+                AmazonSDKWrapperDocumentDBClient docDB = GetDocDBWrapper(ref region);
+                List<SDocDBClusterInfoLib> list = new List<SDocDBClusterInfoLib>();
+                foreach (Amazon.DocDB.Model.DBCluster cluster in docDB.ListDBClusters(tagName, tagValue, GetAccountIdForTag(tagName)))
+                {
+                    SDocDBClusterInfoLib info = CopyFields<SDocDBClusterInfoLib>(cluster);
+                    info.VpcSecurityGroup = String.Join(",", cluster.VpcSecurityGroups.Select(g => g.VpcSecurityGroupId));
+                    info.region = region;
+                    list.Add(info);
+                }
+                m_docDBClusterInfoList = list;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshDocDBClusterInfoList", ex);
+                return -1;
+            }
+            return m_docDBClusterInfoList.Count;
+        }
+
+        public int RefreshDocDBClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
+        {
+            return RefreshDocDBClusterInfoList(nBasicPropFlags, nExPropFlags, "", tagName, tagValue);
+        }
+
+        public List<SDocDBClusterInfoLib> GetDocDBClusterInfoList()
+        {
+            return m_docDBClusterInfoList;
+        }
+
+        public bool DeleteDocDBClusterSnapshot(string region, string snapshotIdentifier)
+        {
+            try
+            {
+                if (GetDocDBWrapper(ref region).DeleteDBClusterSnapshots(snapshotIdentifier))
+                    return true;
+                m_lastErrorString = "Failed to delete DocumentDB cluster snapshot " + snapshotIdentifier;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::DeleteDocDBClusterSnapshot", ex);
+            }
+            return false;
+        }
+
+        public int RefreshDocDBClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue, string snapshotIdentifier)
+        {
+            try
+            {
+                AmazonSDKWrapperDocumentDBClient docDB = GetDocDBWrapper(ref region);
+                m_docDBSnapshotInfoList = docDB.ListDBClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
+                    .Select(s => CopyFields<SDocDBClusterSnapshotInfoLib>(s)).ToList();
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshDocDBClusterSnapshotInfoList", ex);
+                return -1;
+            }
+            return m_docDBSnapshotInfoList.Count;
+        }
+
+        public int RefreshDocDBClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
+        {
+            return RefreshDocDBClusterSnapshotInfoList(nBasicPropFlags, nExPropFlags, "", tagName, tagValue, "");
+        }
+
+        public List<SDocDBClusterSnapshotInfoLib> GetDocDBSnapShotInfoList()
+        {
+            return m_docDBSnapshotInfoList;
+        }
+
+        // Redshift: the wrapper exists only after ConnectCloudService for Redshift.
+        private AmazonSDKWrapperRedshiftClient GetRedshiftWrapper(ref string region)
+        {
+            AmazonSDKWrapperRedshiftClient wrapper = m_connection.m_redShiftWrapper;
+            if (wrapper == null)
+                throw new InvalidOperationException("Not connected to Redshift. Call ConnectCloudService for Redshift first.");
+            region = String.IsNullOrEmpty(region) ? m_connection.m_defaultRedshiftRegion : region;
+            if (!wrapper.SetServiceURL(region))
+                throw new ArgumentException("Region is not connected: " + region);
+            return wrapper;
+        }
+
+        public int RefreshRedshiftClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
+        {
+            try
+            {
+                AmazonSDKWrapperRedshiftClient redshift = GetRedshiftWrapper(ref region);
+                List<SRedshiftClusterInfoLib> list = new List<SRedshiftClusterInfoLib>();
+                foreach (Cluster cluster in redshift.ListClusters(tagName, tagValue, GetAccountIdForTag(tagName)))
+                {
+                    SRedshiftClusterInfoLib info = CopyFields<SRedshiftClusterInfoLib>(cluster);
+                    info.VpcSecurityGroup = String.Join(",", cluster.VpcSecurityGroups.Select(g => g.VpcSecurityGroupId));
+                    info.region = region;
+                    list.Add(info);
+                }
+                m_redshiftClusterInfoList = list;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshRedshiftClusterInfoList", ex);
+                return -1;
+            }
+            return m_redshiftClusterInfoList.Count;
+        }
+
+        public int RefreshRedshiftClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
+        {
+            return RefreshRedshiftClusterInfoList(nBasicPropFlags, nExPropFlags, "", tagName, tagValue);
+        }
+
+        public List<SRedshiftClusterInfoLib> GetRedshiftClusterInfoList()
+        {
+            return m_redshiftClusterInfoList;
+        }
+
+        public bool DeleteRedshiftClusterSnapshots(string region, string snapshotIdentifier)
+        {
+            try
+            {
+                if (GetRedshiftWrapper(ref region).DeleteClusterSnapshots(snapshotIdentifier))
+                    return true;
+                m_lastErrorString = "Failed to delete Redshift cluster snapshot " + snapshotIdentifier;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::DeleteRedshiftClusterSnapshots", ex);
+            }
+            return false;
+        }
+
+        public int RefreshRedshiftClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue, string snapshotIdentifier)
+        {
+            try
+            {
+                AmazonSDKWrapperRedshiftClient redshift = GetRedshiftWrapper(ref region);
+                m_redshiftSnapshotInfoList = redshift.ListClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
+                    .Select(s => CopyFields<SRedshiftClusterSnapshotInfoLib>(s)).ToList();
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::RefreshRedshiftClusterSnapshotInfoList", ex);
+                return -1;
+            }
+            return m_redshiftSnapshotInfoList.Count;
+        }
+
+        public int RefreshRedshiftClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
+        {
+            return RefreshRedshiftClusterSnapshotInfoList(nBasicPropFlags, nExPropFlags, "", tagName, tagValue, "");
+        }
+
+        public List<SRedshiftClusterSnapshotInfoLib> GetRedshiftClusterSnapshotInfoList()
+        {
+            return m_redshiftSnapshotInfoList;
+        }
+
+        // Copies each public field of T from the source's property of the same name (case aside), lists and nested structs included.
+        private static T CopyFields<T>(object source) where T : struct
+        {
+            return (T)CopyFields(typeof(T), source);
+        }
+
+        private static object CopyFields(Type type, object source)
+        {
+            object target = Activator.CreateInstance(type);
+            foreach (FieldInfo field in type.GetFields())
+            {
+                PropertyInfo property = source.GetType().GetProperty(field.Name, BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+                object value = property == null ? null : property.GetValue(source);
+                if (value == null)
+                    continue;
+                if (field.FieldType.IsInstanceOfType(value))
+                    field.SetValue(target, value);
+                else if (field.FieldType.IsGenericType && value is System.Collections.IEnumerable)
+                {
+                    Type itemType = field.FieldType.GetGenericArguments()[0];
+                    System.Collections.IList list = (System.Collections.IList)Activator.CreateInstance(field.FieldType);
+                    foreach (object item in (System.Collections.IEnumerable)value)
+                        list.Add(itemType.IsInstanceOfType(item) ? item : CopyFields(itemType, item));
+                    field.SetValue(target, list);
+                }
+                else if (field.FieldType.IsValueType && !field.FieldType.IsPrimitive && !value.GetType().IsValueType && !(value is string))
+                    field.SetValue(target, CopyFields(field.FieldType, value));
+            }
+            return target;
+        }
+
+        // EBS direct APIs
+        public List<SSnapshotBlockInfoLib> ListAllSnapshotBlocks(string snapshotId, string region, out int blockSize, out long volumeSize)
+        {
+            blockSize = 0;
+            volumeSize = 0;
+            m_lastErrorString = "";
+            try
+            {
+                return m_connection.m_EBSClientWrapper.ListSnapshotBlocks(snapshotId, region, out blockSize, out volumeSize)
+                    .Select(b => new SSnapshotBlockInfoLib { index = b.BlockIndex, token = b.BlockToken, previoustoken = "" }).ToList();
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::ListAllSnapshotBlocks", ex);
+            }
+            return new List<SSnapshotBlockInfoLib>();
+        }
+
+        public List<SSnapshotBlockInfoLib> ListChangedSnapshotBlocks(string firstSnapshotId, string secondSnapshotId, string region, out int blockSize, out long volumeSize)
+        {
+            blockSize = 0;
+            volumeSize = 0;
+            m_lastErrorString = "";
+            try
+            {
+                return m_connection.m_EBSClientWrapper.ListChangedBlocks(firstSnapshotId, secondSnapshotId, region, out blockSize, out volumeSize)
+                    .Select(b => new SSnapshotBlockInfoLib { index = b.BlockIndex, token = b.SecondBlockToken, previoustoken = b.FirstBlockToken }).ToList();
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::ListChangedSnapshotBlocks", ex);
+            }
+            return new List<SSnapshotBlockInfoLib>();
+        }
+
+        public bool GetBlockFromSnapshot(string snapshotId, string region, long index, string token, ref byte[] buffer)
+        {
+            try
+            {
+                GetSnapshotBlockResponse response = m_connection.m_EBSClientWrapper.GetBlockFromSnapshot(snapshotId, region, index, token);
+                using (MemoryStream data = new MemoryStream())
+                {
+                    response.BlockData.CopyTo(data);
+                    if (buffer == null || buffer.Length < data.Length)
+                        buffer = new byte[data.Length];
+                    data.Position = 0;
+                    data.Read(buffer, 0, (int)data.Length);
+                }
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::GetBlockFromSnapshot", ex);
+                return false;
+            }
+            return true;
+        }
+
+        // Reads [offset, offset + length) of the snapshot through the block cache of FillSnapshotAccessInfo; blocks never written read as zeros.
+        public bool ReadFromSnapshot(string snapshotId, string region, long offset, long length, ref byte[] buffer)
+        {
+            try
+            {
+                AmazonSDKWrapperBlockSnapshotClient ebs = m_connection.m_EBSClientWrapper;
+                long blockSize = ebs.GetSnapshotBlockSize(snapshotId);
+                if (blockSize <= 0)
+                    throw new InvalidOperationException("No access info for snapshot " + snapshotId + ". Call FillSnapshotAccessInfo first.");
+                if (buffer == null || buffer.Length < length)
+                    buffer = new byte[length];
+                byte[] block = null;
+                for (long position = offset; position < offset + length; )
+                {
+                    long index = position / blockSize;
+                    long inBlock = position % blockSize;
+                    long count = Math.Min(blockSize - inBlock, offset + length - position);
+                    string token = ebs.GetSnapshotBlockToken(snapshotId, index);
+                    if (String.IsNullOrEmpty(token))
+                        Array.Clear(buffer, (int)(position - offset), (int)count);
+                    else if (GetBlockFromSnapshot(snapshotId, region, index, token, ref block))
+                        Array.Copy(block, inBlock, buffer, position - offset, count);
+                    else
+                        return false;
+                    position += count;
+                }
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::ReadFromSnapshot", ex);
+                return false;
+            }
+            return true;
+        }
+
+        public bool FillSnapshotAccessInfo(string snapshotId, string region)
+        {
+            try
+            {
+                return m_connection.m_EBSClientWrapper.FillSnapshotAccessInfo(snapshotId, region);
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::FillSnapshotAccessInfo", ex);
+                return false;
+            }
+        }
+
+        public bool ClearSnapshotAccessInfo(string snapshotId)
+        {
+            return m_connection.m_EBSClientWrapper.ClearSnapshotAccessInfo(snapshotId);
+        }
+
+        public bool StartSnapshot(string region, long size, ref string snapshotId)
+        {
+            try
+            {
+                snapshotId = m_connection.m_EBSClientWrapper.StartSnapshot(region, size).SnapshotId;
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::StartSnapshot", ex);
+                return false;
+            }
+            return true;
+        }
+
+        public bool PutSnapshotBlock(string snapshotId, string region, int index, Stream data, int dataLength, string checkSum)
+        {
+            try
+            {
+                m_connection.m_EBSClientWrapper.PutSnapshotBlock(snapshotId, region, index, data, dataLength, checkSum);
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::PutSnapshotBlock", ex);
+                return false;
+            }
+            return true;
+        }
+
+        public bool CompleteSnapshot(string snapshotId, string region, int changedCount)
+        {
+            try
+            {
+                m_connection.m_EBSClientWrapper.CompleteSnapshot(snapshotId, region, changedCount);
+            }
+            catch (Exception ex)
+            {
+                SetError("AmazonCompute::CompleteSnapshot", ex);
+                return false;
+            }
+            return true;
+        }
+
+        #endregion
     }
 }

@@ -68,8 +68,7 @@ namespace AmazonSDKWrapper
         {
             String fname = "AmazonSDKWrapperSecurityTokenClient::GetSTSClientConfig";
             AmazonSecurityTokenServiceConfig secTokenConfig = new AmazonSecurityTokenServiceConfig();
-            if (String.IsNullOrEmpty(secTokenConfig.ServiceURL))
-                secTokenConfig.ServiceURL = GetSTSEndPoint(regionName);
+            secTokenConfig.ServiceURL = String.IsNullOrEmpty(secTokenConfig.ServiceURL) ? GetSTSEndPoint(regionName) : secTokenConfig.ServiceURL;
             m_logger.DebugLvl(fname, 5, "sts region {0}", secTokenConfig.ServiceURL);
             if (!string.IsNullOrEmpty(m_proxyHost))
             {
@@ -86,8 +85,7 @@ namespace AmazonSDKWrapper
         {
             String fname = "AmazonSDKWrapperSecurityTokenClient::GetSTSClientConfig";
             AmazonSecurityTokenServiceConfig secTokenConfig = new AmazonSecurityTokenServiceConfig();
-            if (String.IsNullOrEmpty(secTokenConfig.ServiceURL))
-                secTokenConfig.ServiceURL = GetSTSEndPoint(assumeRoleOptions.Region);
+            secTokenConfig.ServiceURL = String.IsNullOrEmpty(secTokenConfig.ServiceURL) ? GetSTSEndPoint(assumeRoleOptions.Region) : secTokenConfig.ServiceURL;
             logger.DebugLvl(fname, 1, "STS endpoint: {0}", secTokenConfig.ServiceURL);
             if (!string.IsNullOrEmpty(assumeRoleOptions.ProxyServer))
             {
