@@ -949,7 +949,12 @@ namespace AmazonSDKWrapper
         /// <returns> true -> Success; false -> call failed</returns>
         public bool GetOutpostAccountARNForInstanceId(string instanceId, string regionName, ref string outpostARN)
         {
-            return m_amazonCompute.GetOutpostAccountARNForInstanceId(instanceId, regionName, ref outpostARN);
+            if (!m_amazonCompute.GetOutpostAccountARNForInstanceId(instanceId, regionName, ref outpostARN))
+            {
+                m_lastErrorString = m_amazonCompute.m_lastErrorString;
+                return false;
+            }
+            return true;
         }
 
         /// <summary>
@@ -961,7 +966,12 @@ namespace AmazonSDKWrapper
         /// <returns> true -> Success; false -> call failed</returns>
         public bool GetOutpostAccountARNForSubnet(string subnetId, string regionName, ref string outpostARN)
         {
-            return m_amazonCompute.GetOutpostAccountARNForSubnet(subnetId, regionName, ref outpostARN);
+            if (!m_amazonCompute.GetOutpostAccountARNForSubnet(subnetId, regionName, ref outpostARN))
+            {
+                m_lastErrorString = m_amazonCompute.m_lastErrorString;
+                return false;
+            }
+            return true;
         }
 
         /// <summary>
