@@ -982,7 +982,7 @@ namespace AmazonSDKWrapper
         {
             m_logger.Error(methodName, "Exception - {0}", e.ToString());
             m_lastErrorString = String.IsNullOrEmpty(e.Message) ? String.Empty : e.Message;
-            if (e is AmazonServiceException)
+            if (e is AmazonServiceException && !String.IsNullOrEmpty(((AmazonServiceException)e).ErrorCode))
                 m_lastErrorString = ((AmazonServiceException)e).ErrorCode + " : " + m_lastErrorString;
         }
 
@@ -1361,7 +1361,7 @@ namespace AmazonSDKWrapper
         {
             if (m_instanceTypeParser == null)
             {
-                string defaultFile = Path.Combine(Path.GetDirectoryName(typeof(AmazonCompute).Assembly.Location), INSTANCE_TYPE_FILE);
+                string defaultFile = Path.Combine(Path.GetDirectoryName(new Uri(typeof(AmazonCompute).Assembly.CodeBase).LocalPath), INSTANCE_TYPE_FILE);
                 string file = new CVPIWrapper().getRegistryValue(INSTANCE_TYPE_FILE_REG_KEY, defaultFile);
                 CAmazonInformationParser parser = new CAmazonInformationParser(m_logger);
                 if (!parser.LoadInformationFromCompressedJson(File.ReadAllText(file)))
