@@ -928,7 +928,7 @@ namespace AmazonSDKWrapper
         public static string BuildARN(Amazon.Redshift.Model.Snapshot snapshot, string region, string accountId)
         {
             string arn = "";
-            arn = @"arn:aws:redshift:" + (string.IsNullOrEmpty(region) ? "" : region) + ":" + accountId + ":snapshot:" + snapshot.SnapshotIdentifier;
+            arn = @"arn:aws:redshift:" + (string.IsNullOrEmpty(region) ? "" : region) + ":" + accountId + ":snapshot:" + snapshot.ClusterIdentifier + "/" + snapshot.SnapshotIdentifier;
             return arn;
         }
 
