@@ -368,6 +368,7 @@ namespace AmazonSDKWrapper
             }
             catch (Exception ex) {
                 m_logger.Debug(methodName, "Exception: {0}", ex.ToString());
+                SetLastErrorFromException(ex);
                 return false;
             }
             return true;
@@ -459,6 +460,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, "Exception: {0}", ex.ToString());
+                SetLastErrorFromException(ex);
                 return false;
             }
             return true;
