@@ -2962,12 +2962,20 @@ namespace AmazonSDKWrapper
 
         public bool ReadFromSnapshot(string snapshotId, string region, long offset, long length, ref byte[] buffer)
         {
-            return m_amazonCompute.ReadFromSnapshot(snapshotId, region, offset, length, ref buffer);
+            bool done = m_amazonCompute.ReadFromSnapshot(snapshotId, region, offset, length, ref buffer);
+            if (!done)
+                m_lastErrorString = m_amazonCompute.m_lastErrorString;
+
+            return done;
         }
 
         public bool FillSnapshotAccessInfo(string snapshotId, string region)
         {
-            return m_amazonCompute.FillSnapshotAccessInfo(snapshotId, region);
+            bool done = m_amazonCompute.FillSnapshotAccessInfo(snapshotId, region);
+            if (!done)
+                m_lastErrorString = m_amazonCompute.m_lastErrorString;
+
+            return done;
         }
 
         public bool ClearSnapshotAccessInfo(string snapshotId)
