@@ -161,14 +161,6 @@ namespace AmazonSDKWrapper
 
                 ListSnapshotBlocksResponse resp = GetEBSClient(region).ListSnapshotBlocks(req);
 
-                if (!resp.Blocks.Any() && String.IsNullOrEmpty(resp.NextToken))
-                {
-                    break;
-                }
-
-                foreach (Block block in resp.Blocks)
-                    blocks.Add(block);
-
                 if (blockSize == 0)
                     blockSize = resp.BlockSize;
                 else if (blockSize  != resp.BlockSize)
@@ -178,6 +170,14 @@ namespace AmazonSDKWrapper
                     volumeSize = resp.VolumeSize;
                 else if (volumeSize != resp.VolumeSize)
                     m_logger.Error(funcname, "Volume size is inconsistent {0} & {1}", volumeSize, resp.VolumeSize);
+
+                if (!resp.Blocks.Any() && String.IsNullOrEmpty(resp.NextToken))
+                {
+                    break;
+                }
+
+                foreach (Block block in resp.Blocks)
+                    blocks.Add(block);
 
                 if (String.IsNullOrEmpty(resp.NextToken))
                 {
