@@ -1490,6 +1490,21 @@ namespace AmazonSDKWrapper
             return wrapper;
         }
 
+        // Runs the query of a Refresh member: its result replaces the cache; returns the count, or -1 with the reason.
+        private int Refresh<T>(string function, ref List<T> cache, Func<List<T>> query)
+        {
+            try
+            {
+                cache = query();
+            }
+            catch (Exception ex)
+            {
+                SetError(function, ex);
+                return -1;
+            }
+            return cache.Count;
+        }
+
         // The account id is needed only to build the ARNs of a tag lookup.
         private string GetAccountIdForTag(string tagName)
         {
@@ -1498,11 +1513,8 @@ namespace AmazonSDKWrapper
 
         public int RefreshDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue, string region, SDBInstanceFilterLib dBInstanceFilter)
         {
-            try
-            {
-                AmazonSDKWrapperRDSClient rds = GetRDSWrapper(region);
-                List<SDBInstanceInfoLib> list = new List<SDBInstanceInfoLib>();
-                foreach (Amazon.RDS.Model.DBInstance instance in rds.ListDBInstances(tagName, tagValue, GetAccountIdForTag(tagName), dBInstanceFilter))
+            return Refresh("AmazonCompute::RefreshDBInstanceInfoList", ref m_dbInstanceInfoList, () =>
+                GetRDSWrapper(region).ListDBInstances(tagName, tagValue, GetAccountIdForTag(tagName), dBInstanceFilter).Select(instance =>
                 {
                     SDBInstanceInfoLib info = CopyFields<SDBInstanceInfoLib>(instance);
                     info.endPoint = instance.Endpoint == null ? "" : instance.Endpoint.Address;
@@ -1512,16 +1524,8 @@ namespace AmazonSDKWrapper
                     info.dbSecurityGroup = String.Join(",", instance.DBSecurityGroups.Select(g => g.DBSecurityGroupName));
                     info.vpcSecurityGroup = String.Join(",", instance.VpcSecurityGroups.Select(g => g.VpcSecurityGroupId));
                     info.dbSubnetGroup = instance.DBSubnetGroup == null ? "" : instance.DBSubnetGroup.DBSubnetGroupName;
-                    list.Add(info);
-                }
-                m_dbInstanceInfoList = list;
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshDBInstanceInfoList", ex);
-                return -1;
-            }
-            return m_dbInstanceInfoList.Count;
+                    return info;
+                }).ToList());
         }
 
         public List<SDBInstanceInfoLib> GetDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags)
@@ -1531,16 +1535,8 @@ namespace AmazonSDKWrapper
 
         public int RefreshDBSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string snapshotIdentifier)
         {
-            try
-            {
-                m_dbSnapshotInfoList = GetRDSWrapper(region).ListDBSnapshots(snapshotIdentifier).Select(s => CopyFields<SDBSnapshotInfoLib>(s)).ToList();
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshDBSnapshotInfoList", ex);
-                return -1;
-            }
-            return m_dbSnapshotInfoList.Count;
+            return Refresh("AmazonCompute::RefreshDBSnapshotInfoList", ref m_dbSnapshotInfoList, () =>
+                GetRDSWrapper(region).ListDBSnapshots(snapshotIdentifier).Select(s => CopyFields<SDBSnapshotInfoLib>(s)).ToList());
         }
 
         public List<SDBSnapshotInfoLib> GetDBSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags)
@@ -1550,24 +1546,13 @@ namespace AmazonSDKWrapper
 
         public int RefreshDBClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue, SDBInstanceFilterLib dBInstanceFilter, string regionName)
         {
-            try
-            {
-                AmazonSDKWrapperRDSClient rds = GetRDSWrapper(regionName);
-                List<SRDSClusterInfoLib> list = new List<SRDSClusterInfoLib>();
-                foreach (Amazon.RDS.Model.DBCluster cluster in rds.ListDBClusters(tagName, tagValue, GetAccountIdForTag(tagName), dBInstanceFilter))
+            return Refresh("AmazonCompute::RefreshDBClusterInfoList", ref m_rdsClusterInfoList, () =>
+                GetRDSWrapper(regionName).ListDBClusters(tagName, tagValue, GetAccountIdForTag(tagName), dBInstanceFilter).Select(cluster =>
                 {
                     SRDSClusterInfoLib info = CopyFields<SRDSClusterInfoLib>(cluster);
                     info.Region = String.IsNullOrEmpty(regionName) ? m_connection.m_defaultRDSRegion : regionName;
-                    list.Add(info);
-                }
-                m_rdsClusterInfoList = list;
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshDBClusterInfoList", ex);
-                return -1;
-            }
-            return m_rdsClusterInfoList.Count;
+                    return info;
+                }).ToList());
         }
 
         public List<SRDSClusterInfoLib> GetRDSClusterInfoList(ulong nBasicPropFlags, int nExPropFlags)
@@ -1577,18 +1562,9 @@ namespace AmazonSDKWrapper
 
         public int RefreshDBClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue, string region, string snapshotIdentifier)
         {
-            try
-            {
-                AmazonSDKWrapperRDSClient rds = GetRDSWrapper(region);
-                m_rdsClusterSnapshotInfoList = rds.ListDBClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
-                    .Select(s => CopyFields<SRDSClusterSnapshotInfoLib>(s)).ToList();
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshDBClusterSnapshotInfoList", ex);
-                return -1;
-            }
-            return m_rdsClusterSnapshotInfoList.Count;
+            return Refresh("AmazonCompute::RefreshDBClusterSnapshotInfoList", ref m_rdsClusterSnapshotInfoList, () =>
+                GetRDSWrapper(region).ListDBClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
+                    .Select(s => CopyFields<SRDSClusterSnapshotInfoLib>(s)).ToList());
         }
 
         public List<SRDSClusterSnapshotInfoLib> GetRDSClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags)
@@ -1662,7 +1638,7 @@ namespace AmazonSDKWrapper
 
         public int RefreshDynamoTableInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
         {
-            try
+            return Refresh("AmazonCompute::RefreshDynamoTableInfoList", ref m_dynamoTableInfoList, () =>
             {
                 AmazonSDKWrapperDynamoClient dynamo = m_connection.m_dynamoWrapper;
                 if (dynamo == null)
@@ -1670,8 +1646,7 @@ namespace AmazonSDKWrapper
                 region = String.IsNullOrEmpty(region) ? m_connection.m_defaultDynamoRegion : region;
                 if (!dynamo.SetServiceURL(region))
                     throw new ArgumentException("Region is not connected: " + region);
-                List<SDynamoTableInfoLib> list = new List<SDynamoTableInfoLib>();
-                foreach (string tableName in dynamo.ListTables(tagName, tagValue, GetAccountIdForTag(tagName)))
+                return dynamo.ListTables(tagName, tagValue, GetAccountIdForTag(tagName)).Select(tableName =>
                 {
                     TableDescription table = dynamo.DescribeTable(tableName);
                     SDynamoTableInfoLib info = new SDynamoTableInfoLib();
@@ -1682,16 +1657,9 @@ namespace AmazonSDKWrapper
                     info.tableSize = table.TableSizeBytes.GetValueOrDefault();
                     info.itemCount = table.ItemCount.GetValueOrDefault();
                     info.createdTime = table.CreationDateTime.GetValueOrDefault();
-                    list.Add(info);
-                }
-                m_dynamoTableInfoList = list;
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshDynamoTableInfoList", ex);
-                return -1;
-            }
-            return m_dynamoTableInfoList.Count;
+                    return info;
+                }).ToList();
+            });
         }
 
         public int RefreshDynamoTableInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
@@ -1718,27 +1686,16 @@ namespace AmazonSDKWrapper
 
         public int RefreshDocDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
         {
-            try
-            {
-                AmazonSDKWrapperDocumentDBClient docDB = GetDocDBWrapper(ref region);
-                List<SDocDBInstanceInfoLib> list = new List<SDocDBInstanceInfoLib>();
-                foreach (Amazon.DocDB.Model.DBInstance instance in docDB.ListDBInstances(tagName, tagValue, GetAccountIdForTag(tagName)))
+            return Refresh("AmazonCompute::RefreshDocDBInstanceInfoList", ref m_docDBInstanceInfoList, () =>
+                GetDocDBWrapper(ref region).ListDBInstances(tagName, tagValue, GetAccountIdForTag(tagName)).Select(instance =>
                 {
                     SDocDBInstanceInfoLib info = CopyFields<SDocDBInstanceInfoLib>(instance);
                     info.Endpoint = instance.Endpoint == null ? "" : instance.Endpoint.Address;
                     info.DBSubnetGroup = instance.DBSubnetGroup == null ? "" : instance.DBSubnetGroup.DBSubnetGroupName;
                     info.VpcSecurityGroup = String.Join(",", instance.VpcSecurityGroups.Select(g => g.VpcSecurityGroupId));
                     info.region = region;
-                    list.Add(info);
-                }
-                m_docDBInstanceInfoList = list;
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshDocDBInstanceInfoList", ex);
-                return -1;
-            }
-            return m_docDBInstanceInfoList.Count;
+                    return info;
+                }).ToList());
         }
 
         public int RefreshDocDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
@@ -1753,25 +1710,14 @@ namespace AmazonSDKWrapper
 
         public int RefreshDocDBClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
         {
-            try
-            {
-                AmazonSDKWrapperDocumentDBClient docDB = GetDocDBWrapper(ref region);
-                List<SDocDBClusterInfoLib> list = new List<SDocDBClusterInfoLib>();
-                foreach (Amazon.DocDB.Model.DBCluster cluster in docDB.ListDBClusters(tagName, tagValue, GetAccountIdForTag(tagName)))
+            return Refresh("AmazonCompute::RefreshDocDBClusterInfoList", ref m_docDBClusterInfoList, () =>
+                GetDocDBWrapper(ref region).ListDBClusters(tagName, tagValue, GetAccountIdForTag(tagName)).Select(cluster =>
                 {
                     SDocDBClusterInfoLib info = CopyFields<SDocDBClusterInfoLib>(cluster);
                     info.VpcSecurityGroup = String.Join(",", cluster.VpcSecurityGroups.Select(g => g.VpcSecurityGroupId));
                     info.region = region;
-                    list.Add(info);
-                }
-                m_docDBClusterInfoList = list;
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshDocDBClusterInfoList", ex);
-                return -1;
-            }
-            return m_docDBClusterInfoList.Count;
+                    return info;
+                }).ToList());
         }
 
         public int RefreshDocDBClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
@@ -1801,18 +1747,9 @@ namespace AmazonSDKWrapper
 
         public int RefreshDocDBClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue, string snapshotIdentifier)
         {
-            try
-            {
-                AmazonSDKWrapperDocumentDBClient docDB = GetDocDBWrapper(ref region);
-                m_docDBSnapshotInfoList = docDB.ListDBClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
-                    .Select(s => CopyFields<SDocDBClusterSnapshotInfoLib>(s)).ToList();
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshDocDBClusterSnapshotInfoList", ex);
-                return -1;
-            }
-            return m_docDBSnapshotInfoList.Count;
+            return Refresh("AmazonCompute::RefreshDocDBClusterSnapshotInfoList", ref m_docDBSnapshotInfoList, () =>
+                GetDocDBWrapper(ref region).ListDBClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
+                    .Select(s => CopyFields<SDocDBClusterSnapshotInfoLib>(s)).ToList());
         }
 
         public int RefreshDocDBClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
@@ -1839,25 +1776,14 @@ namespace AmazonSDKWrapper
 
         public int RefreshRedshiftClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
         {
-            try
-            {
-                AmazonSDKWrapperRedshiftClient redshift = GetRedshiftWrapper(ref region);
-                List<SRedshiftClusterInfoLib> list = new List<SRedshiftClusterInfoLib>();
-                foreach (Cluster cluster in redshift.ListClusters(tagName, tagValue, GetAccountIdForTag(tagName)))
+            return Refresh("AmazonCompute::RefreshRedshiftClusterInfoList", ref m_redshiftClusterInfoList, () =>
+                GetRedshiftWrapper(ref region).ListClusters(tagName, tagValue, GetAccountIdForTag(tagName)).Select(cluster =>
                 {
                     SRedshiftClusterInfoLib info = CopyFields<SRedshiftClusterInfoLib>(cluster);
                     info.VpcSecurityGroup = String.Join(",", cluster.VpcSecurityGroups.Select(g => g.VpcSecurityGroupId));
                     info.region = region;
-                    list.Add(info);
-                }
-                m_redshiftClusterInfoList = list;
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshRedshiftClusterInfoList", ex);
-                return -1;
-            }
-            return m_redshiftClusterInfoList.Count;
+                    return info;
+                }).ToList());
         }
 
         public int RefreshRedshiftClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
@@ -1887,18 +1813,9 @@ namespace AmazonSDKWrapper
 
         public int RefreshRedshiftClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue, string snapshotIdentifier)
         {
-            try
-            {
-                AmazonSDKWrapperRedshiftClient redshift = GetRedshiftWrapper(ref region);
-                m_redshiftSnapshotInfoList = redshift.ListClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
-                    .Select(s => CopyFields<SRedshiftClusterSnapshotInfoLib>(s)).ToList();
-            }
-            catch (Exception ex)
-            {
-                SetError("AmazonCompute::RefreshRedshiftClusterSnapshotInfoList", ex);
-                return -1;
-            }
-            return m_redshiftSnapshotInfoList.Count;
+            return Refresh("AmazonCompute::RefreshRedshiftClusterSnapshotInfoList", ref m_redshiftSnapshotInfoList, () =>
+                GetRedshiftWrapper(ref region).ListClusterSnapshots(tagName, tagValue, GetAccountIdForTag(tagName), snapshotIdentifier)
+                    .Select(s => CopyFields<SRedshiftClusterSnapshotInfoLib>(s)).ToList());
         }
 
         public int RefreshRedshiftClusterSnapshotInfoList(ulong nBasicPropFlags, int nExPropFlags, string tagName, string tagValue)
