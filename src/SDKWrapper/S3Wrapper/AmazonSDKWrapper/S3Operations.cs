@@ -254,6 +254,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, "Exception - {0}", ex.ToString());
+                m_lastErrorString = ex.Message;
                 return false;
             }
 
@@ -273,6 +274,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, "Exception - {0}", ex.ToString());
+                m_lastErrorString = ex.Message;
                 return false;
             }
 
@@ -296,6 +298,7 @@ namespace AmazonSDKWrapper
                 catch (Exception ex)
                 {
                     m_logger.Debug(methodName, "Exception - {0}", ex.ToString());
+                    m_lastErrorString = ex.Message;
                     if (ex.Message.Contains("An existing connection was forcibly closed by the remote host"))
                     {
                       retryCount++;
@@ -332,6 +335,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, "Exception - {0}", ex.ToString());
+                m_lastErrorString = ex.Message;
                 status = false;
             }
 
@@ -359,6 +363,7 @@ namespace AmazonSDKWrapper
                 else
                 {
                     m_logger.Debug(methodName, ex.ToString());
+                    m_lastErrorString = ex.Message;
                     status = false;
                 }
                 
@@ -366,6 +371,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, ex.ToString());
+                m_lastErrorString = ex.Message;
                 status = false;
             }
 
@@ -445,6 +451,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, "Exception - {0}", ex.ToString());
+                m_lastErrorString = ex.Message;
                 status = false;
             }
 
@@ -472,6 +479,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, "Exception - {0}", ex.ToString());
+                m_lastErrorString = ex.Message;
                 status = false;
             }
 
@@ -489,6 +497,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, "Exception - {0}", ex.ToString());
+                m_lastErrorString = ex.Message;
                 return false;
             }
         }
@@ -508,6 +517,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Debug(methodName, "Exception - {0}", ex.ToString());
+                m_lastErrorString = ex.Message;
                 return false;
             }
             
