@@ -444,6 +444,7 @@ namespace AmazonSDKWrapper
                 if (String.IsNullOrEmpty(bucketRegion))
                     GetBucketLocation(bucketName, ref bucketRegion);
 
+                m_lastErrorString = "";
                 m_connection.m_S3Wrapper.DeleteObjects(bucketName, keys, bucketRegion, ref m_lastErrorString);
                 if (string.IsNullOrEmpty(m_lastErrorString)) status = true;
 
