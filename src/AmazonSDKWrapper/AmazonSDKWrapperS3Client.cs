@@ -639,7 +639,10 @@ namespace AmazonSDKWrapper
                 bool firstLoadFinished = false;
                 var sourceFiles = GetNObjects(sourceBucket, sourceFolderKey, bucketRegion, "/", true, pageSize,ref marker, ref firstLoadFinished);
                 if (sourceFiles.Count == 0)
+                {
+                    erroMsg = "No objects found under " + sourceFolderKey + " in bucket " + sourceBucket;
                     return false;
+                }
                 var metadata = GetMetadata(sourceBucket, sourceFiles[0].Key, bucketRegion);
                 partSizeInBytes = objectSizeInBytes = metadata.ContentLength;
                 metadata = GetMetadata(sourceBucket, sourceFiles[sourceFiles.Count() - 1].Key, bucketRegion);
