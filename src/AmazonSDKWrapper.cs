@@ -127,6 +127,7 @@ namespace AmazonSDKWrapper
                 m_amazonCompute = new AmazonCompute(m_connection, m_amazonUtils, m_logger);
                 m_importTask = new AmazonImportTask(m_connection, m_amazonUtils, m_logger);
                 m_vmOperation = new InstanceOperations(m_connection, m_amazonUtils, m_logger, m_amazonCompute);
+                m_s3Operation = new S3Operations(m_connection, m_logger);
 
                 return true;
             }
