@@ -2457,6 +2457,7 @@ namespace AmazonSDKWrapper
             if (!m_s3Operation.GetNextLevelObjects(bucket, region, firstFileName, true, ref commandFiles) || commandFiles.Count == 0)
             {
                 m_logger.Error(functionName, "Cannot find output/error files under {0}", firstFileName);
+                m_lastErrorString = "Cannot find output/error files under " + firstFileName;
                 return false;
             }
 
