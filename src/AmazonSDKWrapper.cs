@@ -2425,7 +2425,12 @@ namespace AmazonSDKWrapper
         /// <returns>true if instance can run commands, false otherwise.</returns>
         public bool CanInstanceRunCommands(string region, string instance)
         {
-            return m_connection.m_SSMWrapper.CanInstanceRunCommands(region, instance);
+            if (!m_connection.m_SSMWrapper.CanInstanceRunCommands(region, instance))
+            {
+                m_lastErrorString = m_connection.m_SSMWrapper.m_lastErrorString;
+                return false;
+            }
+            return true;
         }
 
         /// <summary>

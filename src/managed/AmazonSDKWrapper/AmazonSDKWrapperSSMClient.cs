@@ -18,6 +18,7 @@ namespace AmazonSDKWrapper
         int m_ProxyPort = 0;
         string m_proxyUserName = null;
         string m_proxyPassword = null;
+        public string m_lastErrorString = "";
 
 
         public AmazonSDKWrapperSSMClient(AWSCredentials credentials, List<Amazon.RegionEndpoint> regionEndPointList, EvDebugWrapper logger)
@@ -170,6 +171,7 @@ namespace AmazonSDKWrapper
             catch (Exception e)
             {
                 m_logger.Error(fname, "{0}", e.ToString());
+                errorMsg = e.Message;
                 return false;
             }
         }
@@ -204,6 +206,7 @@ namespace AmazonSDKWrapper
             catch (Exception e)
             {
                 m_logger.Error(fname, "{0}", e.ToString());
+                errorMsg = e.Message;
                 return false;
             }
         }
@@ -229,6 +232,7 @@ namespace AmazonSDKWrapper
             catch (Exception e)
             {
                 m_logger.Error(fname, "{0}", e.ToString());
+                errMsg = e.Message;
                 return null;
             }
         }
@@ -239,6 +243,7 @@ namespace AmazonSDKWrapper
             //Describe Instance Information
             string errMsg = "";
             List<InstanceInformation> instInfoList = DescribeInstanceInformation(region, instanceId, ref errMsg);
+            m_lastErrorString = errMsg;
             if ((instInfoList == null) || (instInfoList.Count == 0) )
                 return false;
             return true;
