@@ -127,6 +127,7 @@ namespace AmazonSDKWrapper
                 m_amazonCompute = new AmazonCompute(m_connection, m_amazonUtils, m_logger);
                 m_importTask = new AmazonImportTask(m_connection, m_amazonUtils, m_logger);
                 m_vmOperation = new InstanceOperations(m_connection, m_amazonUtils, m_logger, m_amazonCompute);
+                m_s3Operation = new S3Operations(m_connection, m_logger);
 
                 return true;
             }
@@ -2434,7 +2435,12 @@ namespace AmazonSDKWrapper
         /// <returns>true if instance can run commands, false otherwise.</returns>
         public bool CanInstanceRunCommands(string region, string instance)
         {
-            return m_connection.m_SSMWrapper.CanInstanceRunCommands(region, instance);
+            if (!m_connection.m_SSMWrapper.CanInstanceRunCommands(region, instance))
+            {
+                m_lastErrorString = m_connection.m_SSMWrapper.m_lastErrorString;
+                return false;
+            }
+            return true;
         }
 
         /// <summary>
@@ -2466,6 +2472,7 @@ namespace AmazonSDKWrapper
             if (!m_s3Operation.GetNextLevelObjects(bucket, region, firstFileName, true, ref commandFiles) || commandFiles.Count == 0)
             {
                 m_logger.Error(functionName, "Cannot find output/error files under {0}", firstFileName);
+                m_lastErrorString = "Cannot find output/error files under " + firstFileName;
                 return false;
             }
 
