@@ -1001,13 +1001,13 @@ namespace AmazonSDKWrapper
             {
                 m_logger.Debug(methodName, "Exception - {0}", e.ToString());
                 m_lastErrorString = String.IsNullOrEmpty(e.Message) ? String.Empty : e.Message;
-                return true;
+                return false;
             }
             finally
             {
                 this.m_amazonConnection.m_EC2Wrapper.SetServiceURL(this.m_amazonConnection.m_defaultEC2Region);
             }
-            return false;
+            return true;
         }
         
         private void PickAMI(ref SVMInfoLib vm, List<string> pickedAMIs)
