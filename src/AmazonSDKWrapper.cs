@@ -1277,7 +1277,7 @@ namespace AmazonSDKWrapper
 
             PopulateTagList(keysList, valuesList, ref tags);
 
-            createVolume = m_vmOperation.CreateVolume(snapshotId, zone, volName, volType, volIOPs, sizeInBytes, encrypted, kmsKeyId, ref volId, waitForCompletion, new List<TagSpecification>() { tags}, outpostARN);
+            createVolume = m_vmOperation.CreateVolume(snapshotId, zone, volName, volType, volIOPs, sizeInBytes, encrypted, kmsKeyId, ref volId, waitForCompletion, tags.Tags.Count > 0 ? new List<TagSpecification>() { tags } : null, outpostARN);
             if (!createVolume)
                 m_lastErrorString = m_vmOperation.GetLastErrorString();
 
