@@ -2530,7 +2530,11 @@ namespace AmazonSDKWrapper
                 ulong bitmap = (ulong)VMInfoFlags.E_ADD_HARD_DISK_INFO;
 
                 SVMInfoLib vmInfo = new SVMInfoLib();
-                m_amazonCompute.GetVMInfoForVM("", instanceId, zoneName, "", bitmap, 0, ref vmInfo);
+                if (!m_amazonCompute.GetVMInfoForVM("", instanceId, zoneName, "", bitmap, 0, ref vmInfo))
+                {
+                    m_lastErrorString = m_amazonCompute.m_lastErrorString;
+                    return false;
+                }
 
                 // get the block device names from vmInfo
                 List<string> deviceNames = new List<string>();
