@@ -937,7 +937,11 @@ namespace AmazonSDKWrapper
         /// <returns>true => Success; false => failure;</returns>
         public bool TagEBSSnapshotsForAMI(string amiId, string tagKey, string tagValue)
         {
-            return m_vmOperation.TagEBSSnapshotsForAMI(amiId, tagKey, tagValue);
+            bool result = m_vmOperation.TagEBSSnapshotsForAMI(amiId, tagKey, tagValue);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>
@@ -1036,7 +1040,11 @@ namespace AmazonSDKWrapper
         /// <returns></returns>
         public bool DeleteAMI(string amiId, bool deleteSnapshots)
         {
-            return m_vmOperation.DeleteAMI(amiId, deleteSnapshots, 0);
+            bool result = m_vmOperation.DeleteAMI(amiId, deleteSnapshots, 0);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// Delete AMI with validation that AMI is created nHours ago or earlier

@@ -2677,7 +2677,8 @@ namespace AmazonSDKWrapper
 
             if (snapshotIDList == null || snapshotIDList.Count == 0)
             {
-                m_logger.Error(methodName, "Failed to get EBS Snapshot list for AMI {0} ", amiId);
+                m_lastErrorString = "Failed to get EBS Snapshot list for AMI " + amiId;
+                m_logger.Error(methodName, m_lastErrorString);
                 return false;
             }
 
