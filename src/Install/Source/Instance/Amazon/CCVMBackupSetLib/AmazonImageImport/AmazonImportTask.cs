@@ -95,7 +95,8 @@ namespace AmazonSDKWrapper
 
                 if (diskContainerList.Count == 0)
                 {
-                    m_logger.Debug(fnName, "OS disk is not give, Import Images expects OS disk.");
+                    m_lastErrorString = "OS disk is not given, Import Image expects OS disk.";
+                    m_logger.Debug(fnName, m_lastErrorString);
                     return false;
                 }
 
