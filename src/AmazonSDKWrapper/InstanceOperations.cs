@@ -2293,23 +2293,32 @@ namespace AmazonSDKWrapper
             // generate az list for the current region
             List<AvailabilityZone> az = m_amazonConnection.GetAvailabilityZonesList;
 
-            List<Volume> volumeList = m_amazonConnection.m_EC2Wrapper.DescribeVolumes(az, VolumeState.Available.Value);
-            for (int i = 0; i < volumeList.Count(); ++i)
+            if (!String.IsNullOrEmpty(region))
+                m_amazonConnection.m_EC2Wrapper.SetServiceURL(region);
+            try
             {
-                m_logger.Debug("DeleteExpiredVolumes", "Volume creation time {0} Expiration time {1}.",
-                                volumeList[i].CreateTime.ToString(), expirationTime.ToString());
-
-                if (volumeList[i].CreateTime < expirationTime)
+                List<Volume> volumeList = m_amazonConnection.m_EC2Wrapper.DescribeVolumes(az, VolumeState.Available.Value);
+                for (int i = 0; i < volumeList.Count(); ++i)
                 {
-                    if (!DeleteVolume(volumeList[i].VolumeId, false))
+                    m_logger.Debug("DeleteExpiredVolumes", "Volume creation time {0} Expiration time {1}.",
+                                    volumeList[i].CreateTime.ToString(), expirationTime.ToString());
+
+                    if (volumeList[i].CreateTime < expirationTime)
                     {
-                        bRetVal = false;
+                        if (!DeleteVolume(volumeList[i].VolumeId, false))
+                        {
+                            bRetVal = false;
+                        }
+                    }
+                    else
+                    {
+                        m_logger.Debug("DeleteExpiredVolumes", "Volume {0} is not expired.", volumeList[i].VolumeId);
                     }
                 }
-                else
-                {
-                    m_logger.Debug("DeleteExpiredVolumes", "Volume {0} is not expired.", volumeList[i].VolumeId);
-                }
+            }
+            finally
+            {
+                m_amazonConnection.m_EC2Wrapper.SetServiceURL(m_amazonConnection.m_defaultEC2Region);
             }
 
             return bRetVal;
