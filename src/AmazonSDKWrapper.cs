@@ -938,7 +938,11 @@ namespace AmazonSDKWrapper
         /// <returns>true => Success; false => failure;</returns>
         public bool TagEBSSnapshotsForAMI(string amiId, string tagKey, string tagValue)
         {
-            return m_vmOperation.TagEBSSnapshotsForAMI(amiId, tagKey, tagValue);
+            bool result = m_vmOperation.TagEBSSnapshotsForAMI(amiId, tagKey, tagValue);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>
@@ -1047,7 +1051,11 @@ namespace AmazonSDKWrapper
         /// <returns></returns>
         public bool DeleteAMI(string amiId, bool deleteSnapshots)
         {
-            return m_vmOperation.DeleteAMI(amiId, deleteSnapshots, 0);
+            bool result = m_vmOperation.DeleteAMI(amiId, deleteSnapshots, 0);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// Delete AMI with validation that AMI is created nHours ago or earlier
@@ -1288,7 +1296,7 @@ namespace AmazonSDKWrapper
 
             PopulateTagList(keysList, valuesList, ref tags);
 
-            createVolume = m_vmOperation.CreateVolume(snapshotId, zone, volName, volType, volIOPs, sizeInBytes, encrypted, kmsKeyId, ref volId, waitForCompletion, new List<TagSpecification>() { tags}, outpostARN);
+            createVolume = m_vmOperation.CreateVolume(snapshotId, zone, volName, volType, volIOPs, sizeInBytes, encrypted, kmsKeyId, ref volId, waitForCompletion, tags.Tags.Count > 0 ? new List<TagSpecification>() { tags } : null, outpostARN);
             if (!createVolume)
                 m_lastErrorString = m_vmOperation.GetLastErrorString();
 

@@ -1001,13 +1001,13 @@ namespace AmazonSDKWrapper
             {
                 m_logger.Debug(methodName, "Exception - {0}", e.ToString());
                 m_lastErrorString = String.IsNullOrEmpty(e.Message) ? String.Empty : e.Message;
-                return true;
+                return false;
             }
             finally
             {
                 this.m_amazonConnection.m_EC2Wrapper.SetServiceURL(this.m_amazonConnection.m_defaultEC2Region);
             }
-            return false;
+            return true;
         }
         
         private void PickAMI(ref SVMInfoLib vm, List<string> pickedAMIs)
@@ -2293,23 +2293,32 @@ namespace AmazonSDKWrapper
             // generate az list for the current region
             List<AvailabilityZone> az = m_amazonConnection.GetAvailabilityZonesList;
 
-            List<Volume> volumeList = m_amazonConnection.m_EC2Wrapper.DescribeVolumes(az, VolumeState.Available.Value);
-            for (int i = 0; i < volumeList.Count(); ++i)
+            if (!String.IsNullOrEmpty(region))
+                m_amazonConnection.m_EC2Wrapper.SetServiceURL(region);
+            try
             {
-                m_logger.Debug("DeleteExpiredVolumes", "Volume creation time {0} Expiration time {1}.",
-                                volumeList[i].CreateTime.ToString(), expirationTime.ToString());
-
-                if (volumeList[i].CreateTime < expirationTime)
+                List<Volume> volumeList = m_amazonConnection.m_EC2Wrapper.DescribeVolumes(az, VolumeState.Available.Value);
+                for (int i = 0; i < volumeList.Count(); ++i)
                 {
-                    if (!DeleteVolume(volumeList[i].VolumeId, false))
+                    m_logger.Debug("DeleteExpiredVolumes", "Volume creation time {0} Expiration time {1}.",
+                                    volumeList[i].CreateTime.ToString(), expirationTime.ToString());
+
+                    if (volumeList[i].CreateTime < expirationTime)
                     {
-                        bRetVal = false;
+                        if (!DeleteVolume(volumeList[i].VolumeId, false))
+                        {
+                            bRetVal = false;
+                        }
+                    }
+                    else
+                    {
+                        m_logger.Debug("DeleteExpiredVolumes", "Volume {0} is not expired.", volumeList[i].VolumeId);
                     }
                 }
-                else
-                {
-                    m_logger.Debug("DeleteExpiredVolumes", "Volume {0} is not expired.", volumeList[i].VolumeId);
-                }
+            }
+            finally
+            {
+                m_amazonConnection.m_EC2Wrapper.SetServiceURL(m_amazonConnection.m_defaultEC2Region);
             }
 
             return bRetVal;
@@ -2530,7 +2539,11 @@ namespace AmazonSDKWrapper
                 ulong bitmap = (ulong)VMInfoFlags.E_ADD_HARD_DISK_INFO;
 
                 SVMInfoLib vmInfo = new SVMInfoLib();
-                m_amazonCompute.GetVMInfoForVM("", instanceId, zoneName, "", bitmap, 0, ref vmInfo);
+                if (!m_amazonCompute.GetVMInfoForVM("", instanceId, zoneName, "", bitmap, 0, ref vmInfo))
+                {
+                    m_lastErrorString = m_amazonCompute.m_lastErrorString;
+                    return false;
+                }
 
                 // get the block device names from vmInfo
                 List<string> deviceNames = new List<string>();
@@ -2673,7 +2686,8 @@ namespace AmazonSDKWrapper
 
             if (snapshotIDList == null || snapshotIDList.Count == 0)
             {
-                m_logger.Error(methodName, "Failed to get EBS Snapshot list for AMI {0} ", amiId);
+                m_lastErrorString = "Failed to get EBS Snapshot list for AMI " + amiId;
+                m_logger.Error(methodName, m_lastErrorString);
                 return false;
             }
 
