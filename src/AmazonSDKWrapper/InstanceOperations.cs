@@ -363,7 +363,7 @@ namespace AmazonSDKWrapper
 
                         RunInstancesResponse response = m_amazonConnection.m_EC2Wrapper.RunInstances(
                                                                                 vm.imageId, vm.instanceType, vm.hostName, KeyPair, securityGroups,
-                                                                                vm.subnetId, null, networkInterfaces, null,
+                                                                                vm.subnetId, bdmListForRestore, networkInterfaces, null,
                                                                                 vm.bTerminationProtected, vm.iamRole,
                                                                                 new List<TagSpecification>() { tag });
 
