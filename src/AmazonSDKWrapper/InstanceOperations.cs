@@ -643,11 +643,11 @@ namespace AmazonSDKWrapper
                 try
                 {
                      m_amazonConnection.m_EC2Wrapper.ModifyInstanceAttribute(tempVminfo.strUuid, 
-                            "DisableApiTermination", vmInfo.bOptimizationEnabled, vmInfo.strDataCenterName);
+                            "instanceType", vmInfo.instanceType);
                 }
                 catch (Exception ex)
                 {
-                    m_logger.Debug(methodName, "Exception from modify instance attribute [DisableApiTermination] {0}", ex.Message);
+                    m_logger.Debug(methodName, "Exception from modify instance attribute [instanceType] {0}", ex.Message);
                     retVal = false;
                 }
             }
