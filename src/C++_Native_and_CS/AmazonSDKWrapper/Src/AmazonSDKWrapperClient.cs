@@ -2071,13 +2071,14 @@ namespace AmazonSDKWrapper
                 throw new ArgumentNullException("key", "key can't be null or empty");
 
             DescribeTagsResponse response = GetTagList("", "", resourceId, key, "");
-            if (response.Tags == null || response.Tags.Count != 1)
+            TagDescription tag = response.Tags?.FirstOrDefault(t => t.Key == key);
+            if (tag == null)
             {
                 return false;
             }
             else
             {
-                value = response.Tags[0].Value;
+                value = tag.Value;
                 return true;
             }
         }
