@@ -1054,7 +1054,11 @@ namespace AmazonSDKWrapper
         /// <returns>true -> success; false -> failure</returns>
         public bool SetTagValue(string resourceId, string key, string value, bool overWrite)
         {
-            return m_vmOperation.SetTagValue(resourceId, key, value, overWrite);
+            bool result = m_vmOperation.SetTagValue(resourceId, key, value, overWrite);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>
@@ -1066,7 +1070,11 @@ namespace AmazonSDKWrapper
         /// <returns>true -> success; false -> failure</returns>
         public bool DeleteTagValue(string resourceId, string key, string value, bool deleteEntireKey)
         {
-            return m_vmOperation.DeleteTagValue(resourceId, key, value, deleteEntireKey);
+            bool result = m_vmOperation.DeleteTagValue(resourceId, key, value, deleteEntireKey);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>
@@ -1078,7 +1086,11 @@ namespace AmazonSDKWrapper
         /// <returns>true -> success; false -> failure</returns>
         public bool GetTagValue(string resourceId, string key, ref string value)
         {
-            return m_vmOperation.GetTagValue(resourceId, key, ref value);
+            bool result = m_vmOperation.GetTagValue(resourceId, key, ref value);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>
@@ -1100,6 +1112,7 @@ namespace AmazonSDKWrapper
 
             if (!m_vmOperation.GetTagList(region, resourceType, resourceId, key, value, ref arrKeys))
             {
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
                 return false;
             }
 
@@ -1868,7 +1881,11 @@ namespace AmazonSDKWrapper
         /// <returns></returns>
         public bool SaveInstanceScreenshot(string strInstanceID, string strFilePathToSaveTo)
         {
-            return m_vmOperation.SaveInstanceScreenshot(strInstanceID, strFilePathToSaveTo);
+            bool result = m_vmOperation.SaveInstanceScreenshot(strInstanceID, strFilePathToSaveTo);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>

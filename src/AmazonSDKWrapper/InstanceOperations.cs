@@ -2971,6 +2971,7 @@ namespace AmazonSDKWrapper
             catch (Exception e) // do not throw
             {
                 m_logger.Error(methodName, "Exception: [{0}]", e.ToString());
+                m_lastErrorString = e.Message;
                 return false;
             }
         }
