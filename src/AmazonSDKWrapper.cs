@@ -1151,7 +1151,13 @@ namespace AmazonSDKWrapper
         {
             bool powerOff = false;
 
-            powerOff = m_vmOperation.PowerOffVM(strVMName, strVMGuid, strRegion);
+            try
+            {
+                powerOff = m_vmOperation.PowerOffVM(strVMName, strVMGuid, strRegion);
+            }
+            catch (Exception)   // InstanceOperations.PowerOffVM throws for its inner callers; its reason is kept
+            {
+            }
             if (!powerOff)
                 m_lastErrorString = m_vmOperation.GetLastErrorString();
 
