@@ -1073,7 +1073,11 @@ namespace AmazonSDKWrapper
         /// <returns>true -> success; false -> failure</returns>
         public bool SetTagValue(string resourceId, string key, string value, bool overWrite)
         {
-            return m_vmOperation.SetTagValue(resourceId, key, value, overWrite);
+            bool result = m_vmOperation.SetTagValue(resourceId, key, value, overWrite);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>
@@ -1085,7 +1089,11 @@ namespace AmazonSDKWrapper
         /// <returns>true -> success; false -> failure</returns>
         public bool DeleteTagValue(string resourceId, string key, string value, bool deleteEntireKey)
         {
-            return m_vmOperation.DeleteTagValue(resourceId, key, value, deleteEntireKey);
+            bool result = m_vmOperation.DeleteTagValue(resourceId, key, value, deleteEntireKey);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>
@@ -1097,7 +1105,11 @@ namespace AmazonSDKWrapper
         /// <returns>true -> success; false -> failure</returns>
         public bool GetTagValue(string resourceId, string key, ref string value)
         {
-            return m_vmOperation.GetTagValue(resourceId, key, ref value);
+            bool result = m_vmOperation.GetTagValue(resourceId, key, ref value);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>
@@ -1119,6 +1131,7 @@ namespace AmazonSDKWrapper
 
             if (!m_vmOperation.GetTagList(region, resourceType, resourceId, key, value, ref arrKeys))
             {
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
                 return false;
             }
 
@@ -1157,7 +1170,13 @@ namespace AmazonSDKWrapper
         {
             bool powerOff = false;
 
-            powerOff = m_vmOperation.PowerOffVM(strVMName, strVMGuid, strRegion);
+            try
+            {
+                powerOff = m_vmOperation.PowerOffVM(strVMName, strVMGuid, strRegion);
+            }
+            catch (Exception)   // InstanceOperations.PowerOffVM throws for its inner callers; its reason is kept
+            {
+            }
             if (!powerOff)
                 m_lastErrorString = m_vmOperation.GetLastErrorString();
 
@@ -1887,7 +1906,11 @@ namespace AmazonSDKWrapper
         /// <returns></returns>
         public bool SaveInstanceScreenshot(string strInstanceID, string strFilePathToSaveTo)
         {
-            return m_vmOperation.SaveInstanceScreenshot(strInstanceID, strFilePathToSaveTo);
+            bool result = m_vmOperation.SaveInstanceScreenshot(strInstanceID, strFilePathToSaveTo);
+            if (!result)
+                m_lastErrorString = m_vmOperation.GetLastErrorString();
+
+            return result;
         }
 
         /// <summary>

@@ -363,7 +363,7 @@ namespace AmazonSDKWrapper
 
                         RunInstancesResponse response = m_amazonConnection.m_EC2Wrapper.RunInstances(
                                                                                 vm.imageId, vm.instanceType, vm.hostName, KeyPair, securityGroups,
-                                                                                vm.subnetId, null, networkInterfaces, null,
+                                                                                vm.subnetId, bdmListForRestore, networkInterfaces, null,
                                                                                 vm.bTerminationProtected, vm.iamRole,
                                                                                 new List<TagSpecification>() { tag });
 
@@ -643,11 +643,11 @@ namespace AmazonSDKWrapper
                 try
                 {
                      m_amazonConnection.m_EC2Wrapper.ModifyInstanceAttribute(tempVminfo.strUuid, 
-                            "DisableApiTermination", vmInfo.bOptimizationEnabled, vmInfo.strDataCenterName);
+                            "instanceType", vmInfo.instanceType);
                 }
                 catch (Exception ex)
                 {
-                    m_logger.Debug(methodName, "Exception from modify instance attribute [DisableApiTermination] {0}", ex.Message);
+                    m_logger.Debug(methodName, "Exception from modify instance attribute [instanceType] {0}", ex.Message);
                     retVal = false;
                 }
             }
@@ -2985,6 +2985,7 @@ namespace AmazonSDKWrapper
             catch (Exception e) // do not throw
             {
                 m_logger.Error(methodName, "Exception: [{0}]", e.ToString());
+                m_lastErrorString = e.Message;
                 return false;
             }
         }
