@@ -295,43 +295,37 @@ namespace AmazonSDKWrapper.Tests
         [Fact]
         public void InstanceTypes_ComeFromTheDataFileAndTheVMs()
         {
-            string dataFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AmazonInstanceTypes.json");
-            Assert.True(File.Exists(dataFile), dataFile);
             Instance m1 = Run("us-east-1a", "m1", "m5.large"), m2 = Run("us-east-1b", "m2", "m5.large");
             Run("us-east-1a", "small", "t3.micro");
             Run("us-east-1a", "odd", "t2.nano");   // not in the data file
 
-            WithSettings(() =>
-            {
-                var wrapper = Connected();
-                var types = new List<SInstanceTypeInfoLib>();
-                Assert.True(wrapper.GetAllInstanceTypeList(Region, ref types, 0, 0), wrapper.GetLastErrorString());
-                Assert.Equal(15, types.Count);
-                Assert.Equal("t3.nano", types[0].name);
-                Assert.Equal(512, types[0].memoryInMB);
-                Assert.Equal("m5.2xlarge", types[14].name);
-                var m5 = types.Single(t => t.name == "m5.large");
-                Assert.Equal(2, m5.noOfCpu);
-                Assert.Equal(8192, m5.memoryInMB);
-                Assert.All(types.Zip(types.Skip(1), (x, y) => x.noOfCpu < y.noOfCpu || (x.noOfCpu == y.noOfCpu && x.memoryInMB <= y.memoryInMB)), Assert.True);
+            var wrapper = Connected();
+            var types = new List<SInstanceTypeInfoLib>();
+            Assert.True(wrapper.GetAllInstanceTypeList(Region, ref types, 0, 0), wrapper.GetLastErrorString());
+            Assert.Equal(15, types.Count);
+            Assert.Equal("t3.nano", types[0].name);
+            Assert.Equal(512, types[0].memoryInMB);
+            Assert.Equal("m5.2xlarge", types[14].name);
+            var m5 = types.Single(t => t.name == "m5.large");
+            Assert.Equal(2, m5.noOfCpu);
+            Assert.Equal(8192, m5.memoryInMB);
+            Assert.All(types.Zip(types.Skip(1), (x, y) => x.noOfCpu < y.noOfCpu || (x.noOfCpu == y.noOfCpu && x.memoryInMB <= y.memoryInMB)), Assert.True);
 
-                var used = wrapper.GetInstanceTypeInfoListForRegion(Region, 0, 0, false);
-                Assert.Equal(new[] { "m5.large", "t2.nano", "t3.micro" }, used.Select(i => i.strName).OrderBy(n => n));
-                Assert.All(used, i => Assert.Equal(EInventoryTypeLib.InstanceSize, i.type));
-                var all = wrapper.GetInstanceTypeInfoListForRegion(Region, 0, 0, true);
-                Assert.Equal(16, all.Count);
-                Assert.Equal("t3.nano", all[0].strName);
+            var used = wrapper.GetInstanceTypeInfoListForRegion(Region, 0, 0, false);
+            Assert.Equal(new[] { "m5.large", "t2.nano", "t3.micro" }, used.Select(i => i.strName).OrderBy(n => n));
+            Assert.All(used, i => Assert.Equal(EInventoryTypeLib.InstanceSize, i.type));
+            var all = wrapper.GetInstanceTypeInfoListForRegion(Region, 0, 0, true);
+            Assert.Equal(16, all.Count);
+            Assert.Equal("t3.nano", all[0].strName);
 
-                Assert.Equal(Ids(m1, m2), Ids(wrapper.GetVMInfoListForInstanceType(Region, "m5.large", 0, 0)));
-                Assert.Empty(wrapper.GetVMInfoListForInstanceType(Region, "c5.large", 0, 0));
-            }, "sAmazonInstanceTypeFile", dataFile);
+            Assert.Equal(Ids(m1, m2), Ids(wrapper.GetVMInfoListForInstanceType(Region, "m5.large", 0, 0)));
+            Assert.Empty(wrapper.GetVMInfoListForInstanceType(Region, "c5.large", 0, 0));
 
             WithSettings(() =>
             {
-                var wrapper = Connected();
-                var types = new List<SInstanceTypeInfoLib>();
-                Assert.False(wrapper.GetAllInstanceTypeList(Region, ref types, 0, 0));
-                Assert.Contains("missing-types.json", wrapper.GetLastErrorString());
+                var other = Connected();
+                Assert.False(other.GetAllInstanceTypeList(Region, ref types, 0, 0));
+                Assert.Contains("missing-types.json", other.GetLastErrorString());
             }, "sAmazonInstanceTypeFile", Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "missing-types.json"));
         }
 
