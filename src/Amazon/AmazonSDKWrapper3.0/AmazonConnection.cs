@@ -618,7 +618,7 @@ namespace AmazonSDKWrapper
                 int timeOut = 10000;
                 CVPI.getRegistryValue(AmazonInstaneMetadataTimeout, ref timeOut);
                 httpWebReq.Timeout = timeOut;
-                m_logger.DebugLvl(strFunction, 2, "Get instance metadata time out {0}", timeOut);
+                m_logger?.DebugLvl(strFunction, 2, "Get instance metadata time out {0}", timeOut);
                 using (var httpWebRes = (HttpWebResponse)httpWebReq.GetResponse())
                 {
                     using (var httpStream = httpWebRes.GetResponseStream())
@@ -630,7 +630,7 @@ namespace AmazonSDKWrapper
             }
             catch (Exception ex)
             {
-                m_logger.DebugLvl(strFunction, 2, "Exception - {0}", ex.ToString());
+                m_logger?.DebugLvl(strFunction, 2, "Exception - {0}", ex.ToString());
                 return false;
             }
             return true;
