@@ -601,7 +601,7 @@ namespace AmazonSDKWrapper
 
         public static void GetAssociatedIAMRole(ref string iamRole)
         {
-            GetInstanceMetadata("iam/security-credentials", ref iamRole);
+            GetInstanceMetadata("iam/security-credentials/", ref iamRole);
         }
 
         public static bool GetInstanceMetadata(string property, ref string value)
