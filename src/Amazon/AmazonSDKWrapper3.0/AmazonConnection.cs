@@ -73,6 +73,7 @@ namespace AmazonSDKWrapper
             m_proxyServer   = proxyServer;
             m_proxyUsername = proxyUsername;
             m_proxyPassword = proxyPassword;
+            m_proxyPort     = proxyPort;
 
             string[] tmpPs = m_proxyServer.Split(':');
             if (tmpPs.Count() >= 1)
