@@ -52,6 +52,7 @@ namespace AmazonSDKWrapper
             }
             catch (Exception exp)
             {
+                m_lastErrorString = exp.Message;
                 if (m_logger != null)
                     m_logger.Error(methodName, "SetVMFocus Failed {0} {1}", exp.GetType(), exp.ToString());
             }
@@ -119,7 +120,10 @@ namespace AmazonSDKWrapper
                     m_connection = new AmazonConnection(m_logger);
 
                 if (m_connection.Connect(strUrl, strAccessKey, strSecretKey, cloudService) == false)
+                {
+                    m_lastErrorString = m_connection.m_lastErrorString;
                     return false;
+                }
 
                 m_logger.Debug(functionName, "EC2 client, S3 client, RDS client and DynamoDB client are initialized with region name {0}", m_connection.m_defaultS3Region);
                 
@@ -975,6 +979,7 @@ namespace AmazonSDKWrapper
             if (m_connection.m_SecurityTokenWrapper.DecodeAuthorizationMessage(strEncodedAuthorizationMessage, out strDecodedAuthorizationMessage))
                 return true;
 
+            m_lastErrorString = m_connection.m_SecurityTokenWrapper.m_lastErrorString;
             strDecodedAuthorizationMessage = "";
             return false;
         }

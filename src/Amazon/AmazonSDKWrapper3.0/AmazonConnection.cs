@@ -225,7 +225,10 @@ namespace AmazonSDKWrapper
                 cloudService != (int)VMAwsDiscoveryCloudService.AWSDynamoDB &&
                 cloudService != (int)VMAwsDiscoveryCloudService.AWSDocDB &&
                 cloudService != (int)VMAwsDiscoveryCloudService.AWSRedshift)
+            {
+                m_lastErrorString = "Cloud service [" + cloudService + "] is not supported.";
                 return false;
+            }
 
             if (!Connect(region, accessKey, secretKey))
                 return false;

@@ -217,6 +217,7 @@ namespace AmazonSDKWrapper
             catch (Exception ex)
             {
                 m_logger.Error(fname, "Exception: [{0}]", ex.ToString());
+                m_lastErrorString = ex.Message;
                 return false;
             }
         }
