@@ -73,6 +73,7 @@ namespace AmazonSDKWrapper
             m_proxyServer   = proxyServer;
             m_proxyUsername = proxyUsername;
             m_proxyPassword = proxyPassword;
+            m_proxyPort     = proxyPort;
 
             string[] tmpPs = m_proxyServer.Split(':');
             if (tmpPs.Count() >= 1)
@@ -224,7 +225,10 @@ namespace AmazonSDKWrapper
                 cloudService != (int)VMAwsDiscoveryCloudService.AWSDynamoDB &&
                 cloudService != (int)VMAwsDiscoveryCloudService.AWSDocDB &&
                 cloudService != (int)VMAwsDiscoveryCloudService.AWSRedshift)
+            {
+                m_lastErrorString = "Cloud service [" + cloudService + "] is not supported.";
                 return false;
+            }
 
             if (!Connect(region, accessKey, secretKey))
                 return false;
@@ -601,7 +605,7 @@ namespace AmazonSDKWrapper
 
         public static void GetAssociatedIAMRole(ref string iamRole)
         {
-            GetInstanceMetadata("iam/security-credentials", ref iamRole);
+            GetInstanceMetadata("iam/security-credentials/", ref iamRole);
         }
 
         public static bool GetInstanceMetadata(string property, ref string value)
@@ -618,7 +622,7 @@ namespace AmazonSDKWrapper
                 int timeOut = 10000;
                 CVPI.getRegistryValue(AmazonInstaneMetadataTimeout, ref timeOut);
                 httpWebReq.Timeout = timeOut;
-                m_logger.DebugLvl(strFunction, 2, "Get instance metadata time out {0}", timeOut);
+                m_logger?.DebugLvl(strFunction, 2, "Get instance metadata time out {0}", timeOut);
                 using (var httpWebRes = (HttpWebResponse)httpWebReq.GetResponse())
                 {
                     using (var httpStream = httpWebRes.GetResponseStream())
@@ -630,7 +634,7 @@ namespace AmazonSDKWrapper
             }
             catch (Exception ex)
             {
-                m_logger.DebugLvl(strFunction, 2, "Exception - {0}", ex.ToString());
+                m_logger?.DebugLvl(strFunction, 2, "Exception - {0}", ex.ToString());
                 return false;
             }
             return true;
