@@ -25,20 +25,7 @@ namespace AmazonSDKWrapper.Tests
         }
 
         // Runs python with boto3 clients rds and rs (Redshift) on the stand-in.
-        static void Py(string code)
-        {
-            var start = new ProcessStartInfo("python3", "-") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true };
-            using (var p = Process.Start(start))
-            {
-                p.StandardInput.Write("import boto3\nkw = dict(endpoint_url='" + Moto.Url + "', region_name='" + Region +
-                    "', aws_access_key_id='testing', aws_secret_access_key='testing')\nrds = boto3.client('rds', **kw)\nrs = boto3.client('redshift', **kw)\n" +
-                    "pw = dict(MasterUsername='admin', MasterUserPassword='Password1')\n" + code.Replace("\r", ""));
-                p.StandardInput.Close();
-                string err = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, err);
-            }
-        }
+        static void Py(string code) => Boto("rds = c('rds')\nrs = c('redshift')\npw = dict(MasterUsername='admin', MasterUserPassword='Password1')\n" + code);
 
         static SDBInstanceFilterLib NoFilter => new SDBInstanceFilterLib { DBIdentifierList = new List<string>() };
 
@@ -80,7 +67,7 @@ for name, engine, env in [('db-a', 'postgres', 'prod'), ('db-b', 'mysql', 'prod'
 rds.create_db_instance(DBInstanceIdentifier='db-a', DBInstanceClass='db.t3.micro', Engine='postgres', AllocatedStorage=20, **pw)
 for s in ['snap-1', 'snap-2']:
     rds.create_db_snapshot(DBSnapshotIdentifier=s, DBInstanceIdentifier='db-a')
-west = boto3.client('rds', **dict(kw, region_name='us-west-2'))
+west = c('rds', 'us-west-2')
 west.create_db_instance(DBInstanceIdentifier='db-w', DBInstanceClass='db.t3.micro', Engine='postgres', AllocatedStorage=20, **pw)
 west.create_db_snapshot(DBSnapshotIdentifier='west-1', DBInstanceIdentifier='db-w')
 ");

@@ -39,33 +39,7 @@ namespace AmazonSDKWrapper.Tests
             }).Reservation.Instances[0];
         }
 
-        // IAM instance profiles can be made only through boto3 here.
-        static void CreateInstanceProfile(string name)
-        {
-            var start = new ProcessStartInfo("python3", "-") { UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true };
-            using (var p = Process.Start(start))
-            {
-                p.StandardInput.Write("import boto3\nboto3.client('iam', endpoint_url='" + Moto.Url + "', region_name='us-east-1', " +
-                    "aws_access_key_id='testing', aws_secret_access_key='testing').create_instance_profile(InstanceProfileName='" + name + "')\n");
-                p.StandardInput.Close();
-                string err = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                Assert.True(p.ExitCode == 0, err);
-            }
-        }
-
-        // Runs body with the settings given (null = unset), restoring them afterwards.
-        static void WithSettings(Action body, params string[] nameValues)
-        {
-            var saved = new Dictionary<string, string>();
-            for (int i = 0; i < nameValues.Length; i += 2)
-            {
-                saved[nameValues[i]] = Environment.GetEnvironmentVariable(nameValues[i]);
-                Environment.SetEnvironmentVariable(nameValues[i], nameValues[i + 1]);
-            }
-            try { body(); }
-            finally { foreach (var s in saved) Environment.SetEnvironmentVariable(s.Key, s.Value); }
-        }
+        static void CreateInstanceProfile(string name) => Boto("c('iam').create_instance_profile(InstanceProfileName='" + name + "')");
 
         static CAmazonSDKWrapper Connect(string regions)
         {

@@ -1,5 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -69,6 +72,56 @@ namespace AmazonSDKWrapper.Tests
             Assert.True(wrapper.initialize("tests", "AmazonSDKWrapperTests", 1));
             Assert.True(wrapper.Connect(Region, "testing", "testing"), wrapper.GetLastErrorString());
             return wrapper;
+        }
+
+        // Runs body with the settings given as name, value pairs (null = unset), restoring them afterwards.
+        protected static void WithSettings(Action body, params string[] nameValues)
+        {
+            var saved = new Dictionary<string, string>();
+            for (int i = 0; i < nameValues.Length; i += 2)
+            {
+                saved[nameValues[i]] = Environment.GetEnvironmentVariable(nameValues[i]);
+                Environment.SetEnvironmentVariable(nameValues[i], nameValues[i + 1]);
+            }
+            try { body(); }
+            finally { foreach (var s in saved) Environment.SetEnvironmentVariable(s.Key, s.Value); }
+        }
+
+        // Runs python with boto3 against the stand-in, for what the SDK clients cannot make; c('iam') makes a client (c('rds', 'us-west-2') one of another region). Returns what it prints.
+        protected static string Boto(string code)
+        {
+            string file = Path.GetTempFileName();
+            File.WriteAllText(file, "import boto3\nc = lambda s, r='us-east-1': boto3.client(s, endpoint_url='" + Moto.Url +
+                "', region_name=r, aws_access_key_id='testing', aws_secret_access_key='testing')\n" + code.Replace("\r", ""));
+            var start = new ProcessStartInfo("python3", file) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
+            using (var p = Process.Start(start))
+            {
+                string output = p.StandardOutput.ReadToEnd(), error = p.StandardError.ReadToEnd();
+                p.WaitForExit();
+                File.Delete(file);
+                Assert.True(p.ExitCode == 0, error);
+                return output.Trim();
+            }
+        }
+
+        // The query-protocol requests (URL-decoded form bodies) that the stand-in received while act ran, from its recorder.
+        protected static List<string> Recorded(Action act)
+        {
+            using (var web = new WebClient())
+            {
+                web.UploadString(Moto.Url + "/moto-api/recorder/reset-recording", "");
+                web.UploadString(Moto.Url + "/moto-api/recorder/start-recording", "");
+                try { act(); }
+                finally { web.UploadString(Moto.Url + "/moto-api/recorder/stop-recording", ""); }
+                return web.DownloadString(Moto.Url + "/moto-api/recorder/download-recording").Split('\n').Where(l => l.Trim() != "").Select(line =>
+                {
+                    var entry = Newtonsoft.Json.Linq.JObject.Parse(line);
+                    string body = (string)entry["body"] ?? "";
+                    if ((bool?)entry["body_encoded"] == true)
+                        body = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(body));
+                    return Uri.UnescapeDataString(body.Replace('+', ' '));
+                }).Where(body => body.Contains("Action=")).ToList();
+            }
         }
     }
 }

@@ -43,30 +43,7 @@ namespace AmazonSDKWrapper.Tests
             return wrapper;
         }
 
-        static void WithSetting(string name, string value, Action body)
-        {
-            string old = Environment.GetEnvironmentVariable(name);
-            Environment.SetEnvironmentVariable(name, value);
-            try { body(); }
-            finally { Environment.SetEnvironmentVariable(name, old); }
-        }
-
-        // Runs python with boto3 against the stand-in; c('iam') makes a client. Returns stdout.
-        static string Boto(string code)
-        {
-            string file = Path.GetTempFileName();
-            File.WriteAllText(file, "import boto3\nc = lambda s: boto3.client(s, endpoint_url='" + Moto.Url +
-                "', region_name='us-east-1', aws_access_key_id='testing', aws_secret_access_key='testing')\n" + code);
-            var start = new ProcessStartInfo("python3", file) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-            using (var p = Process.Start(start))
-            {
-                string output = p.StandardOutput.ReadToEnd(), error = p.StandardError.ReadToEnd();
-                p.WaitForExit();
-                File.Delete(file);
-                Assert.True(p.ExitCode == 0, error);
-                return output.Trim();
-            }
-        }
+        static void WithSetting(string name, string value, Action body) => WithSettings(body, name, value);
 
         static T Client<T>(ClientConfig config, AWSCredentials credentials = null)
         {

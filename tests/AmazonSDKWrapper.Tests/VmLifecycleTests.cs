@@ -54,17 +54,8 @@ namespace AmazonSDKWrapper.Tests
         // Whether the stand-in received, while job ran, a query-protocol request with all these "Name=Value" parameters.
         static Func<string[], bool> Received(Action job)
         {
-            using (var web = new WebClient())
-            {
-                web.UploadString(Moto.Url + "/moto-api/recorder/reset-recording", "");
-                web.UploadString(Moto.Url + "/moto-api/recorder/start-recording", "");
-                try { job(); }
-                finally { web.UploadString(Moto.Url + "/moto-api/recorder/stop-recording", ""); }
-                var sent = web.DownloadString(Moto.Url + "/moto-api/recorder/download-recording").Split('\n').Where(l => l.Trim() != "").Select(JObject.Parse)
-                    .Select(e => (bool)e["body_encoded"] ? Encoding.UTF8.GetString(Convert.FromBase64String((string)e["body"])) : (string)e["body"] ?? "")
-                    .Select(body => new HashSet<string>(body.Split('&').Select(Uri.UnescapeDataString))).ToList();
-                return parameters => sent.Any(r => r.IsSupersetOf(parameters));
-            }
+            var sent = Recorded(job).Select(body => new HashSet<string>(body.Split('&'))).ToList();
+            return parameters => sent.Any(r => r.IsSupersetOf(parameters));
         }
 
         [Fact]

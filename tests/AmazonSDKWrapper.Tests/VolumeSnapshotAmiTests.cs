@@ -34,38 +34,12 @@ namespace AmazonSDKWrapper.Tests
         static AmazonEC2Client Client(string signingRegion) => new AmazonEC2Client(new BasicAWSCredentials("testing", "testing"),
             new AmazonEC2Config { RegionEndpoint = RegionEndpoint.GetBySystemName(signingRegion), AuthenticationRegion = signingRegion });
 
-        // The EC2 requests that act sent (URL-decoded form bodies), from the stand-in's recorder.
-        static List<string> Recorded(Action act)
-        {
-            using (var web = new System.Net.WebClient())
-            {
-                web.UploadString(Moto.Url + "/moto-api/recorder/reset-recording", "");
-                web.UploadString(Moto.Url + "/moto-api/recorder/start-recording", "");
-                try { act(); }
-                finally { web.UploadString(Moto.Url + "/moto-api/recorder/stop-recording", ""); }
-                return web.DownloadString(Moto.Url + "/moto-api/recorder/download-recording").Split('\n').Where(l => l.Trim() != "").Select(line =>
-                {
-                    var entry = Newtonsoft.Json.Linq.JObject.Parse(line);
-                    string body = (string)entry["body"] ?? "";
-                    if ((bool?)entry["body_encoded"] == true)
-                        body = System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(body));
-                    return Uri.UnescapeDataString(body.Replace('+', ' '));
-                }).Where(body => body.Contains("Action=")).ToList();
-            }
-        }
-
         // Connects as the host does, with one host setting (environment variable) in force.
         static CAmazonSDKWrapper ConnectedWith(string regions, string setting, string value)
         {
-            string old = Environment.GetEnvironmentVariable(setting);
-            Environment.SetEnvironmentVariable(setting, value);
-            try
-            {
-                var wrapper = new CAmazonSDKWrapper();
-                Assert.True(wrapper.initialize("tests", "AmazonSDKWrapperTests", 1) && wrapper.Connect(regions, "testing", "testing"), wrapper.GetLastErrorString());
-                return wrapper;
-            }
-            finally { Environment.SetEnvironmentVariable(setting, old); }
+            var wrapper = new CAmazonSDKWrapper();
+            WithSettings(() => Assert.True(wrapper.initialize("tests", "AmazonSDKWrapperTests", 1) && wrapper.Connect(regions, "testing", "testing"), wrapper.GetLastErrorString()), setting, value);
+            return wrapper;
         }
 
         // Two regions: AmazonRegion cleared, so that Connect's region list counts.
