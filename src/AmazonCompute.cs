@@ -1479,15 +1479,21 @@ namespace AmazonSDKWrapper
             }
         }
 
-        // RDS: the wrapper exists only after ConnectCloudService for RDS; its calls run on the client of the region set here.
-        private AmazonSDKWrapperRDSClient GetRDSWrapper(string region)
+        // A database wrapper exists only after ConnectCloudService for its service; its calls run on the client
+        // of the region set here ("" = the service's default region, which region then names).
+        private T DatabaseWrapper<T>(T wrapper, string service, ref string region, string defaultRegion, Func<T, string, bool> setServiceURL) where T : class
         {
-            AmazonSDKWrapperRDSClient wrapper = m_connection.m_RDSWrapper;
             if (wrapper == null)
-                throw new InvalidOperationException("Not connected to RDS. Call ConnectCloudService for RDS first.");
-            if (!wrapper.SetServiceURL(String.IsNullOrEmpty(region) ? m_connection.m_defaultRDSRegion : region))
+                throw new InvalidOperationException("Not connected to " + service + ". Call ConnectCloudService for " + service + " first.");
+            region = String.IsNullOrEmpty(region) ? defaultRegion : region;
+            if (!setServiceURL(wrapper, region))
                 throw new ArgumentException("Region is not connected: " + region);
             return wrapper;
+        }
+
+        private AmazonSDKWrapperRDSClient GetRDSWrapper(string region)
+        {
+            return DatabaseWrapper(m_connection.m_RDSWrapper, "RDS", ref region, m_connection.m_defaultRDSRegion, (w, r) => w.SetServiceURL(r));
         }
 
         // Runs the query of a Refresh member: its result replaces the cache; returns the count, or -1 with the reason.
@@ -1640,12 +1646,7 @@ namespace AmazonSDKWrapper
         {
             return Refresh("AmazonCompute::RefreshDynamoTableInfoList", ref m_dynamoTableInfoList, () =>
             {
-                AmazonSDKWrapperDynamoClient dynamo = m_connection.m_dynamoWrapper;
-                if (dynamo == null)
-                    throw new InvalidOperationException("Not connected to DynamoDB. Call ConnectCloudService for DynamoDB first.");
-                region = String.IsNullOrEmpty(region) ? m_connection.m_defaultDynamoRegion : region;
-                if (!dynamo.SetServiceURL(region))
-                    throw new ArgumentException("Region is not connected: " + region);
+                AmazonSDKWrapperDynamoClient dynamo = DatabaseWrapper(m_connection.m_dynamoWrapper, "DynamoDB", ref region, m_connection.m_defaultDynamoRegion, (w, r) => w.SetServiceURL(r));
                 return dynamo.ListTables(tagName, tagValue, GetAccountIdForTag(tagName)).Select(tableName =>
                 {
                     TableDescription table = dynamo.DescribeTable(tableName);
@@ -1672,16 +1673,9 @@ namespace AmazonSDKWrapper
             return m_dynamoTableInfoList;
         }
 
-        // DocumentDB: the wrapper exists only after ConnectCloudService for DocumentDB.
         private AmazonSDKWrapperDocumentDBClient GetDocDBWrapper(ref string region)
         {
-            AmazonSDKWrapperDocumentDBClient wrapper = m_connection.m_DocDBWrapper;
-            if (wrapper == null)
-                throw new InvalidOperationException("Not connected to DocumentDB. Call ConnectCloudService for DocumentDB first.");
-            region = String.IsNullOrEmpty(region) ? m_connection.m_defaultDocDBRegion : region;
-            if (!wrapper.SetServiceURL(region))
-                throw new ArgumentException("Region is not connected: " + region);
-            return wrapper;
+            return DatabaseWrapper(m_connection.m_DocDBWrapper, "DocumentDB", ref region, m_connection.m_defaultDocDBRegion, (w, r) => w.SetServiceURL(r));
         }
 
         public int RefreshDocDBInstanceInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
@@ -1762,16 +1756,9 @@ namespace AmazonSDKWrapper
             return m_docDBSnapshotInfoList;
         }
 
-        // Redshift: the wrapper exists only after ConnectCloudService for Redshift.
         private AmazonSDKWrapperRedshiftClient GetRedshiftWrapper(ref string region)
         {
-            AmazonSDKWrapperRedshiftClient wrapper = m_connection.m_redShiftWrapper;
-            if (wrapper == null)
-                throw new InvalidOperationException("Not connected to Redshift. Call ConnectCloudService for Redshift first.");
-            region = String.IsNullOrEmpty(region) ? m_connection.m_defaultRedshiftRegion : region;
-            if (!wrapper.SetServiceURL(region))
-                throw new ArgumentException("Region is not connected: " + region);
-            return wrapper;
+            return DatabaseWrapper(m_connection.m_redShiftWrapper, "Redshift", ref region, m_connection.m_defaultRedshiftRegion, (w, r) => w.SetServiceURL(r));
         }
 
         public int RefreshRedshiftClusterInfoList(ulong nBasicPropFlags, int nExPropFlags, string region, string tagName, string tagValue)
