@@ -1130,7 +1130,7 @@ namespace AmazonSDKWrapper
         /// <returns></returns>
         public bool GetTagList(string region, string resourceType, string resourceId, string key, string value, out List<string> keys, out List<string> values)
         {
-            Dictionary<string, string> arrKeys = new Dictionary<string, string>();
+            List<KeyValuePair<string, string>> arrKeys = new List<KeyValuePair<string, string>>();
             keys = null;
             values = null;
 
@@ -1140,8 +1140,8 @@ namespace AmazonSDKWrapper
                 return false;
             }
 
-            keys = arrKeys.Keys.ToList();
-            values = arrKeys.Values.ToList();
+            keys = arrKeys.Select(kv => kv.Key).ToList();
+            values = arrKeys.Select(kv => kv.Value).ToList();
 
             return true;
         }

@@ -690,11 +690,11 @@ namespace AmazonSDKWrapper
 
                     //merge these parts into single file again
                     objectSizeInBytes = OneGb; //each part is 1GB
-                    metadata = GetMetadata(sourceBucket, partFiles[0].Key, bucketRegion);
+                    metadata = GetMetadata(targetBucket, partFiles[0].Key, bucketRegion);
                     partSizeInBytes = metadata.ContentLength;
-                    metadata = GetMetadata(sourceBucket, partFiles[partFiles.Count() - 1].Key, bucketRegion);
+                    metadata = GetMetadata(targetBucket, partFiles[partFiles.Count() - 1].Key, bucketRegion);
                     lastObjectSizeInBytes = metadata.ContentLength;
-                    MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, targetFileKey, partFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes, 
+                    MergeFilesIntoSingleFileAsync(targetBucket, targetBucket, bucketRegion, targetFileKey, partFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes, 
                         doBatchProcessing, batchSize);
 
                     //remove temp files in cloud

@@ -251,7 +251,7 @@ namespace AmazonSDKWrapper
             return false;
         }
 
-        public bool GetTagList(string region, string resourceType, string resourceId, string key, string value, ref Dictionary<string, string> KeyValuePair)
+        public bool GetTagList(string region, string resourceType, string resourceId, string key, string value, ref List<KeyValuePair<string, string>> KeyValuePair)
         {
             string methodName = "InstanceOperations::GetTagList";
             try
@@ -261,7 +261,7 @@ namespace AmazonSDKWrapper
                 {
                     foreach (TagDescription td in response.Tags)
                     {
-                        KeyValuePair.Add(td.Key, td.Value);
+                        KeyValuePair.Add(new KeyValuePair<string, string>(td.Key, td.Value));
                     }
                 }
 
@@ -2303,7 +2303,7 @@ namespace AmazonSDKWrapper
                     m_logger.Debug("DeleteExpiredVolumes", "Volume creation time {0} Expiration time {1}.",
                                     volumeList[i].CreateTime.ToString(), expirationTime.ToString());
 
-                    if (volumeList[i].CreateTime < expirationTime)
+                    if (volumeList[i].CreateTime < expirationTime.ToUniversalTime())
                     {
                         if (!DeleteVolume(volumeList[i].VolumeId, false))
                         {
@@ -2452,7 +2452,7 @@ namespace AmazonSDKWrapper
                 if (hours != 0)
                 {
                     List<Snapshot> snapshot = m_amazonConnection.m_EC2Wrapper.DescribeSnapshots(snapshotId, "");
-                    DateTime dtNow = DateTime.Now;
+                    DateTime dtNow = DateTime.UtcNow;
                     m_logger.Debug(methodName,"Snapshot {0},  Create time : {1} , Current time : {2}. ", snapshotId, snapshot[0].StartTime.ToString(), dtNow.ToString());
                     if (snapshot[0].StartTime > dtNow.Subtract(TimeSpan.FromHours(hours)))
                     {

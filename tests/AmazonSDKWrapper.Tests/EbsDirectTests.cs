@@ -104,6 +104,8 @@ namespace AmazonSDKWrapper.Tests
             range = null;
             Assert.True(w.ReadFromSnapshot(empty, Region, 0, 2 * BlockSize, ref range), w.GetLastErrorString());
             Assert.Equal(new byte[2 * BlockSize], range);
+            Assert.Empty(w.ListChangedSnapshotBlocks(empty, empty, Region, out blockSize, out volumeSize));   // nothing changed, sizes still given
+            Assert.Equal(new long[] { BlockSize, 1 }, new[] { blockSize, volumeSize });
 
             Assert.False(w.FillSnapshotAccessInfo(Unknown, Region));
             Assert.Matches(NotFound, w.GetLastErrorString());

@@ -87,6 +87,7 @@ namespace AmazonSDKWrapper.Tests
             WithSettings(() =>
             {
                 var wrapper = Connect("us-east-1, us-west-2");
+                Assert.True(wrapper.Disconnect() && wrapper.Connect("us-east-1, us-west-2", "testing", "testing"));   // once each, however often connected
                 Assert.Equal(2, wrapper.RefreshDCInfoList(0, 0));
                 var dcs = wrapper.GetDCInfoList(0, 0);
                 Assert.Equal(new[] { "us-east-1", "us-west-2" }, dcs.Select(dc => dc.strName));
@@ -123,6 +124,7 @@ namespace AmazonSDKWrapper.Tests
             int zones = ec2.DescribeAvailabilityZones(new DescribeAvailabilityZonesRequest()).AvailabilityZones.Count(z => z.RegionName == Region);
 
             var wrapper = Connected();
+            Assert.True(wrapper.Connect(Region, "testing", "testing"));   // the region of the setting, once
             Assert.Equal(zones, wrapper.RefreshHostInfoList(0, 0));
             var host = wrapper.GetHostInfoList(0, 0).Single(h => h.strHostName == "us-east-1a");
             Assert.Equal("us-east-1a", host.strMoRef);

@@ -87,6 +87,13 @@ namespace AmazonSDKWrapper.Tests
             finally { foreach (var s in saved) Environment.SetEnvironmentVariable(s.Key, s.Value); }
         }
 
+        // Runs body with the machine's time zone set to zone (TZ).
+        protected static void InTimeZone(string zone, Action body)
+        {
+            try { WithSettings(() => { TimeZoneInfo.ClearCachedData(); body(); }, "TZ", zone); }
+            finally { TimeZoneInfo.ClearCachedData(); }
+        }
+
         // Runs python with boto3 against the stand-in, for what the SDK clients cannot make; c('iam') makes a client (c('rds', 'us-west-2') one of another region). Returns what it prints.
         protected static string Boto(string code)
         {

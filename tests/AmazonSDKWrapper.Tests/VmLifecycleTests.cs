@@ -337,7 +337,8 @@ namespace AmazonSDKWrapper.Tests
         [Fact]
         public void TagValuesAddUpAsMultiValuesAndAreListedAndDeleted()
         {
-            string id = Run(1)[0];
+            var ids = Run(2);
+            string id = ids[0];
             Assert.True(w.SetTagValue(id, "backup", "daily", false), Err);
             Assert.True(w.SetTagValue(id, "backup", "weekly", false), Err);
             Assert.True(w.SetTagValue(id, "owner", "ops", true), Err);
@@ -354,6 +355,9 @@ namespace AmazonSDKWrapper.Tests
             Assert.Equal(new[] { "backup" }, Tags(id).Keys);
             Assert.True(w.GetTagList(Region, "instance", "", "backup", "weekly", out keys, out values), Err);
             Assert.Equal(new[] { "backup" }, keys);
+            Assert.True(w.SetTagValue(ids[1], "backup", "monthly", true), Err);
+            Assert.True(w.GetTagList(Region, "instance", "", "", "", out keys, out values), Err);   // a key of two VMs comes twice
+            Assert.Equal(new[] { "backup=monthly", "backup=weekly" }, keys.Zip(values, (k, v) => k + "=" + v).OrderBy(s => s));
 
             string none = "";
             foreach (var job in new Func<CAmazonSDKWrapper, bool>[] { x => x.SetTagValue("", "k", "v", true), x => x.GetTagValue("", "k", ref none), x => x.DeleteTagValue("", "k", "", true) })

@@ -148,9 +148,12 @@ namespace AmazonSDKWrapper.Tests
             Ok(w.DeleteVolume(free3, true));
             Ok(w.DeleteVolume(NoVol, true));   // not found: nothing to delete
 
-            Ok(w.DeleteExpiredVolumes(Region, DateTime.Now.AddHours(-1)));
-            Assert.True(Vol(free1) != null && Vol(free2) != null);
-            Ok(w.DeleteExpiredVolumes(Region, DateTime.Now.AddMinutes(1)));
+            InTimeZone("Asia/Kolkata", () =>   // the stand-in's times are UTC, the host's local
+            {
+                Ok(w.DeleteExpiredVolumes(Region, DateTime.Now.AddHours(-1)));
+                Assert.True(Vol(free1) != null && Vol(free2) != null);
+                Ok(w.DeleteExpiredVolumes(Region, DateTime.Now.AddMinutes(1)));
+            });
             Assert.Equal(new[] { false, false, false, true }, new[] { free1, free2, free3, attached }.Select(v => Vol(v) != null));
         }
 
@@ -225,7 +228,7 @@ namespace AmazonSDKWrapper.Tests
             string old = NewSnapshot(vol), young = NewSnapshot(vol);
 
             Ok(w.DeleteSnapshot(old, Region));
-            Ok(w.DeleteExpiredSnapshot(young, 1));   // younger than an hour: kept
+            InTimeZone("Asia/Kolkata", () => Ok(w.DeleteExpiredSnapshot(young, 1)));   // younger than an hour: kept, whatever the time zone
             Ok(w.DeleteSnapshot(NoSnap, Region));   // not found: nothing to delete
             Assert.Equal(new[] { false, true }, new[] { old, young }.Select(s => Snap(s) != null));
 

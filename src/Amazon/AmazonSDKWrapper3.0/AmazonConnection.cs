@@ -315,6 +315,7 @@ namespace AmazonSDKWrapper
         private bool GetRegionListForConnect(string regionUrl, ref List<RegionEndpoint> m_regEndpointList)
         {
             string strFunction = "AmazonConnection::GetRegionListForConnect";
+            m_regEndpointList.Clear();
 
             CVPIWrapper CVPI = new CVPIWrapper();
             string regNamesCommaSeparated = CVPI.getRegistryValue(AmazonRegion, "");

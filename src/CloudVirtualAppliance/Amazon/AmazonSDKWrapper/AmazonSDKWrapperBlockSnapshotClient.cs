@@ -220,14 +220,6 @@ namespace AmazonSDKWrapper
 
                 ListChangedBlocksResponse resp = GetEBSClient(region).ListChangedBlocks(req);
 
-                if (!resp.ChangedBlocks.Any() && String.IsNullOrEmpty(resp.NextToken))
-                {
-                    break;
-                }
-
-                foreach (ChangedBlock block in resp.ChangedBlocks)
-                    blocks.Add(block);
-
                 if (blockSize == 0)
                     blockSize = resp.BlockSize;
                 else if (blockSize != resp.BlockSize)
@@ -237,6 +229,14 @@ namespace AmazonSDKWrapper
                     volumeSize = resp.VolumeSize;
                 else if (volumeSize != resp.VolumeSize)
                     m_logger.Error(funcname, "Volume size is inconsistent {0} & {1}", volumeSize, resp.VolumeSize);
+
+                if (!resp.ChangedBlocks.Any() && String.IsNullOrEmpty(resp.NextToken))
+                {
+                    break;
+                }
+
+                foreach (ChangedBlock block in resp.ChangedBlocks)
+                    blocks.Add(block);
 
                 if (String.IsNullOrEmpty(resp.NextToken))
                 {
