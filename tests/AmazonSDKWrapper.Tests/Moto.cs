@@ -13,7 +13,7 @@ using Xunit;
 namespace AmazonSDKWrapper.Tests
 {
     // Starts the AWS stand-in (moto) once for the run on a free port of 127.0.0.1, points the SDK at it
-    // through its own settings, and stops it when the run ends.
+    // through its own settings, and stops it when the run ends: it exits when its input, held by the test host, closes.
     public static class Moto
     {
         public static readonly string Url;
@@ -26,16 +26,15 @@ namespace AmazonSDKWrapper.Tests
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
             Url = "http://127.0.0.1:" + port;
-            var start = new ProcessStartInfo("python3", "-c \"import sys; sys.path.append('/usr/lib/python3/dist-packages'); from moto.server import main; main()\" -H 127.0.0.1 -p " + port)
+            var start = new ProcessStartInfo("python3", "-c \"import sys, os, threading; threading.Thread(target=lambda: (sys.stdin.read(), os._exit(0))).start(); sys.path.append('/usr/lib/python3/dist-packages'); from moto.server import main; main()\" -H 127.0.0.1 -p " + port)
             {
-                UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true
+                UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
             m_server = Process.Start(start);
             m_server.OutputDataReceived += (s, e) => { };
             m_server.ErrorDataReceived += (s, e) => { };
             m_server.BeginOutputReadLine();
             m_server.BeginErrorReadLine();
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { if (!m_server.HasExited) m_server.Kill(); };
             Environment.SetEnvironmentVariable("AWS_ENDPOINT_URL", Url);
             Environment.SetEnvironmentVariable("AWS_EC2_METADATA_SERVICE_ENDPOINT", Url);
             Environment.SetEnvironmentVariable("AWS_ACCESS_KEY_ID", "testing");
