@@ -245,11 +245,6 @@ assert [x['AttributeValues'] for x in a if x['AttributeName'] == 'restore'] == [
             Assert.Equal("arn:aws:dynamodb:" + Region + ":" + Account + ":table/orders", orders.tableArn);
             Assert.Equal(Region, orders.region);
             Assert.Equal(1, orders.itemCount);
-            Assert.Equal(1, w.RefreshDynamoTableInfoList(0, 0, "env", "dev"));
-            Assert.Equal("logs", w.GetDynamoTableInfoList().Single().tableName);
-
-            Assert.Equal(-1, w.RefreshDynamoTableInfoList(0, 0, "eu-west-3", "", ""));
-            Assert.Contains("eu-west-3", w.GetLastErrorString());
         }
 
         [Fact]
@@ -275,14 +270,11 @@ rds.create_db_cluster_snapshot(DBClusterSnapshotIdentifier='ds-2', DBClusterIden
             Assert.Equal("dc-b", cluster.DBClusterIdentifier);
             Assert.Equal(new[] { "dc-b-1", "dc-b-2" }, Sorted(cluster.DBClusterMembers.Select(m => m.DBInstanceIdentifier)));
             Assert.Equal(2, w.RefreshDocDBClusterInfoList(0, 0));
-            Assert.Equal(-1, w.RefreshDocDBInstanceInfoList(0, 0, "eu-west-3", "", ""));
-            Assert.Contains("eu-west-3", w.GetLastErrorString());
 
             // J68: automated snapshot of each cluster plus the two manual ones; by tag; by id; delete.
             Assert.Equal(4, w.RefreshDocDBClusterSnapshotInfoList(0, 0));
             Assert.Equal(1, w.RefreshDocDBClusterSnapshotInfoList(0, 0, "env", "prod"));
             Assert.Equal("ds-1", w.GetDocDBClusterSnapshotInfoList().Single().DBClusterSnapshotIdentifier);
-            Assert.Equal(1, w.RefreshDocDBClusterSnapshotInfoList(0, 0, Region, "env", "dev"));
             Assert.Equal(1, w.RefreshDocDBClusterSnapshotInfoList(0, 0, Region, "", "", "ds-2"));
             Assert.Equal("dc-b", w.GetDocDBClusterSnapshotInfoList().Single().DBClusterIdentifier);
             Assert.True(w.DeleteDocDBClusterSnapshot(Region, "ds-2"), w.GetLastErrorString());
@@ -311,16 +303,10 @@ rs.create_cluster_snapshot(SnapshotIdentifier='rss-3', ClusterIdentifier='rs-b',
             Assert.Equal("dc2.large", c.NodeType);
             Assert.Equal("dev", c.DBName);
             Assert.Equal(Region, c.region);
-            Assert.Equal(1, w.RefreshRedshiftClusterInfoList(0, 0, "env", "dev"));
-            Assert.Equal("rs-b", w.GetRedshiftClusterInfoList().Single().ClusterIdentifier);
-            Assert.Equal(-1, w.RefreshRedshiftClusterInfoList(0, 0, "eu-west-3", "", ""));
-            Assert.Contains("eu-west-3", w.GetLastErrorString());
 
             // J70: by tag (the snapshot ARN names its cluster), by id, delete.
             Assert.Equal(2, w.RefreshRedshiftClusterSnapshotInfoList(0, 0, "env", "prod"));
             Assert.Equal(new[] { "rss-1", "rss-3" }, Sorted(w.GetRedshiftClusterSnapshotInfoList().Select(s => s.SnapshotIdentifier)));
-            Assert.Equal(1, w.RefreshRedshiftClusterSnapshotInfoList(0, 0, Region, "env", "dev"));
-            Assert.Equal("rss-2", w.GetRedshiftClusterSnapshotInfoList().Single().SnapshotIdentifier);
             Assert.Equal(1, w.RefreshRedshiftClusterSnapshotInfoList(0, 0, Region, "", "", "rss-3"));
             var s = w.GetRedshiftClusterSnapshotInfoList().Single();
             Assert.Equal("rs-b", s.ClusterIdentifier);

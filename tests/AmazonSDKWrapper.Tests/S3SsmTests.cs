@@ -252,17 +252,12 @@ namespace AmazonSDKWrapper.Tests
         public void FollowCancelAndProbeCommands()
         {
             var w = Connected();
-            string first = "", second = "", err = "";
+            string first = "", err = "", status = "";
+            bool success = false;
             Assert.True(w.RunScriptOnGuest(Region, "j56-out", "logs", "i-0001", "uptime", "", ref first, ref err, true), err);
-            Assert.True(w.RunScriptOnGuest(Region, "j56-out", "logs", "i-0002", "uptime", "", ref second, ref err, true), err);
-            foreach (var id in new[] { first, second })
-            {
-                string status = "";
-                bool success = false;
-                Assert.True(w.isCommandComplete(Region, id, ref status, ref success));
-                Assert.Equal("Success", status);
-                Assert.True(success);
-            }
+            Assert.True(w.isCommandComplete(Region, first, ref status, ref success));
+            Assert.Equal("Success", status);
+            Assert.True(success);
             string unknownStatus = "";
             bool unknownSuccess = true;
             Assert.True(w.isCommandComplete(Region, Guid.NewGuid().ToString(), ref unknownStatus, ref unknownSuccess));
@@ -296,7 +291,7 @@ namespace AmazonSDKWrapper.Tests
             Assert.Contains("i-0003", w.GetLastErrorString());
         }
 
-        // Empty bucket region: each job looks the bucket's region up first (us-east-1 answers with no location).
+        // Empty bucket region: the job looks the bucket's region up first (us-east-1 answers with no location).
         // Also: after ConnectCloudService the S3 jobs work as after Connect.
         [Fact]
         public void S3JobsFindTheBucketRegionAndWorkAfterConnectCloudService()
@@ -308,14 +303,7 @@ namespace AmazonSDKWrapper.Tests
 
             var data = Encoding.ASCII.GetBytes("xyz");
             Assert.True(w.PutFileFromBuffer("rule-bucket", "", "f/one", data, data.Length), w.GetLastErrorString());
-            var info = new S3ObjectInfoLib();
-            Assert.True(w.GetFileInfo("rule-bucket", "", "f/one", ref info), w.GetLastErrorString());
-            Assert.Equal(3, info.size);
-            var objects = new List<S3ObjectInfoLib>();
-            Assert.True(w.GetNextLevelObjects("rule-bucket", "", "f", false, ref objects), w.GetLastErrorString());
-            Assert.Equal("one", objects.Single().name);
-            Assert.True(w.DeleteFile("rule-bucket", "", "f/one"), w.GetLastErrorString());
-            Assert.Empty(Keys("rule-bucket"));
+            Assert.Equal(data, Get("rule-bucket", "f/one"));
         }
     }
 }

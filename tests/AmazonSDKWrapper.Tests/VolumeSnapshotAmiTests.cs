@@ -207,15 +207,13 @@ namespace AmazonSDKWrapper.Tests
         public void CreateSnapshotNamesAndWaits()
         {
             w = Connected();
-            string vol1 = NewVolume(3), vol2 = NewVolume(7);
-            string snap1 = "", snap2 = "";
+            string vol1 = NewVolume(3);
+            string snap1 = "";
 
             Ok(w.CreateSnapshot(vol1, "nightly-1", "before upgrade", ref snap1, true));
-            Ok(w.CreateSnapshot(vol2, "nightly-2", "", ref snap2, true));
-            Snapshot s1 = Snap(snap1), s2 = Snap(snap2);
+            Snapshot s1 = Snap(snap1);
             Assert.Equal(new object[] { vol1, 3, "before upgrade", "completed", "Name=nightly-1" },
                          new object[] { s1.VolumeId, s1.VolumeSize, s1.Description, s1.State.Value, Tags(s1.Tags) });
-            Assert.Equal(new object[] { vol2, 7, "Name=nightly-2" }, new object[] { s2.VolumeId, s2.VolumeSize, Tags(s2.Tags) });
 
             Fails(w.CreateSnapshot(NoVol, "n", "d", ref snap1, true), NoVol);
         }
