@@ -17,7 +17,6 @@ namespace Amazon.DocDB
 
     public class AmazonDocDBException : AmazonServiceException
     {
-        public AmazonDocDBException(string message) : base(message) { }
         public AmazonDocDBException(string message, Exception innerException, ErrorType errorType, string errorCode, string requestId, HttpStatusCode statusCode)
             : base(message, innerException, errorType, errorCode, requestId, statusCode) { }
     }
@@ -48,12 +47,11 @@ namespace Amazon.DocDB.Model
 {
     // ---- model ----
     public class Tag { public string Key { get; set; } public string Value { get; set; } }
-    public class Endpoint { public string Address { get; set; } public int Port { get; set; } public string HostedZoneId { get; set; } }
-    public class VpcSecurityGroupMembership { public string VpcSecurityGroupId { get; set; } public string Status { get; set; } }
+    public class Endpoint { public string Address { get; set; } }
+    public class VpcSecurityGroupMembership { public string VpcSecurityGroupId { get; set; } }
     public class DBSubnetGroup
     {
-        public string DBSubnetGroupName { get; set; } public string DBSubnetGroupDescription { get; set; }
-        public string VpcId { get; set; } public string SubnetGroupStatus { get; set; } public string DBSubnetGroupArn { get; set; }
+        public string DBSubnetGroupName { get; set; }
     }
     public class DBClusterMember
     {
@@ -85,7 +83,7 @@ namespace Amazon.DocDB.Model
         public string Engine { get; set; } public string EngineVersion { get; set; } public string MasterUsername { get; set; }
         public string PreferredBackupWindow { get; set; } public string PreferredMaintenanceWindow { get; set; } public int BackupRetentionPeriod { get; set; }
         public DateTime LatestRestorableTime { get; set; } public DateTime EarliestRestorableTime { get; set; } public DateTime ClusterCreateTime { get; set; }
-        public string KmsKeyId { get; set; } public bool StorageEncrypted { get; set; } public bool DeletionProtection { get; set; }
+        public string KmsKeyId { get; set; } public bool StorageEncrypted { get; set; }
         public List<string> EnabledCloudwatchLogsExports { get; set; } = new List<string>();
         public string DBSubnetGroup { get; set; } public string DBClusterParameterGroup { get; set; }
         public List<DBClusterMember> DBClusterMembers { get; set; } = new List<DBClusterMember>();
@@ -123,20 +121,20 @@ namespace Amazon.DocDB.Model
     // ---- requests and responses ----
     public class DeleteDBClusterSnapshotRequest : QueryRequest
     { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
-    public class DeleteDBClusterSnapshotResponse : AmazonWebServiceResponse { public DBClusterSnapshot DBClusterSnapshot { get; set; } }
+    public class DeleteDBClusterSnapshotResponse : AmazonWebServiceResponse { }
 
     public class DescribeDBClustersRequest : QueryRequest { }
     public class DescribeDBClustersResponse : AmazonWebServiceResponse
-    { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); public string Marker { get; set; } }
+    { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); }
 
     public class DescribeDBClusterSnapshotsRequest : QueryRequest
     { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DescribeDBClusterSnapshotsResponse : AmazonWebServiceResponse
-    { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); public string Marker { get; set; } }
+    { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); }
 
     public class DescribeDBInstancesRequest : QueryRequest { }
     public class DescribeDBInstancesResponse : AmazonWebServiceResponse
-    { public List<DBInstance> DBInstances { get; set; } = new List<DBInstance>(); public string Marker { get; set; } }
+    { public List<DBInstance> DBInstances { get; set; } = new List<DBInstance>(); }
 
     public class ListTagsForResourceRequest : QueryRequest
     { public string ResourceName { get => Get<string>(); set => Set(value); } }

@@ -107,7 +107,6 @@ namespace Amazon.EBS
         }, c => new GetSnapshotBlockResponse
         {
             BlockData = c.Stream,
-            DataLength = (int)Wire.HeaderLong(c, "x-amz-Data-Length"),
         }, streaming: true);
 
         public StartSnapshotResponse StartSnapshot(StartSnapshotRequest request) => Call(request, r =>
@@ -119,11 +118,9 @@ namespace Amazon.EBS
         }, c =>
         {
             var j = Wire.Json(c);
-            var status = Wire.Str(j, "Status");
             return new StartSnapshotResponse
             {
-                SnapshotId = Wire.Str(j, "SnapshotId"), BlockSize = (int)Wire.Long(j, "BlockSize"), VolumeSize = Wire.Long(j, "VolumeSize"),
-                Status = status == null ? null : Status.FindValue(status),
+                SnapshotId = Wire.Str(j, "SnapshotId"),
             };
         });
 
@@ -148,8 +145,8 @@ namespace Amazon.EBS
             return q;
         }, c =>
         {
-            var status = Wire.Str(Wire.Json(c), "Status");
-            return new CompleteSnapshotResponse { Status = status == null ? null : Status.FindValue(status) };
+            Wire.Drain(c);
+            return new CompleteSnapshotResponse();
         });
     }
 
@@ -158,32 +155,14 @@ namespace Amazon.EBS
     public class AmazonEBSException : AmazonServiceException
     {
         public AmazonEBSException(string message) : base(message) { }
-        public AmazonEBSException(string message, Exception innerException) : base(message, innerException) { }
-        public AmazonEBSException(Exception innerException) : base(innerException) { }
-        public AmazonEBSException(string message, ErrorType errorType, string errorCode, string requestId, HttpStatusCode statusCode)
-            : base(message, errorType, errorCode, requestId, statusCode) { }
         public AmazonEBSException(string message, Exception innerException, ErrorType errorType, string errorCode, string requestId, HttpStatusCode statusCode)
             : base(message, innerException, errorType, errorCode, requestId, statusCode) { }
-        protected AmazonEBSException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
-            : base(info, context) { }
     }
 
     public class ChecksumAlgorithm : ConstantClass
     {
         public static readonly ChecksumAlgorithm SHA256 = new ChecksumAlgorithm("SHA256");
         public ChecksumAlgorithm(string value) : base(value) { }
-        public static ChecksumAlgorithm FindValue(string value) => FindValue<ChecksumAlgorithm>(value);
-        public static implicit operator ChecksumAlgorithm(string value) => FindValue(value);
-    }
-
-    public class Status : ConstantClass
-    {
-        public static readonly Status Completed = new Status("completed");
-        public static readonly Status Error = new Status("error");
-        public static readonly Status Pending = new Status("pending");
-        public Status(string value) : base(value) { }
-        public static Status FindValue(string value) => FindValue<Status>(value);
-        public static implicit operator Status(string value) => FindValue(value);
     }
 
     /// <summary>rest-json plumbing shared by the operations.</summary>
@@ -282,9 +261,6 @@ namespace Amazon.EBS
             if (v.ValueKind == JsonValueKind.Number) return v.GetInt64();
             return v.ValueKind == JsonValueKind.String && long.TryParse(v.GetString(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0;
         }
-
-        internal static long HeaderLong(JsonUnmarshallerContext c, string header)
-            => c.ResponseData.IsHeaderPresent(header) && long.TryParse(c.ResponseData.GetHeaderValue(header), NumberStyles.Integer, CultureInfo.InvariantCulture, out var n) ? n : 0;
     }
 }
 
@@ -343,7 +319,6 @@ namespace Amazon.EBS.Model
     {
         /// <summary>The block's bytes, read straight from the HTTP response; the caller reads and disposes it.</summary>
         public Stream BlockData { get; set; }
-        public int DataLength { get; set; }
     }
 
     public class StartSnapshotRequest : AmazonWebServiceRequest
@@ -354,9 +329,6 @@ namespace Amazon.EBS.Model
     public class StartSnapshotResponse : AmazonWebServiceResponse
     {
         public string SnapshotId { get; set; }
-        public int BlockSize { get; set; }
-        public long VolumeSize { get; set; }
-        public Status Status { get; set; }
     }
 
     public class PutSnapshotBlockRequest : AmazonWebServiceRequest
@@ -379,6 +351,5 @@ namespace Amazon.EBS.Model
 
     public class CompleteSnapshotResponse : AmazonWebServiceResponse
     {
-        public Status Status { get; set; }
     }
 }

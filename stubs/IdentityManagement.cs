@@ -24,7 +24,6 @@ namespace Amazon.IdentityManagement
 
     public class AmazonIdentityManagementServiceException : AmazonServiceException
     {
-        public AmazonIdentityManagementServiceException(string message) : base(message) { }
         public AmazonIdentityManagementServiceException(string message, Exception innerException, ErrorType errorType, string errorCode, string requestId, HttpStatusCode statusCode)
             : base(message, innerException, errorType, errorCode, requestId, statusCode) { }
     }
@@ -47,45 +46,37 @@ namespace Amazon.IdentityManagement.Model
     // ---- model ----
     public class Role
     {
-        public string Path { get; set; } public string RoleName { get; set; } public string RoleId { get; set; } public string Arn { get; set; }
-        public DateTime CreateDate { get; set; } public string AssumeRolePolicyDocument { get; set; } public string Description { get; set; }
-        public int MaxSessionDuration { get; set; }
+        public string RoleName { get; set; }
     }
     public class InstanceProfile
     {
-        public string Path { get; set; } public string InstanceProfileName { get; set; } public string InstanceProfileId { get; set; }
-        public string Arn { get; set; } public DateTime CreateDate { get; set; } public List<Role> Roles { get; set; } = new List<Role>();
+        public string InstanceProfileName { get; set; } public string InstanceProfileId { get; set; }
     }
     public class User
     {
-        public string Path { get; set; } public string UserName { get; set; } public string UserId { get; set; } public string Arn { get; set; }
-        public DateTime CreateDate { get; set; } public DateTime PasswordLastUsed { get; set; }
+        public string Path { get; set; } public string UserName { get; set; } public string UserId { get; set; }
+        public DateTime CreateDate { get; set; }
     }
     public class EvaluationResult
     {
-        public string EvalActionName { get; set; } public string EvalResourceName { get; set; } public string EvalDecision { get; set; }
-        public List<string> MissingContextValues { get; set; } = new List<string>();
+        public string EvalActionName { get; set; } public string EvalDecision { get; set; }
     }
 
     // ---- requests and responses ----
     public class ListRolesRequest : QueryRequest
     {
-        public string PathPrefix { get => Get<string>(); set => Set(value); }
-        public string Marker { get => Get<string>(); set => Set(value); }
     }
     public class ListRolesResponse : AmazonWebServiceResponse
-    { public List<Role> Roles { get; set; } = new List<Role>(); public bool IsTruncated { get; set; } public string Marker { get; set; } }
+    { public List<Role> Roles { get; set; } = new List<Role>(); }
 
     public class GetRoleRequest : QueryRequest { public string RoleName { get => Get<string>(); set => Set(value); } }
     public class GetRoleResponse : AmazonWebServiceResponse { public Role Role { get; set; } }
 
     public class ListInstanceProfilesRequest : QueryRequest
     {
-        public string PathPrefix { get => Get<string>(); set => Set(value); }
-        public string Marker { get => Get<string>(); set => Set(value); }
     }
     public class ListInstanceProfilesResponse : AmazonWebServiceResponse
-    { public List<InstanceProfile> InstanceProfiles { get; set; } = new List<InstanceProfile>(); public bool IsTruncated { get; set; } public string Marker { get; set; } }
+    { public List<InstanceProfile> InstanceProfiles { get; set; } = new List<InstanceProfile>(); }
 
     public class GetUserRequest : QueryRequest { public string UserName { get => Get<string>(); set => Set(value); } }
     public class GetUserResponse : AmazonWebServiceResponse { public User User { get; set; } }
@@ -98,6 +89,5 @@ namespace Amazon.IdentityManagement.Model
     public class SimulatePrincipalPolicyResponse : AmazonWebServiceResponse
     {
         public List<EvaluationResult> EvaluationResults { get; set; } = new List<EvaluationResult>();
-        public bool IsTruncated { get; set; } public string Marker { get; set; }
     }
 }

@@ -19,7 +19,6 @@ namespace Amazon.RDS
 
     public class AmazonRDSException : AmazonServiceException
     {
-        public AmazonRDSException(string message) : base(message) { }
         public AmazonRDSException(string message, Exception innerException, ErrorType errorType, string errorCode, string requestId, HttpStatusCode statusCode)
             : base(message, innerException, errorType, errorCode, requestId, statusCode) { }
     }
@@ -71,36 +70,34 @@ namespace Amazon.RDS.Model
     // ---- shared model ----
     public class Filter { public string Name { get; set; } public List<string> Values { get; set; } = new List<string>(); }
     public class Tag { public string Key { get; set; } public string Value { get; set; } }
-    public class Endpoint { public string Address { get; set; } public int Port { get; set; } public string HostedZoneId { get; set; } }
-    public class DBSecurityGroupMembership { public string DBSecurityGroupName { get; set; } public string Status { get; set; } }
-    public class VpcSecurityGroupMembership { public string VpcSecurityGroupId { get; set; } public string Status { get; set; } }
+    public class Endpoint { public string Address { get; set; } public int Port { get; set; } }
+    public class DBSecurityGroupMembership { public string DBSecurityGroupName { get; set; } }
+    public class VpcSecurityGroupMembership { public string VpcSecurityGroupId { get; set; } }
     public class DBSubnetGroup
     {
-        public string DBSubnetGroupName { get; set; } public string DBSubnetGroupDescription { get; set; }
-        public string VpcId { get; set; } public string SubnetGroupStatus { get; set; } public string DBSubnetGroupArn { get; set; }
+        public string DBSubnetGroupName { get; set; }
     }
 
     public class DBInstance
     {
-        public string DBInstanceIdentifier { get; set; } public string DBInstanceArn { get; set; } public string DBInstanceClass { get; set; }
+        public string DBInstanceIdentifier { get; set; } public string DBInstanceClass { get; set; }
         public string DBInstanceStatus { get; set; } public string DBName { get; set; } public string DBClusterIdentifier { get; set; }
         public string Engine { get; set; } public string EngineVersion { get; set; } public Endpoint Endpoint { get; set; }
         public string AvailabilityZone { get; set; } public string SecondaryAvailabilityZone { get; set; } public bool MultiAZ { get; set; }
         public List<DBSecurityGroupMembership> DBSecurityGroups { get; set; } = new List<DBSecurityGroupMembership>();
         public List<VpcSecurityGroupMembership> VpcSecurityGroups { get; set; } = new List<VpcSecurityGroupMembership>();
         public DBSubnetGroup DBSubnetGroup { get; set; }
-        public int AllocatedStorage { get; set; } public string StorageType { get; set; } public int Iops { get; set; }
+        public int AllocatedStorage { get; set; } public int Iops { get; set; }
         public bool AutoMinorVersionUpgrade { get; set; } public int BackupRetentionPeriod { get; set; } public string CharacterSetName { get; set; }
         public DateTime InstanceCreateTime { get; set; } public DateTime LatestRestorableTime { get; set; }
         public string LicenseModel { get; set; } public string MasterUsername { get; set; }
         public string PreferredBackupWindow { get; set; } public string PreferredMaintenanceWindow { get; set; }
         public bool PubliclyAccessible { get; set; } public string ReadReplicaSourceDBInstanceIdentifier { get; set; }
-        public List<Tag> TagList { get; set; } = new List<Tag>();
     }
 
     public class DBSnapshot
     {
-        public string DBSnapshotIdentifier { get; set; } public string DBSnapshotArn { get; set; } public string DBInstanceIdentifier { get; set; }
+        public string DBSnapshotIdentifier { get; set; } public string DBInstanceIdentifier { get; set; }
         public int AllocatedStorage { get; set; } public string AvailabilityZone { get; set; } public bool Encrypted { get; set; }
         public string Engine { get; set; } public string EngineVersion { get; set; } public DateTime InstanceCreateTime { get; set; }
         public int Iops { get; set; } public string KmsKeyId { get; set; } public string LicenseModel { get; set; }
@@ -108,7 +105,6 @@ namespace Amazon.RDS.Model
         public int Port { get; set; } public DateTime SnapshotCreateTime { get; set; } public string SnapshotType { get; set; }
         public string SourceDBSnapshotIdentifier { get; set; } public string SourceRegion { get; set; } public string Status { get; set; }
         public string StorageType { get; set; } public string TdeCredentialArn { get; set; } public string VpcId { get; set; }
-        public List<Tag> TagList { get; set; } = new List<Tag>();
     }
 
     public class DBCluster
@@ -130,7 +126,6 @@ namespace Amazon.RDS.Model
         public List<string> AvailabilityZones { get; set; } = new List<string>();
         public string CharacterSetName { get; set; } public string CloneGroupId { get; set; } public string DatabaseName { get; set; }
         public string DBClusterParameterGroup { get; set; } public string DBSubnetGroup { get; set; }
-        public List<Tag> TagList { get; set; } = new List<Tag>();
     }
 
     public class DBClusterSnapshot
@@ -142,7 +137,6 @@ namespace Amazon.RDS.Model
         public bool StorageEncrypted { get; set; } public string KmsKeyId { get; set; } public string Engine { get; set; } public string EngineVersion { get; set; }
         public List<string> AvailabilityZones { get; set; } = new List<string>(); public int AllocatedStorage { get; set; }
         public bool IAMDatabaseAuthenticationEnabled { get; set; } public string VpcId { get; set; }
-        public List<Tag> TagList { get; set; } = new List<Tag>();
     }
 
     // ---- requests and responses ----
@@ -156,29 +150,28 @@ namespace Amazon.RDS.Model
 
     public class DescribeDBClustersRequest : QueryRequest
     {
-        public string Marker { get => Get<string>(); set => Set(value); }
         public List<Filter> Filters { get => GetList<Filter>(); set => Set(value); }
     }
     public class DescribeDBClustersResponse : AmazonWebServiceResponse
-    { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); public string Marker { get; set; } }
+    { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); }
 
     public class DeleteDBClusterSnapshotRequest : QueryRequest
     { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
-    public class DeleteDBClusterSnapshotResponse : AmazonWebServiceResponse { public DBClusterSnapshot DBClusterSnapshot { get; set; } }
+    public class DeleteDBClusterSnapshotResponse : AmazonWebServiceResponse { }
 
     public class DescribeDBClusterSnapshotsRequest : QueryRequest
     { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DescribeDBClusterSnapshotsResponse : AmazonWebServiceResponse
-    { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); public string Marker { get; set; } }
+    { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); }
 
     public class DeleteDBSnapshotRequest : QueryRequest
     { public string DBSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
-    public class DeleteDBSnapshotResponse : AmazonWebServiceResponse { public DBSnapshot DBSnapshot { get; set; } }
+    public class DeleteDBSnapshotResponse : AmazonWebServiceResponse { }
 
     public class DescribeDBSnapshotsRequest : QueryRequest
     { public string DBSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DescribeDBSnapshotsResponse : AmazonWebServiceResponse
-    { public List<DBSnapshot> DBSnapshots { get; set; } = new List<DBSnapshot>(); public string Marker { get; set; } }
+    { public List<DBSnapshot> DBSnapshots { get; set; } = new List<DBSnapshot>(); }
 
     public class ListTagsForResourceRequest : QueryRequest
     { public string ResourceName { get => Get<string>(); set => Set(value); } }
@@ -195,7 +188,7 @@ namespace Amazon.RDS.Model
         /// <summary>Not sent: turned into PreSignedUrl and DestinationRegion.</summary>
         public string SourceRegion { get; set; }
     }
-    public class CopyDBSnapshotResponse : AmazonWebServiceResponse { public DBSnapshot DBSnapshot { get; set; } }
+    public class CopyDBSnapshotResponse : AmazonWebServiceResponse { }
 
     public class CopyDBClusterSnapshotRequest : QueryRequest
     {
@@ -207,14 +200,8 @@ namespace Amazon.RDS.Model
         /// <summary>Not sent: turned into PreSignedUrl and DestinationRegion.</summary>
         public string SourceRegion { get; set; }
     }
-    public class CopyDBClusterSnapshotResponse : AmazonWebServiceResponse { public DBClusterSnapshot DBClusterSnapshot { get; set; } }
+    public class CopyDBClusterSnapshotResponse : AmazonWebServiceResponse { }
 
-    public class DBSnapshotAttribute { public string AttributeName { get; set; } public List<string> AttributeValues { get; set; } = new List<string>(); }
-    public class DBSnapshotAttributesResult
-    {
-        public string DBSnapshotIdentifier { get; set; }
-        public List<DBSnapshotAttribute> DBSnapshotAttributes { get; set; } = new List<DBSnapshotAttribute>();
-    }
     public class ModifyDBSnapshotAttributeRequest : QueryRequest
     {
         public string DBSnapshotIdentifier { get => Get<string>(); set => Set(value); }
@@ -222,14 +209,8 @@ namespace Amazon.RDS.Model
         public List<string> ValuesToAdd { get => GetList<string>(); set => Set(value); }
         public List<string> ValuesToRemove { get => GetList<string>(); set => Set(value); }
     }
-    public class ModifyDBSnapshotAttributeResponse : AmazonWebServiceResponse { public DBSnapshotAttributesResult DBSnapshotAttributesResult { get; set; } }
+    public class ModifyDBSnapshotAttributeResponse : AmazonWebServiceResponse { }
 
-    public class DBClusterSnapshotAttribute { public string AttributeName { get; set; } public List<string> AttributeValues { get; set; } = new List<string>(); }
-    public class DBClusterSnapshotAttributesResult
-    {
-        public string DBClusterSnapshotIdentifier { get; set; }
-        public List<DBClusterSnapshotAttribute> DBClusterSnapshotAttributes { get; set; } = new List<DBClusterSnapshotAttribute>();
-    }
     public class ModifyDBClusterSnapshotAttributeRequest : QueryRequest
     {
         public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); }
@@ -238,7 +219,7 @@ namespace Amazon.RDS.Model
         public List<string> ValuesToRemove { get => GetList<string>(); set => Set(value); }
     }
     public class ModifyDBClusterSnapshotAttributeResponse : AmazonWebServiceResponse
-    { public DBClusterSnapshotAttributesResult DBClusterSnapshotAttributesResult { get; set; } }
+    { }
 
     public class RestoreDBInstanceFromDBSnapshotRequest : QueryRequest
     {
@@ -266,7 +247,7 @@ namespace Amazon.RDS.Model
         public List<Tag> Tags { get => GetList<Tag>(); set => Set(value); }
         public List<string> VpcSecurityGroupIds { get => GetList<string>(); set => Set(value); }
     }
-    public class RestoreDBInstanceFromDBSnapshotResponse : AmazonWebServiceResponse { public DBInstance DBInstance { get; set; } }
+    public class RestoreDBInstanceFromDBSnapshotResponse : AmazonWebServiceResponse { }
 
     public class RestoreDBClusterFromSnapshotRequest : QueryRequest
     {
@@ -286,7 +267,7 @@ namespace Amazon.RDS.Model
         public List<Tag> Tags { get => GetList<Tag>(); set => Set(value); }
         public List<string> VpcSecurityGroupIds { get => GetList<string>(); set => Set(value); }
     }
-    public class RestoreDBClusterFromSnapshotResponse : AmazonWebServiceResponse { public DBCluster DBCluster { get; set; } }
+    public class RestoreDBClusterFromSnapshotResponse : AmazonWebServiceResponse { }
 
     public class CreateDBInstanceRequest : QueryRequest
     {
@@ -314,5 +295,5 @@ namespace Amazon.RDS.Model
         public List<Tag> Tags { get => GetList<Tag>(); set => Set(value); }
         public List<string> VpcSecurityGroupIds { get => GetList<string>(); set => Set(value); }
     }
-    public class CreateDBInstanceResponse : AmazonWebServiceResponse { public DBInstance DBInstance { get; set; } }
+    public class CreateDBInstanceResponse : AmazonWebServiceResponse { }
 }

@@ -17,7 +17,6 @@ namespace Amazon.Redshift
 
     public class AmazonRedshiftException : AmazonServiceException
     {
-        public AmazonRedshiftException(string message) : base(message) { }
         public AmazonRedshiftException(string message, Exception innerException, ErrorType errorType, string errorCode, string requestId, HttpStatusCode statusCode)
             : base(message, innerException, errorType, errorCode, requestId, statusCode) { }
     }
@@ -25,7 +24,6 @@ namespace Amazon.Redshift
     public interface IAmazonRedshift : IAmazonService, IDisposable
     {
         DescribeClustersResponse DescribeClusters();
-        DescribeClustersResponse DescribeClusters(DescribeClustersRequest request);
         DeleteClusterSnapshotResponse DeleteClusterSnapshot(DeleteClusterSnapshotRequest request);
         DescribeClusterSnapshotsResponse DescribeClusterSnapshots(DescribeClusterSnapshotsRequest request);
         DescribeTagsResponse DescribeTags(DescribeTagsRequest request);
@@ -48,8 +46,7 @@ namespace Amazon.Redshift.Model
 {
     // ---- model ----
     public class Tag { public string Key { get; set; } public string Value { get; set; } }
-    public class TaggedResource { public Tag Tag { get; set; } public string ResourceName { get; set; } public string ResourceType { get; set; } }
-    public class Endpoint { public string Address { get; set; } public int Port { get; set; } }
+    public class TaggedResource { public Tag Tag { get; set; } }
     public class ClusterNode { public string NodeRole { get; set; } public string PrivateIPAddress { get; set; } public string PublicIPAddress { get; set; } }
     public class ClusterParameterStatus
     { public string ParameterName { get; set; } public string ParameterApplyStatus { get; set; } public string ParameterApplyErrorDescription { get; set; } }
@@ -58,20 +55,13 @@ namespace Amazon.Redshift.Model
         public string ParameterGroupName { get; set; } public string ParameterApplyStatus { get; set; }
         public List<ClusterParameterStatus> ClusterParameterStatusList { get; set; } = new List<ClusterParameterStatus>();
     }
-    public class ClusterIamRole { public string IamRoleArn { get; set; } public string ApplyStatus { get; set; } }
-    public class ClusterSecurityGroupMembership { public string ClusterSecurityGroupName { get; set; } public string Status { get; set; } }
-    public class VpcSecurityGroupMembership { public string VpcSecurityGroupId { get; set; } public string Status { get; set; } }
-    public class ClusterSnapshotCopyStatus
-    {
-        public string DestinationRegion { get; set; } public int ManualSnapshotRetentionPeriod { get; set; }
-        public long RetentionPeriod { get; set; } public string SnapshotCopyGrantName { get; set; }
-    }
+    public class VpcSecurityGroupMembership { public string VpcSecurityGroupId { get; set; } }
 
     public class Cluster
     {
         public string ClusterIdentifier { get; set; } public string ClusterStatus { get; set; } public string ClusterAvailabilityStatus { get; set; }
         public string ModifyStatus { get; set; } public string NodeType { get; set; } public int NumberOfNodes { get; set; }
-        public string MasterUsername { get; set; } public string DBName { get; set; } public Endpoint Endpoint { get; set; }
+        public string MasterUsername { get; set; } public string DBName { get; set; }
         public DateTime ClusterCreateTime { get; set; } public int AutomatedSnapshotRetentionPeriod { get; set; } public int ManualSnapshotRetentionPeriod { get; set; }
         public string AvailabilityZone { get; set; } public string PreferredMaintenanceWindow { get; set; } public string MaintenanceTrackName { get; set; }
         public string ClusterVersion { get; set; } public string ClusterRevisionNumber { get; set; } public bool AllowVersionUpgrade { get; set; }
@@ -80,11 +70,7 @@ namespace Amazon.Redshift.Model
         public string ElasticResizeNumberOfNodeOptions { get; set; } public string SnapshotScheduleIdentifier { get; set; } public string SnapshotScheduleState { get; set; }
         public List<ClusterNode> ClusterNodes { get; set; } = new List<ClusterNode>();
         public List<ClusterParameterGroupStatus> ClusterParameterGroups { get; set; } = new List<ClusterParameterGroupStatus>();
-        public List<ClusterSecurityGroupMembership> ClusterSecurityGroups { get; set; } = new List<ClusterSecurityGroupMembership>();
         public List<VpcSecurityGroupMembership> VpcSecurityGroups { get; set; } = new List<VpcSecurityGroupMembership>();
-        public List<ClusterIamRole> IamRoles { get; set; } = new List<ClusterIamRole>();
-        public ClusterSnapshotCopyStatus ClusterSnapshotCopyStatus { get; set; }
-        public List<Tag> Tags { get; set; } = new List<Tag>();
     }
 
     public class Snapshot
@@ -99,29 +85,26 @@ namespace Amazon.Redshift.Model
         public double TotalBackupSizeInMegaBytes { get; set; } public double CurrentBackupRateInMegaBytesPerSecond { get; set; }
         public long ElapsedTimeInSeconds { get; set; } public long EstimatedSecondsToCompletion { get; set; }
         public bool Encrypted { get; set; } public bool EncryptedWithHSM { get; set; } public bool EnhancedVpcRouting { get; set; } public string VpcId { get; set; }
-        public List<Tag> Tags { get; set; } = new List<Tag>();
     }
 
     // ---- requests and responses ----
     public class DescribeClustersRequest : QueryRequest
     {
-        public string ClusterIdentifier { get => Get<string>(); set => Set(value); }
-        public string Marker { get => Get<string>(); set => Set(value); }
     }
     public class DescribeClustersResponse : AmazonWebServiceResponse
-    { public List<Cluster> Clusters { get; set; } = new List<Cluster>(); public string Marker { get; set; } }
+    { public List<Cluster> Clusters { get; set; } = new List<Cluster>(); }
 
     public class DeleteClusterSnapshotRequest : QueryRequest
     { public string SnapshotIdentifier { get => Get<string>(); set => Set(value); } }
-    public class DeleteClusterSnapshotResponse : AmazonWebServiceResponse { public Snapshot Snapshot { get; set; } }
+    public class DeleteClusterSnapshotResponse : AmazonWebServiceResponse { }
 
     public class DescribeClusterSnapshotsRequest : QueryRequest
     { public string SnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DescribeClusterSnapshotsResponse : AmazonWebServiceResponse
-    { public List<Snapshot> Snapshots { get; set; } = new List<Snapshot>(); public string Marker { get; set; } }
+    { public List<Snapshot> Snapshots { get; set; } = new List<Snapshot>(); }
 
     public class DescribeTagsRequest : QueryRequest
     { public string ResourceName { get => Get<string>(); set => Set(value); } }
     public class DescribeTagsResponse : AmazonWebServiceResponse
-    { public List<TaggedResource> TaggedResources { get; set; } = new List<TaggedResource>(); public string Marker { get; set; } }
+    { public List<TaggedResource> TaggedResources { get; set; } = new List<TaggedResource>(); }
 }
