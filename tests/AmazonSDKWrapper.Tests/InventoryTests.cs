@@ -225,7 +225,10 @@ namespace AmazonSDKWrapper.Tests
                 Assert.All(items, i => Assert.Equal(EInventoryTypeLib.VM, i.type));
                 Assert.Equal(new[] { 0, S_VM_PROPERTIES.INVENTORY_INFO_FLAG_POWERED_ON }, items.Select(i => i.flags));
             }).Where(r => r.Contains("Action=DescribeTags")).ToList();
-            Assert.Equal(new[] { "prod", "*" }, sent.Select(r => r.Split(new[] { "Filter.1.Name=resource-type&Filter.1.Value.1=instance&Filter.2.Name=tag:Env&Filter.2.Value.1=" }, StringSplitOptions.None)[1].Split('&')[0]));
+            const string filters = "Filter.1.Name=resource-type&Filter.1.Value.1=instance&Filter.2.Name=tag:Env&Filter.2.Value.1=";
+            Assert.Equal(2, sent.Count);
+            Assert.Contains(filters + "prod&", sent[0]);
+            Assert.Contains(filters + "*&", sent[1]);
         }
 
         // J19: instance types of the region from the data file (sorted by vCPUs, then memory), the types in use,

@@ -17,7 +17,7 @@ namespace AmazonSDKWrapper.Tests
     public static class Moto
     {
         public static readonly string Url;
-        static Process m_server;
+        static Process m_server;   // held for the whole run: moto lives as long as its input pipe stays open
 
         static Moto()
         {
