@@ -364,7 +364,7 @@ namespace AmazonSDKWrapper
                 DeleteObjectsResponse response = Delete1000Objects(bucketName, bucketRegion, current1000Objs);
                 if (response.DeleteErrors.Count > 0)
                 {
-                    errorMessage += response.DeleteErrors.ToString();
+                    errorMessage += string.Join("; ", response.DeleteErrors.Select(e => e.Key + ": " + e.Code));
                 }
                 processed += current1000Objs.Count;
             } while (processed < objects.Count);
@@ -651,7 +651,7 @@ namespace AmazonSDKWrapper
                 if (firstLoadFinished) //only one round of loading
                 {
                     MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, targetFileKey, sourceFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes,
-                        0, batchSize);
+                        doBatchProcessing, batchSize);
                 }
                 else
                 {
@@ -659,7 +659,7 @@ namespace AmazonSDKWrapper
                     int partNum = 0;
                     marker = "";
                     firstLoadFinished = false;
-                    int lastSlashPos = targetFileKey.LastIndexOf('/');
+                    int lastSlashPos = Math.Max(targetFileKey.LastIndexOf('/'), 0);
                     string partContainer = targetFileKey.Substring(0, lastSlashPos);
                     string fileName = targetFileKey.Substring(lastSlashPos, targetFileKey.Length - lastSlashPos);
                     partContainer = partContainer + fileName + "_chunks/";
@@ -682,7 +682,7 @@ namespace AmazonSDKWrapper
                         metadata = GetMetadata(sourceBucket, sourceFiles[sourceFiles.Count() - 1].Key, bucketRegion);
                         lastObjectSizeInBytes = metadata.ContentLength;
                         MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, partKey, sourceFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes, 
-                            0, batchSize);
+                            doBatchProcessing, batchSize);
                         S3Object s3Obj = new S3Object();
                         s3Obj.Key = partKey;
                         partFiles.Add(s3Obj);
@@ -728,7 +728,7 @@ namespace AmazonSDKWrapper
             {
                 foreach (Amazon.S3.Model.MultipartUpload u in listMpUploads)
                 {
-                    AbortMultipartUploadResponse ret = GetS3Client().AbortMultipartUpload(bucket, u.Key, u.UploadId);
+                    AbortMultipartUploadResponse ret = GetS3Client(region).AbortMultipartUpload(bucket, u.Key, u.UploadId);
                 }
                 m_multipartRes = GetS3Client(region).ListMultipartUploads(m_multipartReq);
                 listMpUploads = m_multipartRes.MultipartUploads;

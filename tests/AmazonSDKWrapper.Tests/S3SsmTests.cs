@@ -197,6 +197,13 @@ namespace AmazonSDKWrapper.Tests
 
             Assert.False(w.MergeFilesIntoSingleFile(Region, "j54-src", "j54-dst", "empty", "disks/none.img"));
             Assert.Contains("empty/", w.GetLastErrorString());
+
+            // Uploads left under a prefix are aborted through the client of the region asked, with no default region selected.
+            var s3w = new AmazonSDKWrapperS3Client(Creds, new List<RegionEndpoint> { RegionEndpoint.USEast1 }, new EvDebugWrapper(Path.GetTempFileName()));
+            Assert.True(s3w.connect());
+            using (var s3 = S3())
+                s3.InitiateMultipartUpload(new InitiateMultipartUploadRequest { BucketName = "j54-dst", Key = "disks/left.img" });
+            Assert.True(s3w.AbortMultiPartUpload("j54-dst", Region, "disks/", 0));
         }
 
         static Command GetCommand(string commandId)

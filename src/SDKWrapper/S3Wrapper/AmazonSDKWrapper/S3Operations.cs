@@ -294,6 +294,8 @@ namespace AmazonSDKWrapper
                 {
                     status = m_connection.m_S3Wrapper.GetFileToBuffer(bucketName, key, bucketRegion,
                         ref buffer, bufferSize, m_useEnhancedDownload);
+                    if (!status)
+                        retryCount++;
                 }
                 catch (Exception ex)
                 {
@@ -308,8 +310,16 @@ namespace AmazonSDKWrapper
                     {
                         // Retry with enhanced download.
                         m_logger.Debug(methodName, "using enhanced download.");
-                        return m_connection.m_S3Wrapper.GetFileToBuffer(bucketName, key, bucketRegion,
-                            ref buffer, bufferSize, true);
+                        try
+                        {
+                            return m_connection.m_S3Wrapper.GetFileToBuffer(bucketName, key, bucketRegion,
+                                ref buffer, bufferSize, true);
+                        }
+                        catch (Exception fallbackEx)
+                        {
+                            m_lastErrorString = fallbackEx.Message;
+                            return false;
+                        }
                     }
                     else
                         return false;
