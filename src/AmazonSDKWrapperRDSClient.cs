@@ -249,7 +249,7 @@ namespace AmazonSDKWrapper
 
                 }
 
-                response = m_RDSClient.DescribeDBClusters(request);
+                response = DescribeDBClusters(request);
                 if (response != null && dBInstanceFilter.DBEngineType != SDBEngineLib.SDBEngineInvalid)
                 {
                     var dBEngineName = GetDBEngineName(dBInstanceFilter.DBEngineType);
@@ -280,11 +280,27 @@ namespace AmazonSDKWrapper
             }
 
             else {
-                response = m_RDSClient.DescribeDBClusters(request);
+                response = DescribeDBClusters(request);
             }
 
             if (response == null)
                 throw new NullReferenceException("DescribeDBClustersResponse is null");
+            return response;
+        }
+
+        private DescribeDBClustersResponse DescribeDBClusters(DescribeDBClustersRequest request)
+        {
+            List<DBCluster> DBClusters = new List<DBCluster>();
+            DescribeDBClustersResponse response = null;
+            do
+            {
+                response = m_RDSClient.DescribeDBClusters(request);
+                if (response == null)
+                    return null;
+                DBClusters.AddRange(response.DBClusters);
+                request.Marker = response.Marker;
+            } while (!String.IsNullOrEmpty(request.Marker));
+            response.DBClusters = DBClusters;
             return response;
         }
 
@@ -383,9 +399,16 @@ namespace AmazonSDKWrapper
                 request.DBClusterSnapshotIdentifier = snapshotIdentifier;
             }
 
-            response = m_RDSClient.DescribeDBClusterSnapshots(request);
-            if (response == null)
-                throw new NullReferenceException("DescribeDBClusterSnapshotsResponse is null");
+            List<DBClusterSnapshot> DBClusterSnapshots = new List<DBClusterSnapshot>();
+            do
+            {
+                response = m_RDSClient.DescribeDBClusterSnapshots(request);
+                if (response == null)
+                    throw new NullReferenceException("DescribeDBClusterSnapshotsResponse is null");
+                DBClusterSnapshots.AddRange(response.DBClusterSnapshots);
+                request.Marker = response.Marker;
+            } while (!String.IsNullOrEmpty(request.Marker));
+            response.DBClusterSnapshots = DBClusterSnapshots;
             return response;
         }
 
@@ -474,9 +497,16 @@ namespace AmazonSDKWrapper
                 request.DBSnapshotIdentifier = snapshotIdentifier;
             }
             DescribeDBSnapshotsResponse response = null;
-            response = m_RDSClient.DescribeDBSnapshots(request);
-            if (response == null)
-                throw new NullReferenceException("DescribeDBSnapshotsResponse is null");
+            List<DBSnapshot> DBSnapshots = new List<DBSnapshot>();
+            do
+            {
+                response = m_RDSClient.DescribeDBSnapshots(request);
+                if (response == null)
+                    throw new NullReferenceException("DescribeDBSnapshotsResponse is null");
+                DBSnapshots.AddRange(response.DBSnapshots);
+                request.Marker = response.Marker;
+            } while (!String.IsNullOrEmpty(request.Marker));
+            response.DBSnapshots = DBSnapshots;
             return response;
         }
 

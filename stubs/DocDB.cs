@@ -123,18 +123,21 @@ namespace Amazon.DocDB.Model
     { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DeleteDBClusterSnapshotResponse : AmazonWebServiceResponse { }
 
-    public class DescribeDBClustersRequest : QueryRequest { }
+    public class DescribeDBClustersRequest : QueryRequest { public string Marker { get => Get<string>(); set => Set(value); } }
     public class DescribeDBClustersResponse : AmazonWebServiceResponse
-    { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); }
+    { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); public string Marker { get; set; } }
 
     public class DescribeDBClusterSnapshotsRequest : QueryRequest
-    { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
+    {
+        public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); }
+        public string Marker { get => Get<string>(); set => Set(value); }
+    }
     public class DescribeDBClusterSnapshotsResponse : AmazonWebServiceResponse
-    { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); }
+    { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); public string Marker { get; set; } }
 
-    public class DescribeDBInstancesRequest : QueryRequest { }
+    public class DescribeDBInstancesRequest : QueryRequest { public string Marker { get => Get<string>(); set => Set(value); } }
     public class DescribeDBInstancesResponse : AmazonWebServiceResponse
-    { public List<DBInstance> DBInstances { get; set; } = new List<DBInstance>(); }
+    { public List<DBInstance> DBInstances { get; set; } = new List<DBInstance>(); public string Marker { get; set; } }
 
     public class ListTagsForResourceRequest : QueryRequest
     { public string ResourceName { get => Get<string>(); set => Set(value); } }

@@ -150,28 +150,35 @@ namespace Amazon.RDS.Model
 
     public class DescribeDBClustersRequest : QueryRequest
     {
+        public string Marker { get => Get<string>(); set => Set(value); }
         public List<Filter> Filters { get => GetList<Filter>(); set => Set(value); }
     }
     public class DescribeDBClustersResponse : AmazonWebServiceResponse
-    { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); }
+    { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); public string Marker { get; set; } }
 
     public class DeleteDBClusterSnapshotRequest : QueryRequest
     { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DeleteDBClusterSnapshotResponse : AmazonWebServiceResponse { }
 
     public class DescribeDBClusterSnapshotsRequest : QueryRequest
-    { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
+    {
+        public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); }
+        public string Marker { get => Get<string>(); set => Set(value); }
+    }
     public class DescribeDBClusterSnapshotsResponse : AmazonWebServiceResponse
-    { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); }
+    { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); public string Marker { get; set; } }
 
     public class DeleteDBSnapshotRequest : QueryRequest
     { public string DBSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DeleteDBSnapshotResponse : AmazonWebServiceResponse { }
 
     public class DescribeDBSnapshotsRequest : QueryRequest
-    { public string DBSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
+    {
+        public string DBSnapshotIdentifier { get => Get<string>(); set => Set(value); }
+        public string Marker { get => Get<string>(); set => Set(value); }
+    }
     public class DescribeDBSnapshotsResponse : AmazonWebServiceResponse
-    { public List<DBSnapshot> DBSnapshots { get; set; } = new List<DBSnapshot>(); }
+    { public List<DBSnapshot> DBSnapshots { get; set; } = new List<DBSnapshot>(); public string Marker { get; set; } }
 
     public class ListTagsForResourceRequest : QueryRequest
     { public string ResourceName { get => Get<string>(); set => Set(value); } }

@@ -23,7 +23,7 @@ namespace Amazon.Redshift
 
     public interface IAmazonRedshift : IAmazonService, IDisposable
     {
-        DescribeClustersResponse DescribeClusters();
+        DescribeClustersResponse DescribeClusters(DescribeClustersRequest request);
         DeleteClusterSnapshotResponse DeleteClusterSnapshot(DeleteClusterSnapshotRequest request);
         DescribeClusterSnapshotsResponse DescribeClusterSnapshots(DescribeClusterSnapshotsRequest request);
         DescribeTagsResponse DescribeTags(DescribeTagsRequest request);
@@ -34,7 +34,6 @@ namespace Amazon.Redshift
         public AmazonRedshiftClient(AmazonRedshiftConfig config) : base(config) { }
         public AmazonRedshiftClient(AWSCredentials credentials, AmazonRedshiftConfig config) : base(credentials, config) { }
 
-        public DescribeClustersResponse DescribeClusters() => DescribeClusters(new DescribeClustersRequest());
         public DescribeClustersResponse DescribeClusters(DescribeClustersRequest r) => Call<DescribeClustersResponse>(r);
         public DeleteClusterSnapshotResponse DeleteClusterSnapshot(DeleteClusterSnapshotRequest r) => Call<DeleteClusterSnapshotResponse>(r);
         public DescribeClusterSnapshotsResponse DescribeClusterSnapshots(DescribeClusterSnapshotsRequest r) => Call<DescribeClusterSnapshotsResponse>(r);
@@ -90,18 +89,22 @@ namespace Amazon.Redshift.Model
     // ---- requests and responses ----
     public class DescribeClustersRequest : QueryRequest
     {
+        public string Marker { get => Get<string>(); set => Set(value); }
     }
     public class DescribeClustersResponse : AmazonWebServiceResponse
-    { public List<Cluster> Clusters { get; set; } = new List<Cluster>(); }
+    { public List<Cluster> Clusters { get; set; } = new List<Cluster>(); public string Marker { get; set; } }
 
     public class DeleteClusterSnapshotRequest : QueryRequest
     { public string SnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DeleteClusterSnapshotResponse : AmazonWebServiceResponse { }
 
     public class DescribeClusterSnapshotsRequest : QueryRequest
-    { public string SnapshotIdentifier { get => Get<string>(); set => Set(value); } }
+    {
+        public string SnapshotIdentifier { get => Get<string>(); set => Set(value); }
+        public string Marker { get => Get<string>(); set => Set(value); }
+    }
     public class DescribeClusterSnapshotsResponse : AmazonWebServiceResponse
-    { public List<Snapshot> Snapshots { get; set; } = new List<Snapshot>(); }
+    { public List<Snapshot> Snapshots { get; set; } = new List<Snapshot>(); public string Marker { get; set; } }
 
     public class DescribeTagsRequest : QueryRequest
     { public string ResourceName { get => Get<string>(); set => Set(value); } }

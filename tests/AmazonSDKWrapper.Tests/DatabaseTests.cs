@@ -284,6 +284,18 @@ rds.create_db_cluster_snapshot(DBClusterSnapshotIdentifier='ds-2', DBClusterIden
             Assert.Contains("ds-2", w.GetLastErrorString());
         }
 
+        // J67 past the stand-in's page of 100 instances.
+        [Fact]
+        public void DocDBInstancesPaged()
+        {
+            var w = ConnectedTo(VMAwsDiscoveryCloudService.AWSDocDB);
+            Py(@"
+for i in range(101):
+    rds.create_db_instance(DBInstanceIdentifier='db-%d' % i, DBInstanceClass='db.t3.micro', Engine='postgres', AllocatedStorage=20, **pw)
+");
+            Assert.Equal(101, w.RefreshDocDBInstanceInfoList(0, 0));
+        }
+
         [Fact]
         public void RedshiftClustersAndSnapshots()
         {

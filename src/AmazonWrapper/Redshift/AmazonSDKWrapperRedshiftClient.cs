@@ -111,9 +111,17 @@ namespace AmazonSDKWrapper
         public DescribeClustersResponse DescribeClusters()
         {
             DescribeClustersResponse response = null;            
-            response = m_RedshiftClient.DescribeClusters();
-            if (response == null)
-                throw new NullReferenceException("DescribeClustersResponse is null");
+            DescribeClustersRequest request = new DescribeClustersRequest();
+            List<Cluster> clusters = new List<Cluster>();
+            do
+            {
+                response = m_RedshiftClient.DescribeClusters(request);
+                if (response == null)
+                    throw new NullReferenceException("DescribeClustersResponse is null");
+                clusters.AddRange(response.Clusters);
+                request.Marker = response.Marker;
+            } while (!String.IsNullOrEmpty(request.Marker));
+            response.Clusters = clusters;
             return response;
         }
 
@@ -203,9 +211,16 @@ namespace AmazonSDKWrapper
                 clusterSnapshotsRequest.SnapshotIdentifier = snapshotIdentifier;
             }
             
-            response = m_RedshiftClient.DescribeClusterSnapshots(clusterSnapshotsRequest);
-            if (response == null)
-                throw new NullReferenceException("DescribeClusterSnapshotsResponse is null");
+            List<Snapshot> snapshots = new List<Snapshot>();
+            do
+            {
+                response = m_RedshiftClient.DescribeClusterSnapshots(clusterSnapshotsRequest);
+                if (response == null)
+                    throw new NullReferenceException("DescribeClusterSnapshotsResponse is null");
+                snapshots.AddRange(response.Snapshots);
+                clusterSnapshotsRequest.Marker = response.Marker;
+            } while (!String.IsNullOrEmpty(clusterSnapshotsRequest.Marker));
+            response.Snapshots = snapshots;
             return response;
         }
 

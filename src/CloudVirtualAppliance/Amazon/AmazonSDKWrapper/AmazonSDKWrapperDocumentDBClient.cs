@@ -126,11 +126,17 @@ namespace AmazonSDKWrapper
         {
             DescribeDBClustersRequest request = new DescribeDBClustersRequest();
             DescribeDBClustersResponse response = null;
+            List<DBCluster> dbClusters = new List<DBCluster>();
+            do
+            {
+                response = m_DocDBClient.DescribeDBClusters(request);
 
-            response = m_DocDBClient.DescribeDBClusters(request);
-
-            if (response == null)
-                throw new NullReferenceException("DescribeDBClustersResponse is null");
+                if (response == null)
+                    throw new NullReferenceException("DescribeDBClustersResponse is null");
+                dbClusters.AddRange(response.DBClusters);
+                request.Marker = response.Marker;
+            } while (!string.IsNullOrEmpty(request.Marker));
+            response.DBClusters = dbClusters;
             return response;
         }
 
@@ -186,12 +192,17 @@ namespace AmazonSDKWrapper
                 request.DBClusterSnapshotIdentifier = snapshotIdentifier;
             }
             DescribeDBClusterSnapshotsResponse response = null;
+            List<DBClusterSnapshot> dbClusterSnapshots = new List<DBClusterSnapshot>();
+            do
+            {
+                response = m_DocDBClient.DescribeDBClusterSnapshots(request);
 
-            response = m_DocDBClient.DescribeDBClusterSnapshots(request);
-
-            if (response == null)
-                throw new NullReferenceException("DescribeDBClusterSnapshotsResponse is null");
-
+                if (response == null)
+                    throw new NullReferenceException("DescribeDBClusterSnapshotsResponse is null");
+                dbClusterSnapshots.AddRange(response.DBClusterSnapshots);
+                request.Marker = response.Marker;
+            } while (!string.IsNullOrEmpty(request.Marker));
+            response.DBClusterSnapshots = dbClusterSnapshots;
             return response;
         }
 
@@ -259,7 +270,15 @@ namespace AmazonSDKWrapper
             string funcname = "AmazonSDKWrapperDocumentDBClient::ListDBInstances";
 
             Amazon.DocDB.Model.DescribeDBInstancesRequest req = new Amazon.DocDB.Model.DescribeDBInstancesRequest();
-            Amazon.DocDB.Model.DescribeDBInstancesResponse resp = m_DocDBClient.DescribeDBInstances(req);
+            Amazon.DocDB.Model.DescribeDBInstancesResponse resp = null;
+            List<DBInstance> dbInstances = new List<DBInstance>();
+            do
+            {
+                resp = m_DocDBClient.DescribeDBInstances(req);
+                dbInstances.AddRange(resp.DBInstances);
+                req.Marker = resp.Marker;
+            } while (!string.IsNullOrEmpty(req.Marker));
+            resp.DBInstances = dbInstances;
             List<DBInstance> doubledbInstanceList = new List<DBInstance>();
 
             if (string.IsNullOrEmpty(tagName))
