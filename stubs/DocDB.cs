@@ -12,7 +12,7 @@ namespace Amazon.DocDB
     /// <summary>DocDB is served by the RDS endpoint and signing name, with the RDS API version.</summary>
     public class AmazonDocDBConfig : QueryClientConfig
     {
-        public AmazonDocDBConfig() : base("DocDB", "rds", "rds", "2014-10-31", null) { }
+        public AmazonDocDBConfig() : base("DocDB", "rds", "rds", "2014-10-31", new Dictionary<string, string> { ["Filters"] = "Filter", ["Values"] = "Value" }) { }
     }
 
     public class AmazonDocDBException : AmazonServiceException
@@ -46,6 +46,7 @@ namespace Amazon.DocDB
 namespace Amazon.DocDB.Model
 {
     // ---- model ----
+    public class Filter { public string Name { get; set; } public List<string> Values { get; set; } = new List<string>(); }
     public class Tag { public string Key { get; set; } public string Value { get; set; } }
     public class Endpoint { public string Address { get; set; } }
     public class VpcSecurityGroupMembership { public string VpcSecurityGroupId { get; set; } }
@@ -123,7 +124,11 @@ namespace Amazon.DocDB.Model
     { public string DBClusterSnapshotIdentifier { get => Get<string>(); set => Set(value); } }
     public class DeleteDBClusterSnapshotResponse : AmazonWebServiceResponse { }
 
-    public class DescribeDBClustersRequest : QueryRequest { public string Marker { get => Get<string>(); set => Set(value); } }
+    public class DescribeDBClustersRequest : QueryRequest
+    {
+        public string Marker { get => Get<string>(); set => Set(value); }
+        public List<Filter> Filters { get => GetList<Filter>(); set => Set(value); }
+    }
     public class DescribeDBClustersResponse : AmazonWebServiceResponse
     { public List<DBCluster> DBClusters { get; set; } = new List<DBCluster>(); public string Marker { get; set; } }
 
@@ -135,7 +140,11 @@ namespace Amazon.DocDB.Model
     public class DescribeDBClusterSnapshotsResponse : AmazonWebServiceResponse
     { public List<DBClusterSnapshot> DBClusterSnapshots { get; set; } = new List<DBClusterSnapshot>(); public string Marker { get; set; } }
 
-    public class DescribeDBInstancesRequest : QueryRequest { public string Marker { get => Get<string>(); set => Set(value); } }
+    public class DescribeDBInstancesRequest : QueryRequest
+    {
+        public string Marker { get => Get<string>(); set => Set(value); }
+        public List<Filter> Filters { get => GetList<Filter>(); set => Set(value); }
+    }
     public class DescribeDBInstancesResponse : AmazonWebServiceResponse
     { public List<DBInstance> DBInstances { get; set; } = new List<DBInstance>(); public string Marker { get; set; } }
 

@@ -125,6 +125,7 @@ namespace AmazonSDKWrapper
         public DescribeDBClustersResponse DescribeDBClusters()
         {
             DescribeDBClustersRequest request = new DescribeDBClustersRequest();
+            request.Filters.Add(new Filter { Name = "engine", Values = new List<string> { "docdb" } });
             DescribeDBClustersResponse response = null;
             List<DBCluster> dbClusters = new List<DBCluster>();
             do
@@ -270,6 +271,7 @@ namespace AmazonSDKWrapper
             string funcname = "AmazonSDKWrapperDocumentDBClient::ListDBInstances";
 
             Amazon.DocDB.Model.DescribeDBInstancesRequest req = new Amazon.DocDB.Model.DescribeDBInstancesRequest();
+            req.Filters.Add(new Filter { Name = "engine", Values = new List<string> { "docdb" } });
             Amazon.DocDB.Model.DescribeDBInstancesResponse resp = null;
             List<DBInstance> dbInstances = new List<DBInstance>();
             do
