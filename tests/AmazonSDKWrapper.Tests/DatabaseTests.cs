@@ -11,7 +11,8 @@ using Xunit;
 namespace AmazonSDKWrapper.Tests
 {
     // J58-J70: RDS, DynamoDB, DocumentDB and Redshift jobs after ConnectCloudService, on data seeded through boto3
-    // (the stand-in's DocDB endpoint serves the RDS objects and refuses engine docdb: DocumentDB lists none of these aurora clusters or instances).
+    // (the stand-in's DocDB endpoint serves the RDS objects and refuses engine docdb at creation, so DocumentDB clusters are aurora
+    // and DocumentDB instances are aurora ones given engine docdb by ModifyDBInstance).
     public class DatabaseTests : MotoTest
     {
         const string Account = "123456789012";
@@ -256,11 +257,17 @@ for c, env in [('dc-a', 'prod'), ('dc-b', 'dev')]:
     rds.create_db_cluster(DBClusterIdentifier=c, Engine='aurora-postgresql', Tags=[{'Key': 'env', 'Value': env}], **pw)
     for i in ['1', '2']:
         rds.create_db_instance(DBInstanceIdentifier=c + '-' + i, DBClusterIdentifier=c, DBInstanceClass='db.r5.large', Engine='aurora-postgresql', Tags=[{'Key': 'env', 'Value': env}])
+        if c + '-' + i != 'dc-b-2':
+            rds.modify_db_instance(DBInstanceIdentifier=c + '-' + i, Engine='docdb', ApplyImmediately=True)
 rds.create_db_cluster_snapshot(DBClusterSnapshotIdentifier='ds-1', DBClusterIdentifier='dc-a', Tags=[{'Key': 'env', 'Value': 'prod'}])
 rds.create_db_cluster_snapshot(DBClusterSnapshotIdentifier='ds-2', DBClusterIdentifier='dc-b', Tags=[{'Key': 'env', 'Value': 'dev'}])
 ");
-            // J67: aurora clusters and instances are not DocumentDB's.
-            Assert.Equal(0, w.RefreshDocDBInstanceInfoList(0, 0));
+            // J67: the aurora instance dc-b-2 and the aurora clusters are not DocumentDB's.
+            Assert.Equal(3, w.RefreshDocDBInstanceInfoList(0, 0));
+            Assert.Equal(2, w.RefreshDocDBInstanceInfoList(0, 0, Region, "env", "prod"));
+            var instances = w.GetDocDBInstanceInfoList();
+            Assert.Equal(new[] { "dc-a-1", "dc-a-2" }, Sorted(instances.Select(i => i.DBInstanceIdentifier)));
+            Assert.All(instances, i => { Assert.Equal("dc-a", i.DBClusterIdentifier); Assert.Equal("db.r5.large", i.DBInstanceClass); Assert.Equal(Region, i.region); });
             Assert.Equal(0, w.RefreshDocDBClusterInfoList(0, 0));
 
             // J68: automated snapshot of each cluster plus the two manual ones; by tag; by id; delete.
@@ -274,6 +281,19 @@ rds.create_db_cluster_snapshot(DBClusterSnapshotIdentifier='ds-2', DBClusterIden
             Assert.Contains("DBClusterSnapshotNotFound", w.GetLastErrorString());
             Assert.False(w.DeleteDocDBClusterSnapshot(Region, "ds-2"));
             Assert.Contains("ds-2", w.GetLastErrorString());
+        }
+
+        // J67 past the stand-in's page of 100 instances.
+        [Fact]
+        public void DocDBInstancesPaged()
+        {
+            var w = ConnectedTo(VMAwsDiscoveryCloudService.AWSDocDB);
+            Py(@"
+for i in range(101):
+    rds.create_db_instance(DBInstanceIdentifier='db-%d' % i, DBInstanceClass='db.t3.micro', Engine='postgres', AllocatedStorage=20, **pw)
+    rds.modify_db_instance(DBInstanceIdentifier='db-%d' % i, Engine='docdb', ApplyImmediately=True)
+");
+            Assert.Equal(101, w.RefreshDocDBInstanceInfoList(0, 0));
         }
 
         [Fact]
