@@ -2518,11 +2518,13 @@ namespace AmazonSDKWrapper
 
                 if (s3Object.name == "stdout")
                 {
-                    ReadBucketFileToString(bucket, region, fileName, s3Object.size, out stdOut);
+                    if (!ReadBucketFileToString(bucket, region, fileName, s3Object.size, out stdOut))
+                        return false;
                 }
                 else if (s3Object.name == "stderr")
                 {
-                    ReadBucketFileToString(bucket, region, fileName, s3Object.size, out  stdErr);
+                    if (!ReadBucketFileToString(bucket, region, fileName, s3Object.size, out  stdErr))
+                        return false;
                 }
             }
 
@@ -2536,6 +2538,7 @@ namespace AmazonSDKWrapper
 
             if (!m_s3Operation.GetFileToBuffer(bucket, region, key, ref buff, (int)size))
             {
+                m_lastErrorString = m_s3Operation.GetlastErrorString();
                 return false;
             }
 

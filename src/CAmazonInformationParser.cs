@@ -126,7 +126,7 @@ namespace AmazonSDKWrapper
 
                 foreach(JToken product in productList.Children())
                 {
-                    String productFamily = product.SelectToken(AWS_PRODUCT_FAMILY).ToString();
+                    String productFamily = product.SelectToken(AWS_PRODUCT_FAMILY)?.ToString();
 
                     if(productFamily != null && productFamily == "Compute Instance")
                     {

@@ -65,18 +65,20 @@ namespace Amazon.IdentityManagement.Model
     // ---- requests and responses ----
     public class ListRolesRequest : QueryRequest
     {
+        public string Marker { get => Get<string>(); set => Set(value); }
     }
     public class ListRolesResponse : AmazonWebServiceResponse
-    { public List<Role> Roles { get; set; } = new List<Role>(); }
+    { public List<Role> Roles { get; set; } = new List<Role>(); public string Marker { get; set; } }
 
     public class GetRoleRequest : QueryRequest { public string RoleName { get => Get<string>(); set => Set(value); } }
     public class GetRoleResponse : AmazonWebServiceResponse { public Role Role { get; set; } }
 
     public class ListInstanceProfilesRequest : QueryRequest
     {
+        public string Marker { get => Get<string>(); set => Set(value); }
     }
     public class ListInstanceProfilesResponse : AmazonWebServiceResponse
-    { public List<InstanceProfile> InstanceProfiles { get; set; } = new List<InstanceProfile>(); }
+    { public List<InstanceProfile> InstanceProfiles { get; set; } = new List<InstanceProfile>(); public string Marker { get; set; } }
 
     public class GetUserRequest : QueryRequest { public string UserName { get => Get<string>(); set => Set(value); } }
     public class GetUserResponse : AmazonWebServiceResponse { public User User { get; set; } }

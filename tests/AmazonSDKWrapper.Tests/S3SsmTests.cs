@@ -245,6 +245,15 @@ namespace AmazonSDKWrapper.Tests
             err = "";
             Assert.False(w.RunScriptOnGuest("eu-west-1", "j55-out", "logs", "i-0003", "df -h", "", ref id, ref err, true));
             Assert.Contains("not present", err);
+
+            // A document described in the region asked for, with no default region chosen.
+            using (var ssm = Ssm())
+                ssm.CreateDocument(new CreateDocumentRequest { Name = "j55-doc", DocumentType = DocumentType.Command, Content = "{\"schemaVersion\": \"2.2\", \"mainSteps\": []}" });
+            var ssmWrapper = new AmazonSDKWrapperSSMClient(Creds, new List<RegionEndpoint> { RegionEndpoint.USEast1 }, new EvDebugWrapper(Path.GetTempFileName()));
+            Assert.True(ssmWrapper.connect());
+            DocumentDescription doc = null;
+            Assert.True(ssmWrapper.DescribeDocument("j55-doc", Region, ref doc));
+            Assert.Equal("j55-doc", doc.Name);
         }
 
         // J56

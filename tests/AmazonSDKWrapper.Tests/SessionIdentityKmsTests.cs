@@ -171,6 +171,11 @@ namespace AmazonSDKWrapper.Tests
                 string canonicalId = "";
                 Assert.True(byHostString.GetCanonicalId(ref canonicalId), byHostString.GetLastErrorString());
                 Assert.Contains("GET http://stand-in:" + new Uri(Moto.Url).Port + "/ HTTP/1.1", relay.Sent);
+
+                var byUrl = Initialized();   // the host string with a scheme before it
+                byUrl.SetWebProxy("http://" + relay.Host + ":" + relay.Port, "", "", 0);
+                Assert.True(byUrl.Connect(Region, "testing", "testing"), byUrl.GetLastErrorString());
+                Assert.True(byUrl.GetAccountId(ref account), byUrl.GetLastErrorString());   // the stand-in is reached only through the relay
             }
         }
 
@@ -388,6 +393,12 @@ namespace AmazonSDKWrapper.Tests
 
             Assert.False(wrapper.GetRoleInfoForRegion("eu-west-1", ref roles, 0, 0));   // not connected
             Assert.NotEmpty(wrapper.GetLastErrorString());
+
+            // roles come in pages of 100
+            Boto("iam = c('iam')\nfor i in range(101): iam.create_role(RoleName='role-%d' % i, AssumeRolePolicyDocument='{}')");
+            var iam = new AmazonSDKWrapperIMClient(new BasicAWSCredentials("testing", "testing"), new List<RegionEndpoint> { RegionEndpoint.USEast1 });
+            Assert.True(iam.connect());
+            Assert.Equal(101, iam.DescribeRoles(Region).Count);
         }
 
         static string CreateKey(AmazonKeyManagementServiceClient kms, string alias, KeySpec spec = null)

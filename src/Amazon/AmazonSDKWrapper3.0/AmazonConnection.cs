@@ -75,6 +75,8 @@ namespace AmazonSDKWrapper
             m_proxyPassword = proxyPassword;
             m_proxyPort     = proxyPort;
 
+            if (m_proxyServer.Contains("://"))
+                m_proxyServer = m_proxyServer.Substring(m_proxyServer.IndexOf("://") + 3);
             string[] tmpPs = m_proxyServer.Split(':');
             if (tmpPs.Count() >= 1)
                 m_proxyServer = tmpPs[0];
@@ -322,6 +324,7 @@ namespace AmazonSDKWrapper
             if (!string.IsNullOrEmpty(regNamesCommaSeparated))
             {
                 m_logger.Debug(strFunction, "Amazon region given in registry is {0}", regNamesCommaSeparated);
+                regNamesCommaSeparated = regNamesCommaSeparated.Trim();
                 GetRegionEndPoint(ref regNamesCommaSeparated);
                 if (!IsValidRegionEndPoint(regNamesCommaSeparated))
                 {

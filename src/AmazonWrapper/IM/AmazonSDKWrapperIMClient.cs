@@ -88,8 +88,15 @@ namespace AmazonSDKWrapper
         {
             var client = GetIMClient(region);
             ListRolesRequest listRolesRequest = new ListRolesRequest();
-            ListRolesResponse rolesResponse = client.ListRoles(listRolesRequest);
-            return rolesResponse.Roles;
+            List<Role> roles = new List<Role>();
+            ListRolesResponse rolesResponse;
+            do
+            {
+                rolesResponse = client.ListRoles(listRolesRequest);
+                roles.AddRange(rolesResponse.Roles);
+                listRolesRequest.Marker = rolesResponse.Marker;
+            } while (!String.IsNullOrEmpty(rolesResponse.Marker));
+            return roles;
         }
 
         public bool DoesRoleExist(string region, string roleName)
@@ -112,8 +119,15 @@ namespace AmazonSDKWrapper
         {
             var client = GetIMClient(region);
             ListInstanceProfilesRequest listInstanceProfilesRequest = new ListInstanceProfilesRequest();
-            ListInstanceProfilesResponse profilesResponse = client.ListInstanceProfiles(listInstanceProfilesRequest);
-            return profilesResponse.InstanceProfiles;
+            List<InstanceProfile> profiles = new List<InstanceProfile>();
+            ListInstanceProfilesResponse profilesResponse;
+            do
+            {
+                profilesResponse = client.ListInstanceProfiles(listInstanceProfilesRequest);
+                profiles.AddRange(profilesResponse.InstanceProfiles);
+                listInstanceProfilesRequest.Marker = profilesResponse.Marker;
+            } while (!String.IsNullOrEmpty(profilesResponse.Marker));
+            return profiles;
         }
 
         public GetUserResponse GetUserInfo(string userName = "")

@@ -129,7 +129,7 @@ namespace AmazonSDKWrapper
             {
                 var request = new DescribeDocumentRequest();
                 request.Name = documentName;
-                var response = m_SSMClient.DescribeDocument(request);
+                var response = GetSSMClient(region).DescribeDocument(request);
                 doc = response.Document;
                 return true;
             }
