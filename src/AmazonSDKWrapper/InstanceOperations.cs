@@ -92,7 +92,7 @@ namespace AmazonSDKWrapper
                         List<IpPermission> al = group.IpPermissions;
                         foreach (IpPermission aiv in al)
                         {
-                            if (aiv.FromPort < 22 || aiv.ToPort > 3389)
+                            if (aiv.IpProtocol != "-1" && !(aiv.FromPort <= 22 && aiv.ToPort >= 22) && !(aiv.FromPort <= 3389 && aiv.ToPort >= 3389))
                                 continue;
 
                             foreach (IpRange range in aiv.Ipv4Ranges)
@@ -424,6 +424,7 @@ namespace AmazonSDKWrapper
                         {
                             m_logger.Debug(methodName, "Retrying operation. Exception {0}.", ex.ToString());
                             pickedAMIs.Add(vm.imageId);
+                            vm.imageId = "";
                             continue;
                         }
                         else
@@ -1150,6 +1151,8 @@ namespace AmazonSDKWrapper
                     if (pickedAMIs.Any(s => s.Equals(image.ImageId))) // we already tried this
                     {
                         //No need to continue, we've already tried this test. Rerandomize.
+                        if (++attemptCount > maxTry)
+                            break;
                         continue;
                     }
 
@@ -1244,9 +1247,9 @@ namespace AmazonSDKWrapper
                 m_amazonConnection.m_EC2Wrapper.SetServiceURL(vm.strDataCenterName);
                 List<Amazon.EC2.Model.BlockDeviceMapping> bdmListForRestore = new List<Amazon.EC2.Model.BlockDeviceMapping>();
 
+                char ch = 'f';
                 if ((vm.numDisks > 0) && (vm.hardDisks != null))
                 {
-                    char ch = 'f';
                     foreach (VMHardDisk hardDisk in vm.hardDisks)
                     {
                         VMHardDisk currentDiskInfo = hardDisk;
@@ -1459,7 +1462,6 @@ namespace AmazonSDKWrapper
 
                 if (vm.hardDisks != null)
                 {
-                    char ch = 'f';
                     foreach (VMHardDisk hardDisk in vm.hardDisks)
                     {
                         VMHardDisk currentDiskInfo = hardDisk;
@@ -1474,8 +1476,8 @@ namespace AmazonSDKWrapper
                             }
 
                             m_logger.DebugLvl(methodName, 5, "Attach vol resp -> {0}", response.ToString());
+                            ch++;
                         }
-                        ch++;
                     }
                 }
 

@@ -732,6 +732,7 @@ namespace AmazonSDKWrapper
                 deviceNamePrefix = "/dev/sd";
             }
 
+            possibleDeviceNames.Clear(); // Only names of this OS's prefix may be picked
             foreach (char deviceNameChar in deviceNames)
             {
                 string deviceName = deviceNamePrefix + deviceNameChar;

@@ -340,6 +340,9 @@ namespace AmazonSDKWrapper
                 dreq.Filters = filters;
             }
 
+            if (executableBy != null)
+                dreq.ExecutableUsers = executableBy.ToList();
+
             if (!collectAmazonTemplates)
             {
                 if (ownersList != null)
@@ -1606,7 +1609,7 @@ namespace AmazonSDKWrapper
             if (req.Encrypted == true)
                 req.KmsKeyId = keyArn;
 
-            CopySnapshotResponse response = GetEC2Client(sourceRegion).CopySnapshot(req);
+            CopySnapshotResponse response = GetEC2Client(destRegion).CopySnapshot(req);
             if (response == null)
                 throw new NullReferenceException("CopySnapshotResponse is null.");
 
@@ -2146,7 +2149,7 @@ namespace AmazonSDKWrapper
             var pReq = new DescribeSubnetsRequest();
             List<Filter> filters = new List<Filter>();
             if (state != "")
-                filters.Add(new Filter("status", new List<string>() { state }));
+                filters.Add(new Filter("state", new List<string>() { state }));
 
             pReq.Filters = filters;
 
