@@ -77,6 +77,10 @@ namespace AmazonSDKWrapper.Tests
                 Assert.Equal(2, west.keyPairList.Count);
                 Assert.Null(wrapper.GetDCInfoForDC("eu-west-1", 0, 0).strName);   // a region the user did not name
             }, "AmazonRegion", null);
+
+            var connection = new AmazonConnection(new CVVSWrapperLibManaged.EvDebugWrapper(Path.GetTempFileName()));   // the subnets of a state
+            Assert.True(connection.Connect(Region, "testing", "testing"), connection.m_lastErrorString);
+            Assert.Equal(ec2.DescribeSubnets(new DescribeSubnetsRequest()).Subnets.Count, connection.m_EC2Wrapper.DescribeSubnet("available").Count);
         }
 
         // J15: one host per zone of the region, each with its VMs, networks (subnets with their free interfaces),

@@ -96,14 +96,15 @@ namespace AmazonSDKWrapper.Tests
             var vm = new SVMInfoLib
             {
                 strName = "web-1", imageId = LinuxAmi, instanceType = "t2.micro", strDataCenterName = Region, strGuestOSName = "Linux 64",
-                keyPairList = new List<SKeyPairInfoLib>(), numDisks = 3,
+                keyPairList = new List<SKeyPairInfoLib>(), numDisks = 4,
                 securityGroupList = new List<SSecurityGroupInfoLib> { new SSecurityGroupInfoLib { strName = "default" } },
                 networkCards = new List<VMNetworkCardInfoLib> { new VMNetworkCardInfoLib() },
                 hardDisks = new List<VMHardDisk>
                 {
                     new VMHardDisk { bIsOSDisk = true, label = "/dev/sda1", capacityInKb = 10 * GiB, volumeType = "gp2" },
+                    new VMHardDisk { srcDiskInfo = new NewDiskInfo { hdId = existing } },
                     new VMHardDisk { capacityInKb = 2 * GiB, volumeType = "gp3" },
-                    new VMHardDisk { srcDiskInfo = new NewDiskInfo { hdId = existing } }
+                    new VMHardDisk { capacityInKb = 3 * GiB, volumeType = "gp3" }
                 }
             };
             string error = "", uuid = "", password = "x";
@@ -112,7 +113,7 @@ namespace AmazonSDKWrapper.Tests
             Assert.Equal("", password);
             Assert.Equal(new Dictionary<string, string> { { "Name", "web-1" }, { "_GX_BACKUP_", "" } }, Tags(uuid));
             var disks = Volumes(uuid).Select(v => v.Attachments[0].Device + " " + v.Size + " " + v.VolumeType.Value + (v.VolumeId == existing ? " existing" : "")).OrderBy(s => s);
-            Assert.Equal(new[] { "/dev/sda1 10 gp2", "/dev/sdf 2 gp3", "/dev/sdh 4 gp2 existing" }, disks);
+            Assert.Equal(new[] { "/dev/sda1 10 gp2", "/dev/sdf 2 gp3", "/dev/sdg 3 gp3", "/dev/sdh 4 gp2 existing" }, disks);   // the existing volume after the new disks
             Assert.Equal("default", Get(uuid).NetworkInterfaces.Single().Groups.Single().GroupName);
 
             vm.securityGroupList = new List<SSecurityGroupInfoLib> { new SSecurityGroupInfoLib { strID = "sg-0123456789abcdef0" } };
@@ -152,6 +153,10 @@ namespace AmazonSDKWrapper.Tests
             vm.strUuid = Missing;
             Assert.False(w.EditVirtualMachine(ref vm, ref error, ref uuid));
             Assert.Contains(Missing, Err);
+
+            // The device name of a new disk takes the form of the VM's own OS, whatever OS came before.
+            Assert.StartsWith("/dev/sd", AmazonUtils.GetNextAvailableDeviceName("Linux", new HashSet<string>()));
+            Assert.StartsWith("xvd", AmazonUtils.GetNextAvailableDeviceName("Windows", new HashSet<string>()));
         }
 
         [Fact]
@@ -387,6 +392,12 @@ namespace AmazonSDKWrapper.Tests
 
             Assert.True(ops.CheckSecurityGroupPorts(groups, client));
             Assert.False(ops.CheckSecurityGroupPorts(groups, clients[1]));
+            string other = ec2.CreateSecurityGroup(new CreateSecurityGroupRequest("other-sg", "other")).GroupId;   // web open to all, every port to clients[1]
+            ec2.AuthorizeSecurityGroupIngress(new AuthorizeSecurityGroupIngressRequest { GroupId = other, IpPermissions = {
+                new IpPermission { IpProtocol = "tcp", FromPort = 80, ToPort = 80, Ipv4Ranges = { new IpRange { CidrIp = "0.0.0.0/0" } } },
+                new IpPermission { IpProtocol = "tcp", FromPort = 0, ToPort = 65535, Ipv4Ranges = { new IpRange { CidrIp = clients[1] } } } } });
+            Assert.False(ops.CheckSecurityGroupPorts(new List<string> { other }, client));
+            Assert.True(ops.CheckSecurityGroupPorts(new List<string> { other }, clients[1]));
 
             Assert.False(ops.OpenSecurityGroupPort("missing-sg", client, "Windows"));
             Assert.Contains("missing-sg", ops.GetLastErrorString());

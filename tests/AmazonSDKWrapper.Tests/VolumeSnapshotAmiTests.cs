@@ -387,6 +387,11 @@ namespace AmazonSDKWrapper.Tests
             Ok(w.UnshareAMI(ami, "111122223333"));
             var perms = m_ec2.DescribeImageAttribute(new DescribeImageAttributeRequest(ami, ImageAttributeName.LaunchPermission)).ImageAttribute.LaunchPermissions;
             Assert.Equal(new[] { "444455556666" }, perms.Select(p => p.UserId));
+            var connection = new AmazonConnection(new CVVSWrapperLibManaged.EvDebugWrapper(System.IO.Path.GetTempFileName()));   // images by who may launch them
+            Assert.True(connection.Connect(Region, "testing", "testing"), connection.m_lastErrorString);
+            Func<string, IEnumerable<string>> launchableBy = user => connection.m_EC2Wrapper.DescribeImages(null, new List<string> { "self" }, new[] { user }, null, false).Select(i => i.ImageId);
+            Assert.Contains(ami, launchableBy("444455556666"));
+            Assert.DoesNotContain(ami, launchableBy("111122223333"));
 
             List<string> sent = Recorded(() => Ok(w.CopyAmiToAllRegions(ami, "us-east-1")));
             Assert.Single(sent, r => r.Contains("Action=CopyImage") && r.Contains("SourceImageId=" + ami) && r.Contains("SourceRegion=us-east-1") && r.Contains("Name=golden"));
