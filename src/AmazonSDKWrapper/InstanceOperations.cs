@@ -1940,7 +1940,7 @@ namespace AmazonSDKWrapper
                     SVMInfoLib vm = new SVMInfoLib();
 
                     if (!m_amazonCompute.GetVMInfoForVM(strVMName, strVMGuid, "", "", 0, 0, ref vm))
-                        return true;
+                        return false;
 
                     strRegion = vm.strDataCenterName;
                 }
@@ -2600,12 +2600,12 @@ namespace AmazonSDKWrapper
                 return true;
             }
             else if (amiState.Equals(ImageState.Error.Value) || amiState.Equals(ImageState.Failed.Value) || amiState.Equals(ImageState.Invalid.Value) ||
-                amiState.Equals(ImageState.Deregistered.Value) || amiState.Equals(ImageState.Transient.Value))
+                amiState.Equals(ImageState.Deregistered.Value))
             {
                 taskSucceeded = false;
                 return true;
             }
-            else if (amiState.Equals(ImageState.Pending.Value))
+            else if (amiState.Equals(ImageState.Pending.Value) || amiState.Equals(ImageState.Transient.Value))
             {
                 return false;
             }
@@ -2645,7 +2645,7 @@ namespace AmazonSDKWrapper
             }
 
         
-            return snapshotIDList.Count!=bdmList.Count;
+            return true;
             
 
         }

@@ -2112,10 +2112,12 @@ namespace AmazonSDKWrapper
 
                 if (strValue == "*")
                     strValue = "\\*";
-                if (string.IsNullOrEmpty(strValue))
+                else if (string.IsNullOrEmpty(strValue))
                     strValue = "*";
+                else
+                    strValue = strValue.Replace("\\", "\\\\");
                 
-                f2.Values = new List<string>() { strValue.Replace("\\", "\\\\") };
+                f2.Values = new List<string>() { strValue };
 
                 filters.Add(f2);
             }

@@ -93,7 +93,7 @@ namespace AmazonSDKWrapper
                     }
                 }
 
-                if (diskContainerList.Count == 0)
+                if (!vm.hardDisks.Any(hardDisk => hardDisk.bIsOSDisk))
                 {
                     m_lastErrorString = "OS disk is not given, Import Image expects OS disk.";
                     m_logger.Debug(fnName, m_lastErrorString);
