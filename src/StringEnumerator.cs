@@ -8,9 +8,9 @@ namespace AmazonSDKWrapper
 
         private static StringEnumerator GetEnumerator(List<string> lst)
         {
-            StringEnumerator vMHardDiskListEnumerator = new StringEnumerator();
-            vMHardDiskListEnumerator.enumerator = lst.GetEnumerator();
-            return vMHardDiskListEnumerator;
+            StringEnumerator stringEnumerator = new StringEnumerator();
+            stringEnumerator.enumerator = lst.GetEnumerator();
+            return stringEnumerator;
         }
         private bool MoveNext()
         {
