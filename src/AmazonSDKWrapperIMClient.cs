@@ -48,17 +48,17 @@ namespace AmazonSDKWrapper
                     if (m_proxyPort != 0)
                         config.ProxyPort = m_proxyPort;
                 }
-                AmazonIdentityManagementServiceClient m_imClient = null;
+                AmazonIdentityManagementServiceClient client = null;
                 if (m_credentials == null)
                 {
-                    m_imClient = new AmazonIdentityManagementServiceClient(config);
+                    client = new AmazonIdentityManagementServiceClient(config);
                 }
                 else
                 {
-                    m_imClient = new AmazonIdentityManagementServiceClient(m_credentials, config);
+                    client = new AmazonIdentityManagementServiceClient(m_credentials, config);
                 }
 
-                imClients[regionEndPoint.SystemName.ToString()] = m_imClient;
+                imClients[regionEndPoint.SystemName.ToString()] = client;
             }
 
             return true;
