@@ -138,8 +138,7 @@ namespace AmazonSDKWrapper
             if (!String.IsNullOrEmpty(userName))
                 request.UserName = userName;
 
-            GetUserResponse rolesResponse = client.GetUser(request);
-            return rolesResponse;
+            return client.GetUser(request);
         }
 
         public SimulatePrincipalPolicyResponse SimulatePrincipalPolicy(List<string> actionNames, string policySourceArn)
