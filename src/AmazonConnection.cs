@@ -314,10 +314,10 @@ namespace AmazonSDKWrapper
             return allZones;
         }
 
-        private bool GetRegionListForConnect(string regionUrl, ref List<RegionEndpoint> m_regEndpointList)
+        private bool GetRegionListForConnect(string regionUrl, ref List<RegionEndpoint> regEndpointList)
         {
             string strFunction = "AmazonConnection::GetRegionListForConnect";
-            m_regEndpointList.Clear();
+            regEndpointList.Clear();
 
             CVPIWrapper CVPI = new CVPIWrapper();
             string regNamesCommaSeparated = CVPI.getRegistryValue(AmazonRegion, "");
@@ -335,7 +335,7 @@ namespace AmazonSDKWrapper
                 }
 
                 m_defaultEC2Region              = m_defaultS3Region = m_defaultRDSRegion = m_defaultIMRegion = m_defaultSSMRegion = m_defaultEBSRegion = m_defaultSecurityRegion = m_defaultKeyManagementRegion = m_defaultDynamoRegion = m_defaultDocDBRegion = m_defaultRedshiftRegion = regNamesCommaSeparated;
-                m_regEndpointList.Add(GetRegionPointObject(m_defaultEC2Region));
+                regEndpointList.Add(GetRegionPointObject(m_defaultEC2Region));
             }
             else
             {
@@ -346,7 +346,7 @@ namespace AmazonSDKWrapper
                     if (regionUrl == DefaultRegionUrl)
                     {
                         m_defaultEC2Region = m_defaultS3Region = m_defaultRDSRegion = m_defaultIMRegion = m_defaultSSMRegion = m_defaultEBSRegion = m_defaultSecurityRegion = m_defaultKeyManagementRegion = m_defaultDynamoRegion = m_defaultDocDBRegion = m_defaultRedshiftRegion = RegionEndpoint.USEast1.SystemName.ToString();
-                        m_regEndpointList = AmazonSDKWrapperClient.getApplicableRegionEndPoints(m_credentials, m_proxyServer, m_proxyUsername, m_proxyPassword, m_proxyPort, m_defaultEC2Region);
+                        regEndpointList = AmazonSDKWrapperClient.getApplicableRegionEndPoints(m_credentials, m_proxyServer, m_proxyUsername, m_proxyPassword, m_proxyPort, m_defaultEC2Region);
                     }
                     else
                     {
@@ -376,7 +376,7 @@ namespace AmazonSDKWrapper
                         m_defaultEC2Region = m_defaultS3Region = m_defaultRDSRegion = m_defaultIMRegion = m_defaultSSMRegion = m_defaultEBSRegion = m_defaultSecurityRegion = m_defaultKeyManagementRegion = m_defaultDynamoRegion = m_defaultDocDBRegion = m_defaultRedshiftRegion = validRegions[0];
                         foreach (string validRegName in validRegions)
                         {
-                            m_regEndpointList.Add(GetRegionPointObject(validRegName));
+                            regEndpointList.Add(GetRegionPointObject(validRegName));
                             m_logger.Debug(strFunction, "Region endpoint added : {0}", validRegName);
                         }
 
@@ -386,7 +386,7 @@ namespace AmazonSDKWrapper
                 {
                     m_defaultEC2Region = m_defaultS3Region = m_defaultRDSRegion = m_defaultIMRegion = m_defaultSSMRegion = m_defaultEBSRegion = m_defaultSecurityRegion = m_defaultKeyManagementRegion = m_defaultDynamoRegion = m_defaultDocDBRegion = m_defaultRedshiftRegion = RegionEndpoint.USEast1.SystemName.ToString();
 
-                    m_regEndpointList = AmazonSDKWrapperClient.getApplicableRegionEndPoints(m_credentials, m_proxyServer, m_proxyUsername, m_proxyPassword, m_proxyPort, m_defaultEC2Region);
+                    regEndpointList = AmazonSDKWrapperClient.getApplicableRegionEndPoints(m_credentials, m_proxyServer, m_proxyUsername, m_proxyPassword, m_proxyPort, m_defaultEC2Region);
                 }
             }
             return true;
