@@ -2393,10 +2393,10 @@ namespace AmazonSDKWrapper
         public bool DownloadS3FileOnGuest(string region, string outputBucket, string outputBucketPrefix, string bucketKeyFilePath, string instanceId, string localFilePath, bool isUnixInstance, ref string commandId)
         {
             bool bRet = false;
-            string s3GetToolUrl = "";
+            string errorMsg = "";
 
-            bRet = m_vmOperation.DownloadS3FileOnGuest(region, outputBucket, outputBucketPrefix, bucketKeyFilePath, instanceId, isUnixInstance, localFilePath, ref commandId, ref s3GetToolUrl);
-            m_lastErrorString = s3GetToolUrl;
+            bRet = m_vmOperation.DownloadS3FileOnGuest(region, outputBucket, outputBucketPrefix, bucketKeyFilePath, instanceId, isUnixInstance, localFilePath, ref commandId, ref errorMsg);
+            m_lastErrorString = errorMsg;
 
             return bRet;
 
