@@ -1447,7 +1447,7 @@ namespace AmazonSDKWrapper
             disk.srcDiskInfo.hdId = volumeId;
 
             SVMInfoLib vmInfo = new SVMInfoLib();
-            if (!m_amazonCompute.GetVMInfoForVM("", toVmId, hostName, "", 18ul, 0, ref vmInfo))
+            if (!m_amazonCompute.GetVMInfoForVM("", toVmId, hostName, "", (ulong)(VMInfoFlags.E_ADD_HARD_DISK_INFO | VMInfoFlags.E_ADD_OS_INFO), 0, ref vmInfo))
             {
                 m_lastErrorString = m_amazonCompute.m_lastErrorString;
                 return false;
