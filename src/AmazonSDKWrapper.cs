@@ -1447,7 +1447,7 @@ namespace AmazonSDKWrapper
             disk.srcDiskInfo.hdId = volumeId;
 
             SVMInfoLib vmInfo = new SVMInfoLib();
-            if (!m_amazonCompute.GetVMInfoForVM("", toVmId, hostName, "", 18ul, 0, ref vmInfo))
+            if (!m_amazonCompute.GetVMInfoForVM("", toVmId, hostName, "", (ulong)(VMInfoFlags.E_ADD_HARD_DISK_INFO | VMInfoFlags.E_ADD_OS_INFO), 0, ref vmInfo))
             {
                 m_lastErrorString = m_amazonCompute.m_lastErrorString;
                 return false;
@@ -2393,10 +2393,10 @@ namespace AmazonSDKWrapper
         public bool DownloadS3FileOnGuest(string region, string outputBucket, string outputBucketPrefix, string bucketKeyFilePath, string instanceId, string localFilePath, bool isUnixInstance, ref string commandId)
         {
             bool bRet = false;
-            string s3GetToolUrl = "";
+            string errorMsg = "";
 
-            bRet = m_vmOperation.DownloadS3FileOnGuest(region, outputBucket, outputBucketPrefix, bucketKeyFilePath, instanceId, isUnixInstance, localFilePath, ref commandId, ref s3GetToolUrl);
-            m_lastErrorString = s3GetToolUrl;
+            bRet = m_vmOperation.DownloadS3FileOnGuest(region, outputBucket, outputBucketPrefix, bucketKeyFilePath, instanceId, isUnixInstance, localFilePath, ref commandId, ref errorMsg);
+            m_lastErrorString = errorMsg;
 
             return bRet;
 

@@ -48,17 +48,17 @@ namespace AmazonSDKWrapper
                     if (m_proxyPort != 0)
                         config.ProxyPort = m_proxyPort;
                 }
-                AmazonIdentityManagementServiceClient m_imClient = null;
+                AmazonIdentityManagementServiceClient client = null;
                 if (m_credentials == null)
                 {
-                    m_imClient = new AmazonIdentityManagementServiceClient(config);
+                    client = new AmazonIdentityManagementServiceClient(config);
                 }
                 else
                 {
-                    m_imClient = new AmazonIdentityManagementServiceClient(m_credentials, config);
+                    client = new AmazonIdentityManagementServiceClient(m_credentials, config);
                 }
 
-                imClients[regionEndPoint.SystemName.ToString()] = m_imClient;
+                imClients[regionEndPoint.SystemName.ToString()] = client;
             }
 
             return true;
@@ -138,8 +138,7 @@ namespace AmazonSDKWrapper
             if (!String.IsNullOrEmpty(userName))
                 request.UserName = userName;
 
-            GetUserResponse rolesResponse = client.GetUser(request);
-            return rolesResponse;
+            return client.GetUser(request);
         }
 
         public SimulatePrincipalPolicyResponse SimulatePrincipalPolicy(List<string> actionNames, string policySourceArn)
