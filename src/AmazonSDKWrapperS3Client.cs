@@ -781,9 +781,9 @@ namespace AmazonSDKWrapper
                 //only last object is tricky
                 if (objectIndex == objects.Count - 1)
                     objectSize = lastObjectSize;
-                for (long j = 0; (long)j < objectSize; j = (long)j + (long)partSize)
+                for (long j = 0; j < objectSize; j = j + partSize)
                 {
-                    long eachLastPos = ((long)j + (long)partSize - 1L >= (long)objectSize) ? ((long)objectSize - 1L) : ((long)j + (long)partSize - 1L);
+                    long eachLastPos = (j + partSize - 1L >= objectSize) ? (objectSize - 1L) : (j + partSize - 1L);
                     CopyPartRequest copyPartRequest = new CopyPartRequest
                     {
                         DestinationBucket = targetBucket,
