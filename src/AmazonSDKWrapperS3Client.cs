@@ -348,8 +348,7 @@ namespace AmazonSDKWrapper
 
         public static string convertS3ObjectToKeyString(S3Object s3Obj)
         {
-            string s = s3Obj.Key;
-            return s;
+            return s3Obj.Key;
         }
 
         public void DeleteObjects(string bucketName, List<string> objects, string bucketRegion, ref string errorMessage)
@@ -753,8 +752,7 @@ namespace AmazonSDKWrapper
                 BucketName = bucket,
                 Key = key,
             };
-            var sourceObjMetadataResponse = GetS3Client(bucketRegion).GetObjectMetadata(sourceObjMetadataRequest);
-            return sourceObjMetadataResponse;
+            return GetS3Client(bucketRegion).GetObjectMetadata(sourceObjMetadataRequest);
         }
 
         //https://aws.amazon.com/blogs/developer/uploading-an-object-using-multipart-upload-api/
