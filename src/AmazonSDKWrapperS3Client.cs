@@ -747,12 +747,12 @@ namespace AmazonSDKWrapper
                 throw new ArgumentNullException("sourceBucketName");
             if (String.IsNullOrEmpty(key))
                 throw new ArgumentNullException("targetBucketName");
-            GetObjectMetadataRequest sourceObjMetadataRequest = new GetObjectMetadataRequest()
+            GetObjectMetadataRequest metadataRequest = new GetObjectMetadataRequest()
             {
                 BucketName = bucket,
                 Key = key,
             };
-            return GetS3Client(bucketRegion).GetObjectMetadata(sourceObjMetadataRequest);
+            return GetS3Client(bucketRegion).GetObjectMetadata(metadataRequest);
         }
 
         //https://aws.amazon.com/blogs/developer/uploading-an-object-using-multipart-upload-api/
