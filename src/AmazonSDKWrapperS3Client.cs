@@ -714,12 +714,12 @@ namespace AmazonSDKWrapper
 
             List<Amazon.S3.Model.MultipartUpload> listMpUploads = new List<MultipartUpload>();
             int retryCount = 0;
-            ListMultipartUploadsRequest m_multipartReq = new ListMultipartUploadsRequest();
-            m_multipartReq.BucketName = bucket;
-            m_multipartReq.Prefix = prefix;
+            ListMultipartUploadsRequest multipartReq = new ListMultipartUploadsRequest();
+            multipartReq.BucketName = bucket;
+            multipartReq.Prefix = prefix;
 
-            ListMultipartUploadsResponse m_multipartRes = GetS3Client(region).ListMultipartUploads(m_multipartReq);
-            listMpUploads = m_multipartRes.MultipartUploads;
+            ListMultipartUploadsResponse multipartRes = GetS3Client(region).ListMultipartUploads(multipartReq);
+            listMpUploads = multipartRes.MultipartUploads;
             bool success = false;
 
             //abort all in progress multipart files uploads which sharing same prefix
@@ -729,8 +729,8 @@ namespace AmazonSDKWrapper
                 {
                     AbortMultipartUploadResponse ret = GetS3Client(region).AbortMultipartUpload(bucket, u.Key, u.UploadId);
                 }
-                m_multipartRes = GetS3Client(region).ListMultipartUploads(m_multipartReq);
-                listMpUploads = m_multipartRes.MultipartUploads;
+                multipartRes = GetS3Client(region).ListMultipartUploads(multipartReq);
+                listMpUploads = multipartRes.MultipartUploads;
                 //graceful retry in 2 seconds
                 if (listMpUploads.Count == 0 || retryCount > maxRetryCount)
                     success = true;
