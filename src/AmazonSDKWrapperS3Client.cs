@@ -758,7 +758,7 @@ namespace AmazonSDKWrapper
         //https://aws.amazon.com/blogs/developer/uploading-an-object-using-multipart-upload-api/
         //https://aws.amazon.com/blogs/developer/parallel-data-uploading-using-the-aws-sdk-for-net-and-the-task-parallel-library/
         //This function service file after 5GB, using loop to go through all batches, max file size 5TB
-        //batchsize is for doxBatchProcessing
+        //batchsize is for doBatchProcessing
         private bool MergeFilesIntoSingleFileAsync(string sourceBucket, string targetBucket, string bucketRegion, string fileKey, List<S3Object> objects,
             long partSize, long objectSize, long lastObjectSize, int doBatchProcessing, int batchSize = 500)
         {
