@@ -242,8 +242,8 @@ namespace AmazonSDKWrapper
                             objectInfoLib.isFolder = true;
                         else
                             objectInfoLib.isFolder = false;
-                        string[] temp1 = obj.Key.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
-                        objectInfoLib.name = temp1[temp1.Length - 1];
+                        string[] keyParts = obj.Key.Split(new char[] { '/' }, StringSplitOptions.RemoveEmptyEntries);
+                        objectInfoLib.name = keyParts[keyParts.Length - 1];
                         objectInfoLib.size = obj.Size.GetValueOrDefault();
                         objectInfoLib.modifiedTime = obj.LastModified.GetValueOrDefault();
                         objectInfoLib.owner = obj.Owner != null ? obj.Owner.DisplayName : "";
