@@ -649,7 +649,7 @@ namespace AmazonSDKWrapper
 
                 if (firstLoadFinished) //only one round of loading
                 {
-                    MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, targetFileKey, sourceFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes,
+                    MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, targetFileKey, sourceFiles, partSizeInBytes, objectSizeInBytes, lastObjectSizeInBytes,
                         doBatchProcessing, batchSize);
                 }
                 else
@@ -677,10 +677,10 @@ namespace AmazonSDKWrapper
                         sourceFiles.Clear();
                         sourceFiles = GetNObjects(sourceBucket, sourceFolderKey, bucketRegion, "/", true, pageSize, ref marker, ref firstLoadFinished);
                         metadata = GetMetadata(sourceBucket, sourceFiles[0].Key, bucketRegion);
-                        partSizeInBytes = metadata.ContentLength;
+                        objectSizeInBytes = metadata.ContentLength;
                         metadata = GetMetadata(sourceBucket, sourceFiles[sourceFiles.Count() - 1].Key, bucketRegion);
                         lastObjectSizeInBytes = metadata.ContentLength;
-                        MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, partKey, sourceFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes, 
+                        MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, partKey, sourceFiles, partSizeInBytes, objectSizeInBytes, lastObjectSizeInBytes, 
                             doBatchProcessing, batchSize);
                         S3Object s3Obj = new S3Object();
                         s3Obj.Key = partKey;
@@ -688,12 +688,12 @@ namespace AmazonSDKWrapper
                     } while (!String.IsNullOrEmpty(marker));
 
                     //merge these parts into single file again
-                    objectSizeInBytes = OneGb; //each part is 1GB
+                    partSizeInBytes = OneGb; //each part is 1GB
                     metadata = GetMetadata(targetBucket, partFiles[0].Key, bucketRegion);
-                    partSizeInBytes = metadata.ContentLength;
+                    objectSizeInBytes = metadata.ContentLength;
                     metadata = GetMetadata(targetBucket, partFiles[partFiles.Count() - 1].Key, bucketRegion);
                     lastObjectSizeInBytes = metadata.ContentLength;
-                    MergeFilesIntoSingleFileAsync(targetBucket, targetBucket, bucketRegion, targetFileKey, partFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes, 
+                    MergeFilesIntoSingleFileAsync(targetBucket, targetBucket, bucketRegion, targetFileKey, partFiles, partSizeInBytes, objectSizeInBytes, lastObjectSizeInBytes, 
                         doBatchProcessing, batchSize);
 
                     //remove temp files in cloud
