@@ -348,8 +348,7 @@ namespace AmazonSDKWrapper
 
         public static string convertS3ObjectToKeyString(S3Object s3Obj)
         {
-            string s = s3Obj.Key;
-            return s;
+            return s3Obj.Key;
         }
 
         public void DeleteObjects(string bucketName, List<string> objects, string bucketRegion, ref string errorMessage)
@@ -650,7 +649,7 @@ namespace AmazonSDKWrapper
 
                 if (firstLoadFinished) //only one round of loading
                 {
-                    MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, targetFileKey, sourceFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes,
+                    MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, targetFileKey, sourceFiles, partSizeInBytes, objectSizeInBytes, lastObjectSizeInBytes,
                         doBatchProcessing, batchSize);
                 }
                 else
@@ -678,10 +677,10 @@ namespace AmazonSDKWrapper
                         sourceFiles.Clear();
                         sourceFiles = GetNObjects(sourceBucket, sourceFolderKey, bucketRegion, "/", true, pageSize, ref marker, ref firstLoadFinished);
                         metadata = GetMetadata(sourceBucket, sourceFiles[0].Key, bucketRegion);
-                        partSizeInBytes = metadata.ContentLength;
+                        objectSizeInBytes = metadata.ContentLength;
                         metadata = GetMetadata(sourceBucket, sourceFiles[sourceFiles.Count() - 1].Key, bucketRegion);
                         lastObjectSizeInBytes = metadata.ContentLength;
-                        MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, partKey, sourceFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes, 
+                        MergeFilesIntoSingleFileAsync(sourceBucket, targetBucket, bucketRegion, partKey, sourceFiles, partSizeInBytes, objectSizeInBytes, lastObjectSizeInBytes, 
                             doBatchProcessing, batchSize);
                         S3Object s3Obj = new S3Object();
                         s3Obj.Key = partKey;
@@ -689,12 +688,12 @@ namespace AmazonSDKWrapper
                     } while (!String.IsNullOrEmpty(marker));
 
                     //merge these parts into single file again
-                    objectSizeInBytes = OneGb; //each part is 1GB
+                    partSizeInBytes = OneGb; //each part is 1GB
                     metadata = GetMetadata(targetBucket, partFiles[0].Key, bucketRegion);
-                    partSizeInBytes = metadata.ContentLength;
+                    objectSizeInBytes = metadata.ContentLength;
                     metadata = GetMetadata(targetBucket, partFiles[partFiles.Count() - 1].Key, bucketRegion);
                     lastObjectSizeInBytes = metadata.ContentLength;
-                    MergeFilesIntoSingleFileAsync(targetBucket, targetBucket, bucketRegion, targetFileKey, partFiles, objectSizeInBytes, partSizeInBytes, lastObjectSizeInBytes, 
+                    MergeFilesIntoSingleFileAsync(targetBucket, targetBucket, bucketRegion, targetFileKey, partFiles, partSizeInBytes, objectSizeInBytes, lastObjectSizeInBytes, 
                         doBatchProcessing, batchSize);
 
                     //remove temp files in cloud
@@ -715,12 +714,12 @@ namespace AmazonSDKWrapper
 
             List<Amazon.S3.Model.MultipartUpload> listMpUploads = new List<MultipartUpload>();
             int retryCount = 0;
-            ListMultipartUploadsRequest m_multipartReq = new ListMultipartUploadsRequest();
-            m_multipartReq.BucketName = bucket;
-            m_multipartReq.Prefix = prefix;
+            ListMultipartUploadsRequest multipartReq = new ListMultipartUploadsRequest();
+            multipartReq.BucketName = bucket;
+            multipartReq.Prefix = prefix;
 
-            ListMultipartUploadsResponse m_multipartRes = GetS3Client(region).ListMultipartUploads(m_multipartReq);
-            listMpUploads = m_multipartRes.MultipartUploads;
+            ListMultipartUploadsResponse multipartRes = GetS3Client(region).ListMultipartUploads(multipartReq);
+            listMpUploads = multipartRes.MultipartUploads;
             bool success = false;
 
             //abort all in progress multipart files uploads which sharing same prefix
@@ -730,8 +729,8 @@ namespace AmazonSDKWrapper
                 {
                     AbortMultipartUploadResponse ret = GetS3Client(region).AbortMultipartUpload(bucket, u.Key, u.UploadId);
                 }
-                m_multipartRes = GetS3Client(region).ListMultipartUploads(m_multipartReq);
-                listMpUploads = m_multipartRes.MultipartUploads;
+                multipartRes = GetS3Client(region).ListMultipartUploads(multipartReq);
+                listMpUploads = multipartRes.MultipartUploads;
                 //graceful retry in 2 seconds
                 if (listMpUploads.Count == 0 || retryCount > maxRetryCount)
                     success = true;
@@ -748,19 +747,18 @@ namespace AmazonSDKWrapper
                 throw new ArgumentNullException("sourceBucketName");
             if (String.IsNullOrEmpty(key))
                 throw new ArgumentNullException("targetBucketName");
-            GetObjectMetadataRequest sourceObjMetadataRequest = new GetObjectMetadataRequest()
+            GetObjectMetadataRequest metadataRequest = new GetObjectMetadataRequest()
             {
                 BucketName = bucket,
                 Key = key,
             };
-            var sourceObjMetadataResponse = GetS3Client(bucketRegion).GetObjectMetadata(sourceObjMetadataRequest);
-            return sourceObjMetadataResponse;
+            return GetS3Client(bucketRegion).GetObjectMetadata(metadataRequest);
         }
 
         //https://aws.amazon.com/blogs/developer/uploading-an-object-using-multipart-upload-api/
         //https://aws.amazon.com/blogs/developer/parallel-data-uploading-using-the-aws-sdk-for-net-and-the-task-parallel-library/
         //This function service file after 5GB, using loop to go through all batches, max file size 5TB
-        //batchsize is for doxBatchProcessing
+        //batchsize is for doBatchProcessing
         private bool MergeFilesIntoSingleFileAsync(string sourceBucket, string targetBucket, string bucketRegion, string fileKey, List<S3Object> objects,
             long partSize, long objectSize, long lastObjectSize, int doBatchProcessing, int batchSize = 500)
         {
@@ -781,9 +779,9 @@ namespace AmazonSDKWrapper
                 //only last object is tricky
                 if (objectIndex == objects.Count - 1)
                     objectSize = lastObjectSize;
-                for (long j = 0; (long)j < objectSize; j = (long)j + (long)partSize)
+                for (long j = 0; j < objectSize; j = j + partSize)
                 {
-                    long eachLastPos = ((long)j + (long)partSize - 1L >= (long)objectSize) ? ((long)objectSize - 1L) : ((long)j + (long)partSize - 1L);
+                    long eachLastPos = (j + partSize - 1L >= objectSize) ? (objectSize - 1L) : (j + partSize - 1L);
                     CopyPartRequest copyPartRequest = new CopyPartRequest
                     {
                         DestinationBucket = targetBucket,
