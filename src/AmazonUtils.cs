@@ -649,7 +649,7 @@ namespace AmazonSDKWrapper
         /// <returns></returns>
         public string GetDeviceName(SVMInfoLib vmInfo)
         {
-            int retryCount = 0;
+            int deviceNameIndex = 0;
 
             string[] deviceNames = "fghijklmnopqrstuvwxyz".Select(c => c.ToString()).ToArray();
 
@@ -694,8 +694,8 @@ namespace AmazonSDKWrapper
 
             //Randomly select the device name from the list "possibleDeviceNames"
             Random r = new Random();
-            retryCount = r.Next(0, possibleDeviceNames.Count());
-            return GetDeviceName(vmInfo.strGuestOSName, possibleDeviceNames.ElementAt(retryCount));
+            deviceNameIndex = r.Next(0, possibleDeviceNames.Count());
+            return GetDeviceName(vmInfo.strGuestOSName, possibleDeviceNames.ElementAt(deviceNameIndex));
         }
 
         public static string GetDeviceName(string os, string deviceChar)
