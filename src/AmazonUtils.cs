@@ -1017,23 +1017,23 @@ namespace AmazonSDKWrapper
 
                 uint lngMask = ~(uint.MaxValue >> maskBits);
 
-                byte[] bNetMask = availableIP.GetAddressBytes();
-                byte[] bIpMask;
+                byte[] bIpAddress = availableIP.GetAddressBytes();
+                byte[] bNetMask;
 
                 if (BitConverter.IsLittleEndian)
                 {
-                    bIpMask = BitConverter.GetBytes(lngMask).Reverse().ToArray();
+                    bNetMask = BitConverter.GetBytes(lngMask).Reverse().ToArray();
                 }
                 else
                 {
-                    bIpMask = BitConverter.GetBytes(lngMask).ToArray();
+                    bNetMask = BitConverter.GetBytes(lngMask).ToArray();
                 }
 
-                byte[] bStartSubnetAddress = new byte[bNetMask.Length];
+                byte[] bStartSubnetAddress = new byte[bIpAddress.Length];
 
-                for (int i = 0; i < bNetMask.Length; i++)
+                for (int i = 0; i < bIpAddress.Length; i++)
                 {
-                    bStartSubnetAddress[i] = (byte)(bNetMask[i] & bIpMask[i]);
+                    bStartSubnetAddress[i] = (byte)(bIpAddress[i] & bNetMask[i]);
                 }
 
                 IPAddress startSubnetIP = new IPAddress(bStartSubnetAddress);
