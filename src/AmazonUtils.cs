@@ -232,9 +232,9 @@ namespace AmazonSDKWrapper
                 reservationList = m_connection.m_EC2Wrapper.DescribeInstances(instanceId, region, true);
                 if (reservationList != null)
                 {
-                    foreach (Reservation instance in reservationList)
+                    foreach (Reservation reservation in reservationList)
                     {
-                        foreach (Amazon.EC2.Model.Instance instanceProp in instance.Instances)
+                        foreach (Amazon.EC2.Model.Instance instanceProp in reservation.Instances)
                         {
                             return instanceProp.State.Name;
                         }
