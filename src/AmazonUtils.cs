@@ -67,8 +67,7 @@ namespace AmazonSDKWrapper
             if (timeOut != 0)
                 timeOutMin = timeOut;
 
-            int timeOutForInstance = timeOutMin * 60 * 1000;
-            return timeOutForInstance;
+            return timeOutMin * 60 * 1000;
         }
 
         /// <summary>
@@ -552,9 +551,7 @@ namespace AmazonSDKWrapper
                 return null;
 
             //Decrypt the password
-            string decryptPassword = DecryptPasswordUsingPem(instancePassword, rsaPrivateKey);
-
-            return decryptPassword;
+            return DecryptPasswordUsingPem(instancePassword, rsaPrivateKey);
         }
 
         /// <summary>
@@ -680,8 +677,7 @@ namespace AmazonSDKWrapper
 
             string[] existingDeviceNames = vmInfo.hardDisks.Select(disk =>
             {
-                string deviceName = Regex.Replace(disk.deviceName, @"/dev/sd|(/dev/)?xvd", "");
-                return deviceName;
+                return Regex.Replace(disk.deviceName, @"/dev/sd|(/dev/)?xvd", "");
             }).ToArray();
 
             var possibleDeviceNames = deviceNames.Except(existingDeviceNames);
