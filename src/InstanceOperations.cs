@@ -89,13 +89,13 @@ namespace AmazonSDKWrapper
                 {
                     if (group != null)
                     {
-                        List<IpPermission> al = group.IpPermissions;
-                        foreach (IpPermission aiv in al)
+                        List<IpPermission> ipPermissions = group.IpPermissions;
+                        foreach (IpPermission ipPermission in ipPermissions)
                         {
-                            if (aiv.IpProtocol != "-1" && !(aiv.FromPort <= 22 && aiv.ToPort >= 22) && !(aiv.FromPort <= 3389 && aiv.ToPort >= 3389))
+                            if (ipPermission.IpProtocol != "-1" && !(ipPermission.FromPort <= 22 && ipPermission.ToPort >= 22) && !(ipPermission.FromPort <= 3389 && ipPermission.ToPort >= 3389))
                                 continue;
 
-                            foreach (IpRange range in aiv.Ipv4Ranges)
+                            foreach (IpRange range in ipPermission.Ipv4Ranges)
                             {
                                 if (range.CidrIp.Equals("0.0.0.0/0"))
                                     return true;
