@@ -1103,7 +1103,7 @@ namespace AmazonSDKWrapper
                                                 arch, vm.bParavirtual ? "paravirtual" : "hvm", vm.strGuestOSName, enaSupport);
                 
 
-                List<Image> volInfo = new List<Image>();
+                List<Image> candidateImages = new List<Image>();
 
                 List<Image> filteredImages = new List<Image>();
 
@@ -1122,19 +1122,19 @@ namespace AmazonSDKWrapper
                         return;
                     }
 
-                    volInfo = AMIResponseWithoutWindows.Where(item => !filteredImages.Contains(item, new ImageComparer())).ToList();
+                    candidateImages = AMIResponseWithoutWindows.Where(item => !filteredImages.Contains(item, new ImageComparer())).ToList();
                 }
                 else
-                    volInfo = filteredImages;
+                    candidateImages = filteredImages;
 
-                if (volInfo.Count() == 0)
+                if (candidateImages.Count() == 0)
                 {
                     //could not find matching, returning
                     m_logger.Debug(methodName, "No AMI found.");
                     return;
                 }
 
-                m_logger.DebugLvl(methodName, 2, "Filtered Images count: {0}", volInfo.Count);
+                m_logger.DebugLvl(methodName, 2, "Filtered Images count: {0}", candidateImages.Count);
 
                 int maxTry = 5;
 
@@ -1146,7 +1146,7 @@ namespace AmazonSDKWrapper
                     imageResponse.Clear();
 
                     Random prng = new Random();
-                    Amazon.EC2.Model.Image image = volInfo[prng.Next(0, volInfo.Count)];
+                    Amazon.EC2.Model.Image image = candidateImages[prng.Next(0, candidateImages.Count)];
 
                     if (pickedAMIs.Any(s => s.Equals(image.ImageId))) // we already tried this
                     {
@@ -1161,11 +1161,11 @@ namespace AmazonSDKWrapper
                      * InstanceType "m4.xlarge" requires 64k's bit support, and the m4.xlarge instance never comes
                      * So, this block is to ensure mssql does not read these AMI info, in this case go back to loop
                      */
-                    if (volInfo.Any(item => !item.Name.Contains("SQL"))) 
+                    if (candidateImages.Any(item => !item.Name.Contains("SQL"))) 
                     {
                         while (image.Name.Contains("SQL"))
                         {
-                            image = volInfo[prng.Next(0, volInfo.Count)];
+                            image = candidateImages[prng.Next(0, candidateImages.Count)];
                         }
                     }
                     //Get the generated AMI information, to validate
