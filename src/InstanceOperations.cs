@@ -1703,12 +1703,12 @@ namespace AmazonSDKWrapper
                             //If it's smaller, we have to resize it.
                             if (!String.IsNullOrEmpty(currentDiskInfo.srcDiskInfo.hdId))
                             {
-                                long existingVolumeSizeInMB = 0;
+                                long existingVolumeSizeInGB = 0;
                                 if (DescVolumeList != null && DescVolumeList.Count() > 0)
                                 {
-                                    long.TryParse(DescVolumeList[0].Size.ToString(), out existingVolumeSizeInMB);
+                                    long.TryParse(DescVolumeList[0].Size.ToString(), out existingVolumeSizeInGB);
 
-                                    if (!(existingVolumeSizeInMB < currentDiskInfo.capacityInKb / 1024 / 1024))
+                                    if (!(existingVolumeSizeInGB < currentDiskInfo.capacityInKb / 1024 / 1024))
                                     {
                                          m_logger.Debug(methodName, "Volume {0} is bigger than requested size. Not reducing the size.", currentDiskInfo.label);
                                         continue;
