@@ -277,7 +277,7 @@ namespace AmazonSDKWrapper
             bool bSnapTaskCompleted = false;
             string method = "AmazonUtils::_WaitForSnapTask";
             int totalWaitTime = 0;
-            int timeoutForInstance = getTaskTimeoutInMiliSeconds();
+            int timeoutForSnapshot = getTaskTimeoutInMiliSeconds();
             int delay = 30000; //30 secs
             string oldState = snapState;
 
@@ -296,7 +296,7 @@ namespace AmazonSDKWrapper
                     break;
                 }
 
-                if (totalWaitTime > timeoutForInstance)
+                if (totalWaitTime > timeoutForSnapshot)
                 {
                     m_logger.Error(method, "Exceeded maximum wait for snap task attemtps for snapshot : {0}", snapshotId);
                     break;
@@ -366,7 +366,7 @@ namespace AmazonSDKWrapper
             bool bVolumeTaskCompleted = false;
             string oldState = volumeState;
             int totalWaitTime = 0;
-            int timeoutForInstance = getTaskTimeoutInMiliSeconds();
+            int timeoutForVolume = getTaskTimeoutInMiliSeconds();
             int delay = 30000; //30 secs
 
             do
@@ -383,7 +383,7 @@ namespace AmazonSDKWrapper
                     bVolumeTaskCompleted = true;
                     break;
                 }
-                if (totalWaitTime > timeoutForInstance)
+                if (totalWaitTime > timeoutForVolume)
                 {
                     m_logger.Error(method, "Exceeded maximum wait for volume task attemtps for volume : {0}", volumeId);
                     break;
@@ -420,7 +420,7 @@ namespace AmazonSDKWrapper
             bool bCompleted = false;
             string oldState = attachmentState;
             int totalWaitTime = 0;
-            int timeoutForInstance = getTaskTimeoutInMiliSeconds();
+            int timeoutForVolume = getTaskTimeoutInMiliSeconds();
             int delay = 30000; //30 secs
             do
             {
@@ -436,7 +436,7 @@ namespace AmazonSDKWrapper
                     bCompleted = true;
                     break;
                 }
-                if (totalWaitTime > timeoutForInstance)
+                if (totalWaitTime > timeoutForVolume)
                 {
                     m_logger.Error(method, "Exceeded maximum wait for volume task attemtps for volume : {0}", volumeId);
                     break;
