@@ -67,8 +67,7 @@ namespace AmazonSDKWrapper
             if (timeOut != 0)
                 timeOutMin = timeOut;
 
-            int timeOutForInstance = timeOutMin * 60 * 1000;
-            return timeOutForInstance;
+            return timeOutMin * 60 * 1000;
         }
 
         /// <summary>
@@ -232,9 +231,9 @@ namespace AmazonSDKWrapper
                 reservationList = m_connection.m_EC2Wrapper.DescribeInstances(instanceId, region, true);
                 if (reservationList != null)
                 {
-                    foreach (Reservation instance in reservationList)
+                    foreach (Reservation reservation in reservationList)
                     {
-                        foreach (Amazon.EC2.Model.Instance instanceProp in instance.Instances)
+                        foreach (Amazon.EC2.Model.Instance instanceProp in reservation.Instances)
                         {
                             return instanceProp.State.Name;
                         }
@@ -278,7 +277,7 @@ namespace AmazonSDKWrapper
             bool bSnapTaskCompleted = false;
             string method = "AmazonUtils::_WaitForSnapTask";
             int totalWaitTime = 0;
-            int timeoutForInstance = getTaskTimeoutInMiliSeconds();
+            int timeoutForSnapshot = getTaskTimeoutInMiliSeconds();
             int delay = 30000; //30 secs
             string oldState = snapState;
 
@@ -297,7 +296,7 @@ namespace AmazonSDKWrapper
                     break;
                 }
 
-                if (totalWaitTime > timeoutForInstance)
+                if (totalWaitTime > timeoutForSnapshot)
                 {
                     m_logger.Error(method, "Exceeded maximum wait for snap task attemtps for snapshot : {0}", snapshotId);
                     break;
@@ -367,7 +366,7 @@ namespace AmazonSDKWrapper
             bool bVolumeTaskCompleted = false;
             string oldState = volumeState;
             int totalWaitTime = 0;
-            int timeoutForInstance = getTaskTimeoutInMiliSeconds();
+            int timeoutForVolume = getTaskTimeoutInMiliSeconds();
             int delay = 30000; //30 secs
 
             do
@@ -384,7 +383,7 @@ namespace AmazonSDKWrapper
                     bVolumeTaskCompleted = true;
                     break;
                 }
-                if (totalWaitTime > timeoutForInstance)
+                if (totalWaitTime > timeoutForVolume)
                 {
                     m_logger.Error(method, "Exceeded maximum wait for volume task attemtps for volume : {0}", volumeId);
                     break;
@@ -421,7 +420,7 @@ namespace AmazonSDKWrapper
             bool bCompleted = false;
             string oldState = attachmentState;
             int totalWaitTime = 0;
-            int timeoutForInstance = getTaskTimeoutInMiliSeconds();
+            int timeoutForVolume = getTaskTimeoutInMiliSeconds();
             int delay = 30000; //30 secs
             do
             {
@@ -437,7 +436,7 @@ namespace AmazonSDKWrapper
                     bCompleted = true;
                     break;
                 }
-                if (totalWaitTime > timeoutForInstance)
+                if (totalWaitTime > timeoutForVolume)
                 {
                     m_logger.Error(method, "Exceeded maximum wait for volume task attemtps for volume : {0}", volumeId);
                     break;
@@ -552,9 +551,7 @@ namespace AmazonSDKWrapper
                 return null;
 
             //Decrypt the password
-            string decryptPassword = DecryptPasswordUsingPem(instancePassword, rsaPrivateKey);
-
-            return decryptPassword;
+            return DecryptPasswordUsingPem(instancePassword, rsaPrivateKey);
         }
 
         /// <summary>
@@ -649,7 +646,7 @@ namespace AmazonSDKWrapper
         /// <returns></returns>
         public string GetDeviceName(SVMInfoLib vmInfo)
         {
-            int retryCount = 0;
+            int deviceNameIndex = 0;
 
             string[] deviceNames = "fghijklmnopqrstuvwxyz".Select(c => c.ToString()).ToArray();
 
@@ -680,8 +677,7 @@ namespace AmazonSDKWrapper
 
             string[] existingDeviceNames = vmInfo.hardDisks.Select(disk =>
             {
-                string deviceName = Regex.Replace(disk.deviceName, @"/dev/sd|(/dev/)?xvd", "");
-                return deviceName;
+                return Regex.Replace(disk.deviceName, @"/dev/sd|(/dev/)?xvd", "");
             }).ToArray();
 
             var possibleDeviceNames = deviceNames.Except(existingDeviceNames);
@@ -694,8 +690,8 @@ namespace AmazonSDKWrapper
 
             //Randomly select the device name from the list "possibleDeviceNames"
             Random r = new Random();
-            retryCount = r.Next(0, possibleDeviceNames.Count());
-            return GetDeviceName(vmInfo.strGuestOSName, possibleDeviceNames.ElementAt(retryCount));
+            deviceNameIndex = r.Next(0, possibleDeviceNames.Count());
+            return GetDeviceName(vmInfo.strGuestOSName, possibleDeviceNames.ElementAt(deviceNameIndex));
         }
 
         public static string GetDeviceName(string os, string deviceChar)
@@ -1017,23 +1013,23 @@ namespace AmazonSDKWrapper
 
                 uint lngMask = ~(uint.MaxValue >> maskBits);
 
-                byte[] bNetMask = availableIP.GetAddressBytes();
-                byte[] bIpMask;
+                byte[] bIpAddress = availableIP.GetAddressBytes();
+                byte[] bNetMask;
 
                 if (BitConverter.IsLittleEndian)
                 {
-                    bIpMask = BitConverter.GetBytes(lngMask).Reverse().ToArray();
+                    bNetMask = BitConverter.GetBytes(lngMask).Reverse().ToArray();
                 }
                 else
                 {
-                    bIpMask = BitConverter.GetBytes(lngMask).ToArray();
+                    bNetMask = BitConverter.GetBytes(lngMask).ToArray();
                 }
 
-                byte[] bStartSubnetAddress = new byte[bNetMask.Length];
+                byte[] bStartSubnetAddress = new byte[bIpAddress.Length];
 
-                for (int i = 0; i < bNetMask.Length; i++)
+                for (int i = 0; i < bIpAddress.Length; i++)
                 {
-                    bStartSubnetAddress[i] = (byte)(bNetMask[i] & bIpMask[i]);
+                    bStartSubnetAddress[i] = (byte)(bIpAddress[i] & bNetMask[i]);
                 }
 
                 IPAddress startSubnetIP = new IPAddress(bStartSubnetAddress);
