@@ -8,9 +8,9 @@ namespace AmazonSDKWrapper
 
         private static VMSnapshotBlockInfoLibEnumerator GetEnumerator(List<SSnapshotBlockInfoLib> lst)
         {
-            VMSnapshotBlockInfoLibEnumerator vMHardDiskListEnumerator = new VMSnapshotBlockInfoLibEnumerator();
-            vMHardDiskListEnumerator.enumerator = lst.GetEnumerator();
-            return vMHardDiskListEnumerator;
+            VMSnapshotBlockInfoLibEnumerator vMSnapshotBlockInfoLibEnumerator = new VMSnapshotBlockInfoLibEnumerator();
+            vMSnapshotBlockInfoLibEnumerator.enumerator = lst.GetEnumerator();
+            return vMSnapshotBlockInfoLibEnumerator;
         }
         private bool MoveNext()
         {
