@@ -1314,12 +1314,12 @@ namespace AmazonSDKWrapper
             if (string.IsNullOrEmpty(region))
                 throw new ArgumentNullException("region", "region can't be null");
 
-            TerminateInstancesRequest stopReq = new TerminateInstancesRequest(instanceIds);
-            TerminateInstancesResponse stopResp = GetEC2Client(region).TerminateInstances(stopReq);
-            if (stopResp == null)
+            TerminateInstancesRequest terminateReq = new TerminateInstancesRequest(instanceIds);
+            TerminateInstancesResponse terminateResp = GetEC2Client(region).TerminateInstances(terminateReq);
+            if (terminateResp == null)
                 throw new NullReferenceException("StopInstancesResponse is null.");
 
-            return stopResp;
+            return terminateResp;
         }
 
         /// <summary>
