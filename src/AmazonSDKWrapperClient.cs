@@ -1874,12 +1874,12 @@ namespace AmazonSDKWrapper
             if (instanceIds == null)
                 throw new ArgumentNullException("instanceIds", "instanceId can't be null");
 
-            var miReq = new UnmonitorInstancesRequest(instanceIds);
-            var miResp = ec2Client.UnmonitorInstances(miReq);
-            if (miResp == null)
+            var unmonitorReq = new UnmonitorInstancesRequest(instanceIds);
+            var unmonitorResp = ec2Client.UnmonitorInstances(unmonitorReq);
+            if (unmonitorResp == null)
                 throw new NullReferenceException("MonitorInstancesResponse is null");
 
-            return miResp;
+            return unmonitorResp;
         }
 
         /// <summary>
