@@ -2400,12 +2400,12 @@ namespace AmazonSDKWrapper
             if (string.IsNullOrEmpty(subnetId))
                 throw new ArgumentNullException("subnetId", "SubnetId can't be null.");
 
-            DescribeNetworkAclsRequest flowlogsReq = new DescribeNetworkAclsRequest();
+            DescribeNetworkAclsRequest naclReq = new DescribeNetworkAclsRequest();
             List<Filter> filters = new List<Filter>();
             filters.Add(new Filter("association.subnet-id", new List<string>() { subnetId }));
-            flowlogsReq.Filters = filters;
+            naclReq.Filters = filters;
 
-            DescribeNetworkAclsResponse response = ec2Client.DescribeNetworkAcls(flowlogsReq);
+            DescribeNetworkAclsResponse response = ec2Client.DescribeNetworkAcls(naclReq);
             if (response == null)
                 throw new NullReferenceException("DescribeNaclWithSubnetId Response is null.");
 
