@@ -2444,8 +2444,8 @@ namespace AmazonSDKWrapper
                     To = toPort
                 };
 
-            CreateNetworkAclEntryResponse resposne = ec2Client.CreateNetworkAclEntry(request);
-            if (resposne == null)
+            CreateNetworkAclEntryResponse response = ec2Client.CreateNetworkAclEntry(request);
+            if (response == null)
                 throw new NullReferenceException("CreateNaclEntry Response is null.");
         }
 
