@@ -2671,11 +2671,11 @@ namespace AmazonSDKWrapper
             {
                 string consoleOutput = GetConsoleOutput(instanceId);
                 string[] strCompleteConsoleOutputArr = consoleOutput.Split('\n');
-                foreach (string strColsoleLineStasus in strCompleteConsoleOutputArr)
+                foreach (string strConsoleLine in strCompleteConsoleOutputArr)
                 {
-                    if (strColsoleLineStasus.Contains(Key))
+                    if (strConsoleLine.Contains(Key))
                     {
-                        string strKeyData = strColsoleLineStasus.Substring(strColsoleLineStasus.IndexOf(Key) + Key.Length + 2, strColsoleLineStasus.Length - (strColsoleLineStasus.IndexOf(Key) + Key.Length + 2));
+                        string strKeyData = strConsoleLine.Substring(strConsoleLine.IndexOf(Key) + Key.Length + 2, strConsoleLine.Length - (strConsoleLine.IndexOf(Key) + Key.Length + 2));
                         return strKeyData.Trim();
                     }
                 }
