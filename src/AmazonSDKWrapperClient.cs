@@ -737,8 +737,7 @@ namespace AmazonSDKWrapper
             else if (attribute == "DisableApiTermination")
                 req.DisableApiTermination = newValue;
 
-            ModifyInstanceAttributeResponse resp = GetEC2Client(region).ModifyInstanceAttribute(req);
-            return resp;
+            return GetEC2Client(region).ModifyInstanceAttribute(req);
         }
 
         /// <summary>
@@ -827,8 +826,7 @@ namespace AmazonSDKWrapper
             ModifyInstanceAttributeRequest req = new ModifyInstanceAttributeRequest();
             req.InstanceId = instanceId;
             req.InstanceType = newValue;
-            ModifyInstanceAttributeResponse resp = ec2Client.ModifyInstanceAttribute(req);
-            return resp;
+            return ec2Client.ModifyInstanceAttribute(req);
         }
 
         /// <summary>
