@@ -737,8 +737,7 @@ namespace AmazonSDKWrapper
             else if (attribute == "DisableApiTermination")
                 req.DisableApiTermination = newValue;
 
-            ModifyInstanceAttributeResponse resp = GetEC2Client(region).ModifyInstanceAttribute(req);
-            return resp;
+            return GetEC2Client(region).ModifyInstanceAttribute(req);
         }
 
         /// <summary>
@@ -827,8 +826,7 @@ namespace AmazonSDKWrapper
             ModifyInstanceAttributeRequest req = new ModifyInstanceAttributeRequest();
             req.InstanceId = instanceId;
             req.InstanceType = newValue;
-            ModifyInstanceAttributeResponse resp = ec2Client.ModifyInstanceAttribute(req);
-            return resp;
+            return ec2Client.ModifyInstanceAttribute(req);
         }
 
         /// <summary>
@@ -1314,12 +1312,12 @@ namespace AmazonSDKWrapper
             if (string.IsNullOrEmpty(region))
                 throw new ArgumentNullException("region", "region can't be null");
 
-            TerminateInstancesRequest stopReq = new TerminateInstancesRequest(instanceIds);
-            TerminateInstancesResponse stopResp = GetEC2Client(region).TerminateInstances(stopReq);
-            if (stopResp == null)
+            TerminateInstancesRequest terminateReq = new TerminateInstancesRequest(instanceIds);
+            TerminateInstancesResponse terminateResp = GetEC2Client(region).TerminateInstances(terminateReq);
+            if (terminateResp == null)
                 throw new NullReferenceException("StopInstancesResponse is null.");
 
-            return stopResp;
+            return terminateResp;
         }
 
         /// <summary>
@@ -1874,12 +1872,12 @@ namespace AmazonSDKWrapper
             if (instanceIds == null)
                 throw new ArgumentNullException("instanceIds", "instanceId can't be null");
 
-            var miReq = new UnmonitorInstancesRequest(instanceIds);
-            var miResp = ec2Client.UnmonitorInstances(miReq);
-            if (miResp == null)
+            var unmonitorReq = new UnmonitorInstancesRequest(instanceIds);
+            var unmonitorResp = ec2Client.UnmonitorInstances(unmonitorReq);
+            if (unmonitorResp == null)
                 throw new NullReferenceException("MonitorInstancesResponse is null");
 
-            return miResp;
+            return unmonitorResp;
         }
 
         /// <summary>
@@ -2400,12 +2398,12 @@ namespace AmazonSDKWrapper
             if (string.IsNullOrEmpty(subnetId))
                 throw new ArgumentNullException("subnetId", "SubnetId can't be null.");
 
-            DescribeNetworkAclsRequest flowlogsReq = new DescribeNetworkAclsRequest();
+            DescribeNetworkAclsRequest naclReq = new DescribeNetworkAclsRequest();
             List<Filter> filters = new List<Filter>();
             filters.Add(new Filter("association.subnet-id", new List<string>() { subnetId }));
-            flowlogsReq.Filters = filters;
+            naclReq.Filters = filters;
 
-            DescribeNetworkAclsResponse response = ec2Client.DescribeNetworkAcls(flowlogsReq);
+            DescribeNetworkAclsResponse response = ec2Client.DescribeNetworkAcls(naclReq);
             if (response == null)
                 throw new NullReferenceException("DescribeNaclWithSubnetId Response is null.");
 
@@ -2444,8 +2442,8 @@ namespace AmazonSDKWrapper
                     To = toPort
                 };
 
-            CreateNetworkAclEntryResponse resposne = ec2Client.CreateNetworkAclEntry(request);
-            if (resposne == null)
+            CreateNetworkAclEntryResponse response = ec2Client.CreateNetworkAclEntry(request);
+            if (response == null)
                 throw new NullReferenceException("CreateNaclEntry Response is null.");
         }
 
@@ -2671,11 +2669,11 @@ namespace AmazonSDKWrapper
             {
                 string consoleOutput = GetConsoleOutput(instanceId);
                 string[] strCompleteConsoleOutputArr = consoleOutput.Split('\n');
-                foreach (string strColsoleLineStasus in strCompleteConsoleOutputArr)
+                foreach (string strConsoleLine in strCompleteConsoleOutputArr)
                 {
-                    if (strColsoleLineStasus.Contains(Key))
+                    if (strConsoleLine.Contains(Key))
                     {
-                        string strKeyData = strColsoleLineStasus.Substring(strColsoleLineStasus.IndexOf(Key) + Key.Length + 2, strColsoleLineStasus.Length - (strColsoleLineStasus.IndexOf(Key) + Key.Length + 2));
+                        string strKeyData = strConsoleLine.Substring(strConsoleLine.IndexOf(Key) + Key.Length + 2, strConsoleLine.Length - (strConsoleLine.IndexOf(Key) + Key.Length + 2));
                         return strKeyData.Trim();
                     }
                 }
