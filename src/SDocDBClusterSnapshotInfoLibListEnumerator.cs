@@ -8,9 +8,9 @@ namespace AmazonSDKWrapper
 
         private static SDocDBClusterSnapshotInfoLibListEnumerator GetEnumerator(List<SDocDBClusterSnapshotInfoLib> lst)
         {
-            SDocDBClusterSnapshotInfoLibListEnumerator sSnapInfoLibListEnumerator = new SDocDBClusterSnapshotInfoLibListEnumerator();
-            sSnapInfoLibListEnumerator.enumerator = lst.GetEnumerator();
-            return sSnapInfoLibListEnumerator;
+            SDocDBClusterSnapshotInfoLibListEnumerator sDocDBClusterSnapshotInfoLibListEnumerator = new SDocDBClusterSnapshotInfoLibListEnumerator();
+            sDocDBClusterSnapshotInfoLibListEnumerator.enumerator = lst.GetEnumerator();
+            return sDocDBClusterSnapshotInfoLibListEnumerator;
         }
 
         private bool MoveNext()

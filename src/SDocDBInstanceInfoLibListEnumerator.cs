@@ -8,9 +8,9 @@ namespace AmazonSDKWrapper
 
         private static SDocDBInstanceInfoLibListEnumerator GetEnumerator(List<SDocDBInstanceInfoLib> lst)
         {
-            SDocDBInstanceInfoLibListEnumerator sDBInstanceInfoLibListEnumerator = new SDocDBInstanceInfoLibListEnumerator();
-            sDBInstanceInfoLibListEnumerator.enumerator = lst.GetEnumerator();
-            return sDBInstanceInfoLibListEnumerator;
+            SDocDBInstanceInfoLibListEnumerator sDocDBInstanceInfoLibListEnumerator = new SDocDBInstanceInfoLibListEnumerator();
+            sDocDBInstanceInfoLibListEnumerator.enumerator = lst.GetEnumerator();
+            return sDocDBInstanceInfoLibListEnumerator;
         }
         private bool MoveNext()
         {

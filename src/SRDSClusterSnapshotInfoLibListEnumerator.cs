@@ -8,9 +8,9 @@ namespace AmazonSDKWrapper
 
         private static SRDSClusterSnapshotInfoLibListEnumerator GetEnumerator(List<SRDSClusterSnapshotInfoLib> lst)
         {
-            SRDSClusterSnapshotInfoLibListEnumerator sSnapInfoLibListEnumerator = new SRDSClusterSnapshotInfoLibListEnumerator();
-            sSnapInfoLibListEnumerator.enumerator = lst.GetEnumerator();
-            return sSnapInfoLibListEnumerator;
+            SRDSClusterSnapshotInfoLibListEnumerator sRDSClusterSnapshotInfoLibListEnumerator = new SRDSClusterSnapshotInfoLibListEnumerator();
+            sRDSClusterSnapshotInfoLibListEnumerator.enumerator = lst.GetEnumerator();
+            return sRDSClusterSnapshotInfoLibListEnumerator;
         }
 
         private bool MoveNext()
