@@ -40,8 +40,7 @@ namespace AmazonSDKWrapper
         {
             foreach (RegionEndpoint regionEndPoint in m_regionEndPointList)
             {
-                AmazonDocDBConfig clientConfig = new AmazonDocDBConfig() { RegionEndpoint = regionEndPoint };
-                AmazonDocDBConfig amazonDocDBConfig = clientConfig;
+                AmazonDocDBConfig amazonDocDBConfig = new AmazonDocDBConfig() { RegionEndpoint = regionEndPoint };
                 if (!string.IsNullOrEmpty(m_proxyHost))
                 {
                     amazonDocDBConfig.ProxyHost = m_proxyHost;
