@@ -145,10 +145,10 @@ namespace AmazonSDKWrapper
             string funcname = "AmazonSDKWrapperDocumentDBClient::ListDBClusters";
 
             DescribeDBClustersResponse response = DescribeDBClusters();
-            List<DBCluster> doubledbClusterList = new List<DBCluster>();
+            List<DBCluster> docdbClusterList = new List<DBCluster>();
 
             if (string.IsNullOrEmpty(tagName))
-                doubledbClusterList.AddRange(response.DBClusters);
+                docdbClusterList.AddRange(response.DBClusters);
             else
             {
                 m_logger.DebugLvl(funcname, 2, "Filter based on tagName [{0}] and tagValue [{1}]", tagName, string.IsNullOrEmpty(tagValue) ? "" : tagValue);
@@ -176,12 +176,12 @@ namespace AmazonSDKWrapper
                     }
 
                     if (tagFound)
-                        doubledbClusterList.Add(docdbCluster);
+                        docdbClusterList.Add(docdbCluster);
 
                 } // for loop
             }
 
-            return doubledbClusterList;
+            return docdbClusterList;
         }
 
         public DescribeDBClusterSnapshotsResponse DescribeDBClusterSnapshots(string snapshotIdentifier)
@@ -211,10 +211,10 @@ namespace AmazonSDKWrapper
             string funcname = "AmazonSDKWrapperDocumentDBClient::ListDBClusterSnapshots";
 
             DescribeDBClusterSnapshotsResponse response = DescribeDBClusterSnapshots(snapshotIdentifier);
-            List<DBClusterSnapshot> doubledbClusterSnapshotList = new List<DBClusterSnapshot>();
+            List<DBClusterSnapshot> docdbClusterSnapshotList = new List<DBClusterSnapshot>();
 
             if (string.IsNullOrEmpty(tagName))
-                doubledbClusterSnapshotList.AddRange(response.DBClusterSnapshots);
+                docdbClusterSnapshotList.AddRange(response.DBClusterSnapshots);
             else
             {
                 m_logger.DebugLvl(funcname, 2, "Filter based on tagName [{0}] and tagValue [{1}]", tagName, string.IsNullOrEmpty(tagValue) ? "" : tagValue);
@@ -242,12 +242,12 @@ namespace AmazonSDKWrapper
                     }
 
                     if (tagFound)
-                        doubledbClusterSnapshotList.Add(docdbClusterSnapshot);
+                        docdbClusterSnapshotList.Add(docdbClusterSnapshot);
 
                 } // for loop
             }
 
-            return doubledbClusterSnapshotList;
+            return docdbClusterSnapshotList;
         }
 
         public List<DBInstance> ListDBInstances(string accountId)
@@ -280,10 +280,10 @@ namespace AmazonSDKWrapper
                 req.Marker = resp.Marker;
             } while (!string.IsNullOrEmpty(req.Marker));
             resp.DBInstances = dbInstances;
-            List<DBInstance> doubledbInstanceList = new List<DBInstance>();
+            List<DBInstance> docdbInstanceList = new List<DBInstance>();
 
             if (string.IsNullOrEmpty(tagName))
-                doubledbInstanceList.AddRange(resp.DBInstances);
+                docdbInstanceList.AddRange(resp.DBInstances);
             else
             {
                 m_logger.DebugLvl(funcname, 2, "Filter based on tagName [{0}] and tagValue [{1}]", tagName, string.IsNullOrEmpty(tagValue) ? "" : tagValue);
@@ -311,12 +311,12 @@ namespace AmazonSDKWrapper
                     }
 
                     if (tagFound)
-                        doubledbInstanceList.Add(docdbInstance);
+                        docdbInstanceList.Add(docdbInstance);
 
                 } // for loop
             }
 
-            return doubledbInstanceList;
+            return docdbInstanceList;
         }
 
         public List<Tag> GetTagList(string arn)
