@@ -67,16 +67,16 @@ namespace AmazonSDKWrapper
                         config.ProxyPort = m_ProxyPort;
                 }
 
-                IAmazonRedshift m_RedshiftClient = null;
+                IAmazonRedshift redshiftClient = null;
                 if (m_credentials == null)
                 {
-                    m_RedshiftClient = new AmazonRedshiftClient(config);
+                    redshiftClient = new AmazonRedshiftClient(config);
                 }
                 else
                 {
-                    m_RedshiftClient = new AmazonRedshiftClient(m_credentials, config);
+                    redshiftClient = new AmazonRedshiftClient(m_credentials, config);
                 }
-                m_RedshiftClients[regionEndPoint.SystemName.ToString()] = m_RedshiftClient;
+                m_RedshiftClients[regionEndPoint.SystemName.ToString()] = redshiftClient;
             }
             return true;
         }
