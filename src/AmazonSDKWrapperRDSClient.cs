@@ -617,9 +617,9 @@ namespace AmazonSDKWrapper
         {
             if (ex is AmazonRDSException)
             {
-                AmazonRDSException ADex = ex as AmazonRDSException;
+                AmazonRDSException rdsException = ex as AmazonRDSException;
 
-                m_lastErrorString = ADex.ErrorCode + " : " + ADex.Message;
+                m_lastErrorString = rdsException.ErrorCode + " : " + rdsException.Message;
             }
             else {
                 m_lastErrorString = String.IsNullOrEmpty(ex.Message) ? String.Empty : ex.Message;
